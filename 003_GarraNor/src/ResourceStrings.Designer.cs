@@ -17,4 +17,37 @@ internal sealed class ResourceStrings {
     [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
     internal ResourceStrings() {
     }
+    internal static global::System.Resources.ResourceManager ResourceManager {
+        get {
+            if (object.ReferenceEquals(resourceMan, null)) {
+                resourceMan = new global::System.Resources.ResourceManager("ResourceStrings", typeof(ResourceStrings).Assembly);
+            }
+            return resourceMan;
+        }
+    }
+    
+    internal static global::System.Globalization.CultureInfo Culture {
+        get { return resourceCulture; }
+        set { resourceCulture = value; }
+    }
+    
+    internal static string CategoryObjectDocument {
+        get { return ResourceManager.GetString("CategoryObjectDocument", resourceCulture); }
+    }
+    
+    internal static string CategoryObjectImage {
+        get { return ResourceManager.GetString("CategoryObjectImage", resourceCulture); }
+    }
+    
+    internal static string CategoryObjectMusic {
+        get { return ResourceManager.GetString("CategoryObjectMusic", resourceCulture); }
+    }
+    
+    internal static string CategoryObjectVideo {
+        get { return ResourceManager.GetString("CategoryObjectVideo", resourceCulture); }
+    }
+    
+    internal static string CategoryObjectOther {
+        get { return ResourceManager.GetString("CategoryObjectOther", resourceCulture); }
+    }
 }

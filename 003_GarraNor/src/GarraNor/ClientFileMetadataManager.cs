@@ -5,6 +5,8 @@ using System.IO;
 
 namespace GarraNor
 {
+    using JoukuuUtility;
+
     public class ClientFileMetadataManager
     {
         public ClientFileMetadataManager()
