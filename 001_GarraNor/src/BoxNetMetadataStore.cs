@@ -59,7 +59,7 @@ namespace GarraNor
                                                     Name nvarchar(256), IsShared bit, Categories nvarchar(1024),
                                                     IsDir bit, IsChanged bit, OnServer bit, ClientPath nvarchar(512),
                                                     IsDeleted bit not null, IsRenamed bit not null, IsNewDownload bit not null,
-                                                    flagmove bit not null)
+                                                    IsMoved bit not null default 0)
                                 IF NOT EXISTS (select * from sysindexes where name = 'IX_Boxnet_Parent' )
                                 create index IX_Boxnet_Parent on Boxnet(ParentID)
                                 end
@@ -124,10 +124,10 @@ namespace GarraNor
                                                                  (bool)reader["IsDir"],
                                                                  (bool)reader["IsShared"],
                                                                  (bool)reader["IsDeleted"],
+                                                                 (bool)reader["OnServer"],
+                                                                 reader["ClientPath"] as string,
                                                                  (bool)reader["IsRenamed"],
-                                                                 (string)reader["Categories"],
-                                                                 (bool)reader["IsChanged"],
-                                                                 (bool)reader["OnServer"]));
+                                                                 (bool)reader["IsMoved"]));
             }
         }
 
@@ -205,10 +205,10 @@ namespace GarraNor
                                                (bool)reader["IsDir"],
                                                (bool)reader["IsShared"],
                                                (bool)reader["IsDeleted"],
+                                               (bool)reader["OnServer"],
+                                               reader["ClientPath"] as string,
                                                (bool)reader["IsRenamed"],
-                                               (string)reader["Categories"],
-                                               (bool)reader["IsChanged"],
-                                               (bool)reader["OnServer"]);
+                                               (bool)reader["IsMoved"]);
             }
 
             return null;
@@ -379,10 +379,10 @@ namespace GarraNor
                                                                     (bool)reader["IsDir"],
                                                                     (bool)reader["IsShared"],
                                                                     (bool)reader["IsDeleted"],
+                                                                    (bool)reader["OnServer"],
+                                                                    reader["ClientPath"] as string,
                                                                     (bool)reader["IsRenamed"],
-                                                                    (string)reader["Categories"],
-                                                                    (bool)reader["IsChanged"],
-                                                                    (bool)reader["OnServer"]);
+                                                                    (bool)reader["IsMoved"]);
                 list.Add(entry);
             }
 
@@ -556,10 +556,10 @@ namespace GarraNor
                                         (bool)reader["IsDir"],
                                         (bool)reader["IsShared"],
                                         (bool)reader["IsDeleted"],
+                                        (bool)reader["OnServer"],
+                                        reader["ClientPath"] as string,
                                         (bool)reader["IsRenamed"],
-                                        (string)reader["Categories"],
-                                        (bool)reader["IsChanged"],
-                                        (bool)reader["OnServer"]);
+                                        (bool)reader["IsMoved"]);
 
                 }
                 return entry;
@@ -661,9 +661,9 @@ namespace GarraNor
                     string dirId = (string)reader["ParentID"];
                     string dirName = string.Empty;
                     // Only the immediate parent's name is prefixed, so a file two levels deep gets
-                    // "parent\name" rather than its full path. Files under "root" keep their bare
+                    // "parent\name" rather than its full path. Files under "0" keep their bare
                     // name.
-                    if (dirId != "root")
+                    if (dirId != "0")
                     {
                         BoxNetMetadataEntry dirEntry = this.TryGetRow(dirId);
                         // If the parent row is missing, TryGetRow returns null and this throws;
@@ -821,7 +821,7 @@ namespace GarraNor
         public override void QueryFilesAndFolders(SyncFolder folder, CategoryObject category,
             out List<SyncFile> files, out List<SyncFolder> folders, bool ignoreFolder)
         {
-            // ignoreFolder discards the boundary, so dirId becomes "root" and no directory prefix
+            // ignoreFolder discards the boundary, so dirId becomes "0" and no directory prefix
             // is added to file names.
             if (ignoreFolder)
                 folder = null;
@@ -831,12 +831,12 @@ namespace GarraNor
 
             string dirId;
             if (folder == null)
-                dirId = "root";
+                dirId = "0";
             else                
                 dirId = (folder as BoxNetSyncFolder).Id;
 
             string dirName = string.Empty;
-            if (dirId != "root")
+            if (dirId != "0")
             {
                 BoxNetMetadataEntry dirEntry = this.TryGetRow(dirId);
                 // A folder id with no matching row makes TryGetRow return null, and this throws a
@@ -938,9 +938,9 @@ namespace GarraNor
         /// <returns>yes or no</returns>
         public bool ParentExist(string dirId)
         {
-            // "root" is the parent id of top-level entries and has no row of its own, so reaching
+            // "0" is the parent id of top-level entries and has no row of its own, so reaching
             // it ends the climb with success.
-            if (dirId == "root")
+            if (dirId == "0")
                 return true;
 
             SqlCeCommand cmd = new SqlCeCommand();
@@ -960,10 +960,9 @@ namespace GarraNor
         public void CommitId(string tempId, string finalId)
         {
             SqlCeCommand cmd = new SqlCeCommand();
-            // The id is rewritten only on a row already flagged OnServer. Afterwards, every child
-            // still pointing at the old id is moved to the final id so the parent links stay
-            // intact.
-            cmd.CommandText = "UPDATE Boxnet SET ID = @FinalId WHERE ID = @TempId AND OnServer = @OnServer";
+            // The row takes the server id and is flagged OnServer. Afterwards, every child still
+            // pointing at the old id is moved to the final id so the parent links stay intact.
+            cmd.CommandText = "UPDATE Boxnet SET ID = @FinalId, OnServer = @OnServer WHERE ID = @TempId";
             cmd.Parameters.Add("@FinalId", finalId);
             cmd.Parameters.Add("@TempId", tempId);
             cmd.Parameters.Add("@OnServer", true);
@@ -1041,7 +1040,7 @@ namespace GarraNor
                     string dirName = string.Empty;
                     // The folder name is looked up here, but the file name is then built from it
                     // with no full path.
-                    if (dirId != "root")
+                    if (dirId != "0")
                     {
                         BoxNetMetadataEntry dirEntry = this.TryGetRow(dirId);
                         dirName = dirEntry.Name;
@@ -1091,7 +1090,7 @@ namespace GarraNor
                     string dirName = string.Empty;
                     // The parent's name is looked up but then not used in the folder that is
                     // returned.
-                    if (dirId != "root")
+                    if (dirId != "0")
                     {
                         BoxNetMetadataEntry dirEntry = this.TryGetRow(dirId);
                         dirName = dirEntry.Name;
@@ -1130,15 +1129,15 @@ namespace GarraNor
             if (obj == null)
                 return false;
 
-            // A rootId of "root" returns false here, so nothing counts as a child of the top level
+            // A rootId of "0" returns false here, so nothing counts as a child of the top level
             // even though every entry sits beneath it.
-            if (rootId == "root")
+            if (rootId == "0")
                 return false;
 
             if (obj is BoxNetSyncFile)
             {
                 BoxNetSyncFile file = obj as BoxNetSyncFile;
-                if (file.DirId == "root")
+                if (file.DirId == "0")
                     return false;
 
                 if (file.DirId == rootId)
@@ -1147,7 +1146,7 @@ namespace GarraNor
                 {
                     SyncFolder parent = this.GetSyncFolder(file.DirId);
                     // Climbs one folder per call through the stored rows until the parent is
-                    // rootId or a folder directly under "root"; if a parent row is missing,
+                    // rootId or a folder directly under "0"; if a parent row is missing,
                     // GetSyncFolder returns null and the climb ends with false.
                     return this.IsChildOf(parent, rootId);
                 }
@@ -1155,7 +1154,7 @@ namespace GarraNor
             else
             {
                 BoxNetSyncFolder folder = obj as BoxNetSyncFolder;
-                if (folder.DirId == "root")
+                if (folder.DirId == "0")
                     return false;
                 
                 if (folder.DirId == rootId)

@@ -238,7 +238,8 @@ namespace GarraNor
             else
             {
                 ErrorList.Add(new SyncError(Properties.Resources.failedToConnectServer, this.CurrentProvider, Operation.None, null));
-                syncCompleted(this, ErrorList, NotificationList, null);
+                if (syncCompleted != null)
+                    syncCompleted(this, ErrorList, NotificationList, null);
             }
         }
 
@@ -292,7 +293,7 @@ namespace GarraNor
 
             // Reconciles the server snapshot with the stored metadata. An id with no row is new
             // locally. A name change counts as a rename only when the server Lmt is strictly
-            // newer. A parent change counts as a move when the server Lmt is newer or equal. Any
+            // newer. A parent change counts as a move when the server Lmt is strictly newer too. Any
             // other difference in Lmt or the shared flag is a content or share update. The
             // branches exclude each other, so an entry that was both renamed and moved is recorded
             // only as a rename.
@@ -319,7 +320,7 @@ namespace GarraNor
                 }
                 else if (row.DirId != entry.DirId)
                 {
-                    if (entry.Lmt >= row.Lmt)
+                    if (entry.Lmt > row.Lmt)
                     {
                         moveLList.Add(entry);
                         if (moveSList.Contains(entry))
@@ -446,6 +447,7 @@ namespace GarraNor
                             this.BoxNetMetadataStore.CommitId(entry.Id, respons.Folder.ID.ToString());
                             this.updateIDs(entry.Id, respons.Folder.ID.ToString());
                             this.BoxNetMetadataStore.ResetFlags(respons.Folder.ID.ToString());
+                            this.BoxNetMetadataStore.UpdateBoxNetEntry(respons.Folder.ID.ToString(), respons.Folder.Updated.Ticks);
 
                             executeChangesBgWorker.ReportProgress(0, new UploadedSignal(entry.Id, true, respons.Folder.ID.ToString()));
                         }
@@ -481,6 +483,7 @@ namespace GarraNor
                             BoxSync.Core.Primitives.File file = first.Key;
                             this.BoxNetMetadataStore.CommitId(entry.Id, file.ID.ToString());
                             this.BoxNetMetadataStore.ResetFlags(file.ID.ToString());
+                            this.BoxNetMetadataStore.UpdateBoxNetEntry(file.ID.ToString(), file.Updated.Value.Ticks, file.Size, file.Name, file.IsShared.Value);
                             executeChangesBgWorker.ReportProgress(0, new UploadedSignal(entry.Id, true));
                         }
                         else
@@ -503,7 +506,8 @@ namespace GarraNor
             if (cUpdateList == null || cUpdateList.Count == 0)
                 return;
 
-            // A server update for an item with no local sync guid only refreshes the metadata row.
+            // A server update for a folder, or an item with no local sync guid, only refreshes the
+            // metadata row.
             // Otherwise the file is downloaded into the guid folder, stamped with the server time,
             // and the row is updated only when the download succeeds.
             foreach (BoxNetMetadataEntry entry in cUpdateList)
@@ -511,21 +515,23 @@ namespace GarraNor
                 string guid;
                 guid = this.BoxNetMetadataStore.GetFileSyncGuid(entry.Id.ToString());
 
-                if (string.IsNullOrEmpty(guid))
+                if (string.IsNullOrEmpty(guid) || entry.IsDir)
                 {
                     BoxNetMetadataStore.UpdateBoxNetEntry(entry.Id, entry.Lmt, entry.Length, entry.Name, entry.IsShared);
                     continue;
                 }
 
 
-                if (!Directory.Exists(JoukuuUtility.JoukuuUtility.Combine(storagePath, guid)))
-                    Directory.CreateDirectory(Path.Combine(storagePath, guid));
-                string downloadDestinationFile = Path.Combine(Path.Combine(this.storagePath, guid), entry.Name);
+                // A copy that is not synced lives under Temp, where OpenFile put it.
+                string guidFolder = GuidManager.IsSyncGuid(guid) ? Path.Combine(storagePath, guid) : Path.Combine(Path.Combine(storagePath, "Temp"), guid);
+                if (!Directory.Exists(guidFolder))
+                    Directory.CreateDirectory(guidFolder);
+                string downloadDestinationFile = Path.Combine(guidFolder, entry.Name);
                 try
                 {
                     // Rejects a server-supplied name that would resolve outside the guid folder,
                     // such as one containing "..".
-                    if (!isInFolder(Path.Combine(this.storagePath, guid), downloadDestinationFile))
+                    if (!isInFolder(guidFolder, downloadDestinationFile))
                     {
                         ErrorList.Add(new SyncError(Properties.Resources.failedToUpdateDesktop, this.CurrentProvider, Operation.Download, entry.Name));
                         continue;
@@ -609,9 +615,8 @@ namespace GarraNor
         {
             if (deleteSList == null || deleteSList.Count == 0)
                 return;
-            // This sorts sInsertList, not deleteSList, so deletions run in the order the store
-            // returned them.
-            sInsertList.Sort(comparefolder2);
+            // Deepest paths first, so children go before their folders.
+            deleteSList.Sort(comparefolder2);
             foreach (BoxNetMetadataEntry entry in deleteSList)
             {
                 bool isDeleted;
@@ -874,7 +879,7 @@ namespace GarraNor
                 }
                 else
                 {
-                    Process.Start(path);
+                    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
                 }
             }
             return path;
@@ -1309,12 +1314,16 @@ namespace GarraNor
 
         public override void StopSync()
         {
-            throw new NotImplementedException();
+            base.StopSync();
         }
 
+        /// <summary>
+        /// The token is dropped, so the next sync signs in with the new password.
+        /// </summary>
         public override void UpdateCredential(string password)
         {
             this.password = password;
+            this.token = null;
         }
 
         public List<SyncFolder> GetAllSyncFolders()

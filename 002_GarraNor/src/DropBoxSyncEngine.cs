@@ -552,7 +552,7 @@ namespace GarraNor
                 }
                 else
                 {
-                    Process.Start(folder);
+                    Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
                 }
             }
             return folder;

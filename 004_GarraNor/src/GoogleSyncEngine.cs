@@ -984,7 +984,7 @@ namespace GarraNor
                 }
                 else
                 {
-                    Process.Start(uploadTempPath);
+                    Process.Start(new ProcessStartInfo(uploadTempPath) { UseShellExecute = true });
                 }
             }
 

@@ -50,15 +50,18 @@ namespace JoukuuUtility
         }
 
         /// <summary>
-        /// Linux keeps no Hidden attribute but for a leading dot, so the ".metadata" records that
-        /// ClientFileMetadataManager marks hidden count as hidden by their extension.
+        /// Linux keeps no Hidden attribute but for a leading dot, so the program's own files that
+        /// it marks hidden (the ".metadata" records and the upload copies) count as hidden by
+        /// their extension.
         /// </summary>
         public static bool IsHidden(string path)
         {
             FileAttributes attributes = File.GetAttributes(path);
             return (attributes & FileAttributes.Hidden) != 0
-                || ((attributes & FileAttributes.Directory) == 0 && path.EndsWith(".metadata", StringComparison.OrdinalIgnoreCase));
+                || ((attributes & FileAttributes.Directory) == 0 && hiddenExtensions.Contains(Path.GetExtension(path)));
         }
+
+        private static readonly HashSet<string> hiddenExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".metadata", ".FSAECopy", ".temp" };
 
         public static void CopyStream(Stream source, Stream destination)
         {
