@@ -29,6 +29,10 @@ public static class Program
                 BoxSync.Core.BoxNetServer.Start(serverRoot, args[2], serverPassword);
                 engine = new BoxNetSyncEngine(local, new StorageProvider(StorageProvider.BoxNet.Name, args[2]), args[3], null);
                 break;
+            case "dropbox":
+                AppLimit.CloudComputing.SharpBox.DropBoxServer.Start(serverRoot, args[2], serverPassword);
+                engine = new DropBoxSyncEngine(local, new StorageProvider(StorageProvider.DropBox.Name, args[2]), args[3], null, Environment.GetEnvironmentVariable("PROXY"));
+                break;
             default:
                 Console.Error.WriteLine("unknown provider: " + args[0]);
                 return 2;

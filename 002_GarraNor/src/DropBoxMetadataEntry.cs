@@ -61,7 +61,7 @@ namespace GarraNor
         public DropBoxMetadataEntry(String id, String relativeName,
                                          Int64 lmt, Int64 length, Boolean isFolder, Boolean isShared,
                                          Boolean isDeleted, Boolean onServer, String clientPath,
-                                         Boolean isRenamed, Boolean isMoved, String hash)
+                                         Boolean isRenamed = false, Boolean isMoved = false, String hash = null)
         {
             this.Id = id;
             this.RelativeName = relativeName;

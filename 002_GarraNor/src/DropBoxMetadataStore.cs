@@ -8,6 +8,8 @@ using System.IO;
 
 namespace GarraNor
 {
+    using JoukuuUtility;
+
     /// <summary>
     /// Local store of file and folder metadata for one cloud account, kept in the LocalMetadata
     /// table and keyed in practice by RelativeName, a path that uses '/' as its separator.
@@ -41,7 +43,9 @@ namespace GarraNor
             LocalMetadataTableCommand.CommandText =
                 "create table LocalMetadata (RelativeName NText not null, Lmt bigint not null, Length bigint not null,"
                 + "IsDir bit not null, OnServer bit not null,Category NText null, IsChanged bit not null,"
-                + "IsShared bit not null, ClientPath NText null, HashRepresentation NText null)";
+                + "IsShared bit not null, ClientPath NText null, HashRepresentation NText null,"
+                + "IsDeleted bit not null default 0, IsRenamed bit not null default 0, Categories NText null,"
+                + "OriRelativeName NText null, IsMoved bit not null default 0)";
 
             LocalMetadataTableCommand.Connection = localMetadataConnection;
             try
@@ -72,16 +76,16 @@ namespace GarraNor
             while (LocalMetadataReader.Read())
             {
                 DropBoxMetadataEntry FCEntry = new DropBoxMetadataEntry(LocalMetadataReader["RelativeName"].ToString(),
-                    (string)LocalMetadataReader["Category"],
+                    LocalMetadataReader["RelativeName"].ToString(),
                     (long)LocalMetadataReader["Lmt"],
                     (long)LocalMetadataReader["Length"],
                     (bool)LocalMetadataReader["IsDir"],
-                    (bool)LocalMetadataReader["OnServer"],
-                    (bool)LocalMetadataReader["IsChanged"],
                     (bool)LocalMetadataReader["IsShared"],
-                    (string)LocalMetadataReader["ClientPath"],
                     (bool)LocalMetadataReader["IsDeleted"],
+                    (bool)LocalMetadataReader["OnServer"],
+                    LocalMetadataReader["ClientPath"] as string,
                     (bool)LocalMetadataReader["IsRenamed"],
+                    (bool)LocalMetadataReader["IsMoved"],
                     LocalMetadataReader["HashRepresentation"] as string);
                 // OriRelativeName is null unless the entry has been renamed or moved.
                 // GetDeletedEntry uses it to tell a renamed entry apart from a deleted one.
@@ -99,9 +103,8 @@ namespace GarraNor
             {
                 DropBoxMetadataEntry newEntry = newMetadataList.Find((p) =>
                 {
-                    // This is a reference comparison unless DropBoxMetadataEntry overloads ==, so
-                    // it matches only entries that are the same object.
-                    return p == oldEntry;
+                    // Entries are the same item when their relative names match.
+                    return p.RelativeName == oldEntry.RelativeName;
                 });
                 // An entry counts as deleted only if it is missing from the new list, was on the
                 // server, and has not been renamed or moved. A renamed entry holds
@@ -138,7 +141,7 @@ namespace GarraNor
             return null;
         }
 
-        public void InsertDropBoxEntry(string relativeName, long lmt, long length, bool isDir, bool isShared, string category, bool isChanged, bool onServer, string clientPath, string hash)
+        public void InsertDropBoxEntry(string relativeName, long lmt, long length, bool isDir, bool isShared, string category, bool isChanged, bool onServer, string clientPath, string hash = null)
         {
             SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
             LocalMetadataTableCommand.CommandText = "insert into LocalMetadata (RelativeName, Lmt, Length, IsDir, IsShared, Category, IsChanged, OnServer, ClientPath, IsDeleted, IsRenamed, Categories, HashRepresentation)"
@@ -288,14 +291,14 @@ namespace GarraNor
             // Update LocalMetadataTable
             SqlCeCommand newLocalMetadataTableCommand = new SqlCeCommand();
             newLocalMetadataTableCommand.CommandText = "update LocalMetadata set RelativeName=@newRelativeName, OriRelativeName=@oriRelativeName, "
-                + "IsChanged=@isChanged, IsDeleted=@isDeleted where RelativeName=@oldRelativeName";
+                + "IsChanged=@isChanged, IsMoved=@isMoved where RelativeName=@oldRelativeName";
             newLocalMetadataTableCommand.Parameters.Add("@newRelativeName", newRelativeName);
             // Like a rename, a move keeps the earliest known name in OriRelativeName. The
-            // difference is that a move also sets IsDeleted instead of IsRenamed.
+            // difference is that a move sets IsMoved instead of IsRenamed.
             newLocalMetadataTableCommand.Parameters.Add("@oriRelativeName", LocalMetadataName != null ? LocalMetadataName : oldRelativeName);
             newLocalMetadataTableCommand.Parameters.Add("@oldRelativeName", oldRelativeName);
             newLocalMetadataTableCommand.Parameters.Add("@isChanged", true);
-            newLocalMetadataTableCommand.Parameters.Add("@isDeleted", true);
+            newLocalMetadataTableCommand.Parameters.Add("@isMoved", true);
             newLocalMetadataTableCommand.Connection = localMetadataConnection;
             newLocalMetadataTableCommand.ExecuteNonQuery();
 
@@ -555,16 +558,16 @@ namespace GarraNor
                 while (LocalMetadataReader.Read())
                 {
                     FCEntry = new DropBoxMetadataEntry(LocalMetadataReader["RelativeName"].ToString(),
-                    (string)LocalMetadataReader["Category"],
+                    LocalMetadataReader["RelativeName"].ToString(),
                     (long)LocalMetadataReader["Lmt"],
                     (long)LocalMetadataReader["Length"],
                     (bool)LocalMetadataReader["IsDir"],
-                    (bool)LocalMetadataReader["OnServer"],
-                    (bool)LocalMetadataReader["IsChanged"],
                     (bool)LocalMetadataReader["IsShared"],
-                    (string)LocalMetadataReader["ClientPath"],
                     (bool)LocalMetadataReader["IsDeleted"],
+                    (bool)LocalMetadataReader["OnServer"],
+                    LocalMetadataReader["ClientPath"] as string,
                     (bool)LocalMetadataReader["IsRenamed"],
+                    (bool)LocalMetadataReader["IsMoved"],
                     LocalMetadataReader["HashRepresentation"] as string);
                 }
                 // If more than one row shares the same hash, the last row read is the one
@@ -732,7 +735,7 @@ namespace GarraNor
             // Get meta data where IsChanged is true
             SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
             LocalMetadataTableCommand.CommandText = "select RelativeName, Category, Lmt, Length, IsDir, OnServer, IsChanged,"
-                + "IsShared, ClientPath, IsDeleted, IsRenamed, OriRelativeName from LocalMetadata where IsChanged=@isChanged";
+                + "IsShared, ClientPath, IsDeleted, IsRenamed, IsMoved, OriRelativeName from LocalMetadata where IsChanged=@isChanged";
             LocalMetadataTableCommand.Parameters.Add("@isChanged", true);
             LocalMetadataTableCommand.Connection = localMetadataConnection;
             SqlCeDataReader LocalMetadataReader = LocalMetadataTableCommand.ExecuteReader();
@@ -742,16 +745,16 @@ namespace GarraNor
             while (LocalMetadataReader.Read())
             {
                 DropBoxMetadataEntry entry = new DropBoxMetadataEntry(LocalMetadataReader["RelativeName"].ToString(),
-                    (string)LocalMetadataReader["Category"],
+                    LocalMetadataReader["RelativeName"].ToString(),
                     (long)LocalMetadataReader["Lmt"],
                     (long)LocalMetadataReader["Length"],
                     (bool)LocalMetadataReader["IsDir"],
-                    (bool)LocalMetadataReader["OnServer"],
-                    (bool)LocalMetadataReader["IsChanged"],
                     (bool)LocalMetadataReader["IsShared"],
-                    (string)LocalMetadataReader["ClientPath"],
                     (bool)LocalMetadataReader["IsDeleted"],
+                    (bool)LocalMetadataReader["OnServer"],
+                    LocalMetadataReader["ClientPath"] as string,
                     (bool)LocalMetadataReader["IsRenamed"],
+                    (bool)LocalMetadataReader["IsMoved"],
                     null);
                 entry.OriRelativeName = LocalMetadataReader["OriRelativeName"] as string;
                 result.Add(entry);

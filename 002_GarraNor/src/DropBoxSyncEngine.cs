@@ -1,5 +1,7 @@
 namespace GarraNor
 {
+    using JoukuuUtility;
+
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -126,6 +128,8 @@ namespace GarraNor
 
             // The Untitled folder has to exist, because OpenFile downloads unsynced files into it.
             JoukuuUtility.CreateLocalFolder(Path.Combine(storagePath, @"Untitled"), false);
+            // The Temp folder holds the copies that enumerateLFDirectory checks for edits.
+            JoukuuUtility.CreateLocalFolder(Path.Combine(storagePath, @"Temp"), false);
         }
         #endregion
 
@@ -279,7 +283,7 @@ namespace GarraNor
             #region SCENARIO: CHECK CONFLICT UPDATE CHANGE ON LOCAL WHILE UPDATE ON SERVER
             // Conflict rule: when a file was changed both locally and remotely, the newer
             // last-modified time wins, and a tie goes to the local copy. Each local update is
-            // compared with every server update in turn. Example: local Lmt 500 against server Lmt
+            // compared with the server update of the same path. Example: local Lmt 500 against server Lmt
             // 400 drops the server entry. Local Lmt 300 against server Lmt 400 drops the local
             // entry and stops the inner loop.
             if (localFilesToUpdate != null && spFilesToUpdate != null)
@@ -288,6 +292,8 @@ namespace GarraNor
                 {
                     for (int j = 0; j < spFilesToUpdate.Count; j++)
                     {
+                        if (localFilesToUpdate[i].RelativeName != spFilesToUpdate[j].RelativeName)
+                            continue;
                         if (localFilesToUpdate[i].Lmt >= spFilesToUpdate[j].Lmt)
                         {   //let local update change to server
                             // The index steps back after a removal so that the element which
@@ -1128,6 +1134,9 @@ namespace GarraNor
                 oldMetadata = this.DropBoxMetadataStore.TryGetRow(entry.RelativeName);
                 if (oldMetadata == null)
                 {
+                    // A path that a local rename or move has yet to carry to the server is not new.
+                    if (this.localPathMetadata.Exists(p => p.OriRelativeName == entry.RelativeName))
+                        continue;
                     this.spFilesToInsert.Add(entry);
                     continue;
                 }
@@ -1433,12 +1442,14 @@ namespace GarraNor
 
                 if (!string.IsNullOrEmpty(syncedGuid))
                 {
-                    if (!Directory.Exists(JoukuuUtility.Combine(this.storagePath, syncedGuid)))
+                    // A copy that is not synced lives under Temp, where OpenFile put it.
+                    string guidFolder = GuidManager.IsSyncGuid(syncedGuid) ? Path.Combine(this.storagePath, syncedGuid) : Path.Combine(Path.Combine(this.storagePath, "Temp"), syncedGuid);
+                    if (!Directory.Exists(guidFolder))
                     {
-                        Directory.CreateDirectory(Path.Combine(this.storagePath, syncedGuid));
+                        Directory.CreateDirectory(guidFolder);
                     }
 
-                    string filePath = Path.Combine(Path.Combine(this.storagePath, syncedGuid), Path.GetFileName(justChanged.RelativeName));
+                    string filePath = Path.Combine(guidFolder, Path.GetFileName(justChanged.RelativeName));
 
                     try
                     {
@@ -1449,7 +1460,7 @@ namespace GarraNor
                         // download wrote no file.
                         if (fi != null)
                         {
-                            this.DropBoxMetadataStore.UpdateDropBoxEntry(justChanged.RelativeName, justChanged.Lmt, justChanged.Length, true, justChanged.Hash);
+                            this.DropBoxMetadataStore.UpdateDropBoxEntry(justChanged.RelativeName, justChanged.Lmt, justChanged.Length, true, syncedGuid);
                             ClientFileMetadataManager.UpdateMetadata(syncedGuid, filePath);
                         }
                         else
@@ -1733,7 +1744,7 @@ namespace GarraNor
 
         protected override void SetProxySetting(WebProxy webProxy)
         {
-            string str = webProxy.Address.OriginalString;
+            string str = webProxy.Address.Authority;
             string[] temp = str.Split(new char[]{':'});
 
             if(temp.Length<2)

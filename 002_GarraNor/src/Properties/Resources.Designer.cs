@@ -52,6 +52,12 @@ namespace GarraNor.Properties {
             }
         }
 
+        public static string failedToDetectProxySetupFromRegistry {
+            get {
+                return ResourceManager.GetString("failedToDetectProxySetupFromRegistry", resourceCulture);
+            }
+        }
+
         public static string failedToConnectServer {
             get {
                 return ResourceManager.GetString(global::StringLookup.w(438771196), resourceCulture);
