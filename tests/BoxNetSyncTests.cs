@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BoxSync.Core;
@@ -90,5 +91,34 @@ public class BoxNetSyncTests
         engine.StopSync();
         engine.CloseMetadataConnection();
         Assert.ThrowsAny<System.Exception>(() => engine.GetSyncFiles());
+    }
+}
+
+public class BoxNetCategoryTests
+{
+    [Fact]
+    public void CategoriesAreSetQueriedAndRemoved()
+    {
+        string server = Harness.NewFolder("box-server");
+        Harness.Write(Path.Combine(server, "Docs", "a.txt"), "hello");
+        Harness.Write(Path.Combine(server, "b.txt"), "b");
+        BoxNetServer.Start(server, "alice", "secret");
+        BoxNetSyncEngine engine = new BoxNetSyncEngine(Harness.NewFolder("box-local"), new StorageProvider(StorageProvider.BoxNet.Name, "alice"), "secret", null);
+        Harness.Sync(engine);
+        BoxNetSyncFile b = (BoxNetSyncFile)engine.GetSyncFiles().Single(f => f.FilePath == "b.txt");
+        BoxNetSyncFolder docs = (BoxNetSyncFolder)engine.GetAllSyncFolders().Single();
+        CategoryObject work = new CategoryObject(3, "Work");
+
+        engine.SetCategory(b.Id, work.Id, false);
+        engine.SetCategory(docs.Id, work.Id, true);
+        List<SyncFile> files; List<SyncFolder> folders;
+        engine.QueryFilesAndFolders(null, engine.CurrentProvider, work, out files, out folders, false);
+        Assert.Equal(new[] { "b.txt" }, files.Select(f => f.FilePath));
+        Assert.Equal(new[] { "Docs" }, folders.Select(f => f.FolderPath));
+
+        engine.RemoveAllCategoryOf(work.Id);
+        engine.QueryFilesAndFolders(null, engine.CurrentProvider, work, out files, out folders, false);
+        Assert.Empty(files);
+        Assert.Empty(folders);
     }
 }

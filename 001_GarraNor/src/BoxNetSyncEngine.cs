@@ -1179,11 +1179,11 @@ namespace GarraNor
             List<SyncFolder> folders = GetSyncFolders(null);
             foreach (SyncFile file in files)
             {
-                RemoveIndividualCategory(file.FilePath, categoryId, false);
+                RemoveIndividualCategory(((BoxNetSyncFile)file).Id, categoryId, false);
             }
             foreach (SyncFolder folder in folders)
             {
-                RemoveIndividualCategory(folder.FolderPath, categoryId, true);
+                RemoveIndividualCategory(((BoxNetSyncFolder)folder).Id, categoryId, true);
             }
         }
         protected override void SetProxySetting(WebProxy webProxy)
