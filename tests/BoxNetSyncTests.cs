@@ -122,3 +122,29 @@ public class BoxNetCategoryTests
         Assert.Empty(folders);
     }
 }
+
+public class BoxNetSharingTests
+{
+    [Fact]
+    public void ASharedItemIsReportedSharedByTheNextListing()
+    {
+        string server = Harness.NewFolder("box-server");
+        Harness.Write(Path.Combine(server, "b.txt"), "b");
+        Harness.Write(Path.Combine(server, "c.txt"), "c");
+        BoxNetServer.Start(server, "alice", "secret");
+        BoxNetSyncEngine engine = new BoxNetSyncEngine(Harness.NewFolder("box-local"), new StorageProvider(StorageProvider.BoxNet.Name, "alice"), "secret", null);
+        Harness.Sync(engine);
+        string b = ((BoxNetSyncFile)engine.GetSyncFiles().Single(f => f.FilePath == "b.txt")).Id;
+        string c = ((BoxNetSyncFile)engine.GetSyncFiles().Single(f => f.FilePath == "c.txt")).Id;
+        ShareUser[] users = { new ShareUser("bob@example.org", ShareUser.RoleValue.reader, ShareUser.ScopeType.user) };
+
+        engine.ShareWith(users, b, 0, "Add Comment", ObjectType.File);
+        engine.ShareWith(users, c, 1, "look", ObjectType.File);
+        Assert.ThrowsAny<System.Exception>(() => engine.ShareWith(users, "999", 0, "", ObjectType.File));
+        Harness.Sync(engine);
+        Assert.All(engine.GetSyncFiles(), f => Assert.True(f.IsShared));
+
+        engine.MarkIsShared(b, false);
+        Assert.False(engine.GetSyncFiles().Single(f => f.FilePath == "b.txt").IsShared);
+    }
+}

@@ -88,7 +88,9 @@ public class DropBoxSyncTests
         Harness.Sync(engine);
         Assert.True(engine.ErrorList.Count == 0, Errors());
         Assert.Equal(8, engine.StorageSize);
+        engine.StopSync();
         engine.CloseMetadataConnection();
+        Assert.ThrowsAny<System.Exception>(() => engine.GetSyncFiles());
     }
 
     [Fact]
