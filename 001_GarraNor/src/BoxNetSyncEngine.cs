@@ -523,7 +523,7 @@ namespace GarraNor
 
 
                 // A copy that is not synced lives under Temp, where OpenFile put it.
-                string guidFolder = GuidManager.IsSyncGuid(guid) ? Path.Combine(storagePath, guid) : Path.Combine(Path.Combine(storagePath, "Temp"), guid);
+                string guidFolder = GetGuidFolder(guid);
                 if (!Directory.Exists(guidFolder))
                     Directory.CreateDirectory(guidFolder);
                 string downloadDestinationFile = Path.Combine(guidFolder, entry.Name);

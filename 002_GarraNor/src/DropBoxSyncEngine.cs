@@ -1443,7 +1443,7 @@ namespace GarraNor
                 if (!string.IsNullOrEmpty(syncedGuid))
                 {
                     // A copy that is not synced lives under Temp, where OpenFile put it.
-                    string guidFolder = GuidManager.IsSyncGuid(syncedGuid) ? Path.Combine(this.storagePath, syncedGuid) : Path.Combine(Path.Combine(this.storagePath, "Temp"), syncedGuid);
+                    string guidFolder = GetGuidFolder(syncedGuid);
                     if (!Directory.Exists(guidFolder))
                     {
                         Directory.CreateDirectory(guidFolder);

@@ -104,6 +104,14 @@ namespace GarraNor
         }
 
         /// <summary>
+        /// A synced copy's GUID folder lies in storagePath, one that is not synced under Temp.
+        /// </summary>
+        protected string GetGuidFolder(string guid)
+        {
+            return GuidManager.IsSyncGuid(guid) ? Path.Combine(storagePath, guid) : Path.Combine(Path.Combine(storagePath, "Temp"), guid);
+        }
+
+        /// <summary>
         /// The file in a GUID folder when its length or write time differs from the
         /// "&lt;guid&gt;.metadata" record beside it, else null (no file, no record, no change).
         /// </summary>
