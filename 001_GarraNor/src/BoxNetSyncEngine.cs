@@ -997,7 +997,7 @@ namespace GarraNor
 
 
         /// <summary>
-        /// Deletes a Temp guid folder when it has no "&lt;guid&gt;.FSAEAnchor" file, or when its
+        /// Deletes a Temp guid folder when it has no "&lt;guid&gt;.metadata" file, or when its
         /// newest visible file is not newer than the Lmt stored in the anchor. The file's guid is
         /// then cleared in the store. An IOException leaves that folder in place and moves on to
         /// the next one.
@@ -1014,7 +1014,7 @@ namespace GarraNor
                 long currentLmt = 0;
                 string folderId = Path.GetFileName(directory);
                 string[] files = Directory.GetFiles(directory);
-                if (!System.IO.File.Exists(Path.Combine(directory, folderId) + ".FSAEAnchor"))
+                if (!System.IO.File.Exists(Path.Combine(directory, folderId) + ".metadata"))
                     deleteThis = true;
                 foreach (string file in files)
                 {
@@ -1026,7 +1026,7 @@ namespace GarraNor
                         currentLmt = fileinfo.LastWriteTime.Ticks;
                     }
 
-                    if (JoukuuUtility.JoukuuUtility.IsHidden(file) && System.IO.Path.GetFileName(file) == Path.GetFileName(directory) + ".FSAEAnchor")
+                    if (JoukuuUtility.JoukuuUtility.IsHidden(file) && System.IO.Path.GetFileName(file) == Path.GetFileName(directory) + ".metadata")
                         ClientFileMetadataManager.GetMetadata(file, out uploadedLength, out uploadedLmt);
                 }
 
@@ -1156,7 +1156,15 @@ namespace GarraNor
             BackgroundWorker bgWorker = new BackgroundWorker();
             bgWorker.DoWork += delegate
             {
-                this.BoxNetMetadataStore.SynchronizeFile(syncFile);
+                // The copy goes into a new synced guid folder, which UnSynchronizeFile removes.
+                string guid = GuidManager.GenSyncedGuid();
+                string path = Path.Combine(Path.Combine(storagePath, guid), syncFile.FileName);
+                JoukuuUtility.JoukuuUtility.CreateLocalFolder(Path.GetDirectoryName(path), false);
+                using (Stream serverStream = this.GetServerStream(((BoxNetSyncFile)syncFile).Id))
+                using (Stream fileStream = System.IO.File.Create(path))
+                    JoukuuUtility.JoukuuUtility.CopyStream(serverStream, fileStream);
+                this.BoxNetMetadataStore.SetGuid(guid, ((BoxNetSyncFile)syncFile).Id);
+                ClientFileMetadataManager.SetMetadata(path, guid);
             };
             bgWorker.RunWorkerAsync();
         }

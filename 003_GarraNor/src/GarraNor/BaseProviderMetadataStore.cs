@@ -71,13 +71,6 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// A store reaches no server: the engine carries the file down itself.
-        /// </summary>
-        public virtual void SynchronizeFile(SyncFile syncFile)
-        {
-        }
-
-        /// <summary>
         /// Categories are stored as ids joined by ',' (or '#').
         /// </summary>
         protected List<string> ParseCategories(string categories)
