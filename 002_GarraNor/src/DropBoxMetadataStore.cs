@@ -599,7 +599,7 @@ namespace GarraNor
                 {
                     DropBoxSyncFile newFile = new DropBoxSyncFile(
                     (long)LocalMetadataReader["Lmt"],
-                    new DateTime((long)LocalMetadataReader["Length"]),
+                    new DateTime((long)LocalMetadataReader["Lmt"]),
                     (string)LocalMetadataReader["RelativeName"],
                     storageProvider,
                     string.Empty,
@@ -633,15 +633,17 @@ namespace GarraNor
                 if (relativeName == "/")
                 {
                     LocalMetadataTableCommand.CommandText =
-                        "select * from LocalMetadata where RelativeName like @relativeName and IsDeleted = @isDeleted and substring(RelativeName, 1, @length)=@relativeName";
-                    LocalMetadataTableCommand.Parameters.Add("@relativeName", relativeName);
+                        "select * from LocalMetadata where RelativeName like @relativeName and IsDeleted = @isDeleted and substring(RelativeName, 1, @length)=@prefix and IsDir = @isDir";
+                    LocalMetadataTableCommand.Parameters.Add("@relativeName", relativeName + "%");
+                    LocalMetadataTableCommand.Parameters.Add("@prefix", relativeName);
                     LocalMetadataTableCommand.Parameters.Add("@length", relativeName.Length);
                 }
                 else
                 {
                     LocalMetadataTableCommand.CommandText =
-                        "select * from LocalMetadata where RelativeName like @relativeName and IsDeleted = @isDeleted and substring(RelativeName, 1, @length)=@relativeName";
+                        "select * from LocalMetadata where RelativeName like @relativeName and IsDeleted = @isDeleted and substring(RelativeName, 1, @length)=@prefix and IsDir = @isDir";
                     LocalMetadataTableCommand.Parameters.Add("@relativeName", relativeName + "/%");
+                    LocalMetadataTableCommand.Parameters.Add("@prefix", relativeName + "/");
                     LocalMetadataTableCommand.Parameters.Add("@length", relativeName.Length + 1);
                 }
             }
@@ -654,6 +656,7 @@ namespace GarraNor
             }
             LocalMetadataTableCommand.Parameters.Add("@isDeleted", false);
             LocalMetadataTableCommand.Parameters.Add("@isShared", true);
+            LocalMetadataTableCommand.Parameters.Add("@isDir", true);
             LocalMetadataTableCommand.Connection = localMetadataConnection;
             try
             {
@@ -696,8 +699,8 @@ namespace GarraNor
         {
             List<SyncFolder> folderList = new List<SyncFolder>();
             SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
-            LocalMetadataTableCommand.CommandText = "select * from LocalMetadata where IsShared = @isShared";
-            LocalMetadataTableCommand.Parameters.Add("@isShared", true);
+            LocalMetadataTableCommand.CommandText = "select * from LocalMetadata where IsDir = @isDir";
+            LocalMetadataTableCommand.Parameters.Add("@isDir", true);
             LocalMetadataTableCommand.Connection = localMetadataConnection;
             try
             {
@@ -844,8 +847,9 @@ namespace GarraNor
             SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
             // This returns every descendant at any depth, not only direct children. Any exception
             // stops the read, and the partial lists are returned.
-            LocalMetadataTableCommand.CommandText = "select * from LocalMetadata where RelativeName like @relativeName and substring(RelativeName, 1, @length)=@relativeName";
+            LocalMetadataTableCommand.CommandText = "select * from LocalMetadata where RelativeName like @relativeName and substring(RelativeName, 1, @length)=@prefix";
             LocalMetadataTableCommand.Parameters.Add("@relativeName", parentRelativeName + "/%");
+            LocalMetadataTableCommand.Parameters.Add("@prefix", parentRelativeName + "/");
             LocalMetadataTableCommand.Parameters.Add("@length", parentRelativeName.Length + 1);
             LocalMetadataTableCommand.Connection = localMetadataConnection;
             try
@@ -857,7 +861,7 @@ namespace GarraNor
                     {
                         DropBoxSyncFile newFile = new DropBoxSyncFile(
                         (long)LocalMetadataReader["Lmt"],
-                        new DateTime((long)LocalMetadataReader["Length"]),
+                        new DateTime((long)LocalMetadataReader["Lmt"]),
                         (string)LocalMetadataReader["RelativeName"],
                         storageProvider,
                         base.GetExtType((string)LocalMetadataReader["RelativeName"], string.Empty),
@@ -962,20 +966,22 @@ namespace GarraNor
             {
                 LocalMetadataTableCommand.CommandText =
                     "select * from LocalMetadata where RelativeName like @relativeName" +
-                    " and substring(RelativeName, 1, @length)=@relativeName and IsDir=@isDir";
-                LocalMetadataTableCommand.Parameters.Add("@relativeName", folderParent);
+                    " and substring(RelativeName, 1, @length)=@prefix";
+                LocalMetadataTableCommand.Parameters.Add("@relativeName", folderParent + "%");
+                LocalMetadataTableCommand.Parameters.Add("@prefix", folderParent);
                 LocalMetadataTableCommand.Parameters.Add("@length", folderParent.Length);
             }
             else
             {
                 LocalMetadataTableCommand.CommandText =
                     "select * from LocalMetadata where RelativeName like @relativeName" +
-                    " and substring(RelativeName, 1, @length)=@relativeName and IsDir=@isDir";
+                    " and substring(RelativeName, 1, @length)=@prefix";
                 LocalMetadataTableCommand.Parameters.Add("@relativeName", folderParent + "/%");
+                LocalMetadataTableCommand.Parameters.Add("@prefix", folderParent + "/");
                 LocalMetadataTableCommand.Parameters.Add("@length", folderParent.Length + 1);
             }
-            // Because @isDir is always false, only file rows are returned, and the IsDir branch
-            // below never runs for this query.
+            // @isDir is false: with ignoreFolder only file rows are listed; a folder's listing
+            // holds its folders too.
             LocalMetadataTableCommand.Parameters.Add("@isDir", false);
             LocalMetadataTableCommand.Connection = localMetadataConnection;
             SqlCeDataReader LocalMetadataReader = LocalMetadataTableCommand.ExecuteReader(CommandBehavior.Default);
@@ -1021,7 +1027,7 @@ namespace GarraNor
                     }
                     files.Add(new DropBoxSyncFile(
                         (long)LocalMetadataReader["Lmt"],
-                        new DateTime((long)LocalMetadataReader["Length"]),
+                        new DateTime((long)LocalMetadataReader["Lmt"]),
                         (string)LocalMetadataReader["RelativeName"],
                         storageProvider,
                         format,

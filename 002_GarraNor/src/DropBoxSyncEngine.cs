@@ -685,8 +685,7 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// Downloads the whole file into memory and returns it. The returned MemoryStream is
-        /// positioned after the data it just wrote.
+        /// Downloads the whole file into memory and returns it from its start.
         /// </summary>
         public override Stream GetServerStream(string key)
         {
@@ -697,6 +696,7 @@ namespace GarraNor
 
                 MemoryStream memStream = new MemoryStream();
                 this.storage.DownloadFile(fileName, folder, memStream);
+                memStream.Position = 0;
                 return memStream;
             }
             catch (Exception ex)
@@ -707,7 +707,7 @@ namespace GarraNor
 
         /// <summary>
         /// Removes Temp guid folders whose file has not been edited since it was last tracked, or
-        /// which have no .GarraNorHis tracking file. Their guid is cleared in the store as well.
+        /// which have no .metadata tracking file. Their guid is cleared in the store as well.
         /// </summary>
         public override void ClearTempFolder()
         {
@@ -725,9 +725,9 @@ namespace GarraNor
                 string syncGuid = Path.GetFileName(dirTemp);
                 string[] files = Directory.GetFiles(dirTemp);
 
-                // A folder without its own hidden "<guid>.GarraNorHis" file cannot be tracked, so
+                // A folder without its own hidden "<guid>.metadata" file cannot be tracked, so
                 // it is always removed.
-                if (!File.Exists(Path.Combine(dirTemp, syncGuid) + ".GarraNorHis"))
+                if (!File.Exists(Path.Combine(dirTemp, syncGuid) + ".metadata"))
                 {
                     isRemove = true;
                 }
@@ -743,7 +743,7 @@ namespace GarraNor
                     }
 
                     if (JoukuuUtility.IsHidden(file)
-                        && Path.GetFileName(file) == Path.GetFileName(dirTemp) + ".GarraNorHis")
+                        && Path.GetFileName(file) == Path.GetFileName(dirTemp) + ".metadata")
                     {
                         ClientFileMetadataManager.GetMetadata(file, out trackingLength, out trackingDate);
                     }
@@ -794,7 +794,7 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// Downloads the file into Temp/&lt;ParentGuid&gt; on a background worker, so the caller
+        /// Downloads the file into a new synced guid folder on a background worker, so the caller
         /// does not wait. Exceptions from the download end the worker without being added to
         /// ErrorList.
         /// </summary>
@@ -805,7 +805,10 @@ namespace GarraNor
             {
                 {
                     DropBoxMetadataEntry entry = this.DropBoxMetadataStore.TryGetRow(((DropBoxSyncFile)syncFile).FilePath);
-                    string fileName = Path.Combine(Path.Combine(this.storagePath, "Temp"), ((DropBoxSyncFile)syncFile).ParentGuid) + "\\" + syncFile.FileName;
+                    // The copy goes into a new synced guid folder, which UnSynchronizeFile removes.
+                    string guid = GuidManager.GenSyncedGuid();
+                    string fileName = Path.Combine(Path.Combine(this.storagePath, guid), syncFile.FileName);
+                    JoukuuUtility.CreateLocalFolder(Path.GetDirectoryName(fileName), false);
 
                     if (!Path.HasExtension(fileName))
                     {
@@ -820,7 +823,8 @@ namespace GarraNor
                     if (fi != null)
                     {
                         this.DropBoxMetadataStore.UpdateDropBoxEntry(entry.RelativeName, entry.Lmt, entry.Length, true, entry.Hash);
-                        ClientFileMetadataManager.UpdateMetadata(((DropBoxSyncFile)syncFile).ParentGuid, fileName);
+                        this.DropBoxMetadataStore.SetGuid(guid, entry.RelativeName);
+                        ClientFileMetadataManager.UpdateMetadata(guid, fileName);
                     }
                     else
                     {

@@ -77,9 +77,12 @@ namespace GarraNor
             if (executeChangesBgWorker.WorkerSupportsCancellation) executeChangesBgWorker.CancelAsync();
         }
 
+        /// <summary>
+        /// An engine whose files are keyed by their path finds the file among GetSyncFiles.
+        /// </summary>
         public virtual SyncFile GetSyncFile(string key)
         {
-            return null;
+            return GetSyncFiles().Find(f => f.FilePath == key);
         }
 
         protected void OnPropertyChanged(PropertyChangedEventArgs e)
