@@ -33,6 +33,10 @@ public static class Program
                 AppLimit.CloudComputing.SharpBox.DropBoxServer.Start(serverRoot, args[2], serverPassword);
                 engine = new DropBoxSyncEngine(local, new StorageProvider(StorageProvider.DropBox.Name, args[2]), args[3], null, Environment.GetEnvironmentVariable("PROXY"));
                 break;
+            case "google":
+                Google.GData.Client.GoogleDocsServer.Start(serverRoot, args[2], serverPassword);
+                engine = new GoogleSyncEngine(local, new StorageProvider(StorageProvider.Google.Name, args[2]), args[3], null, Environment.GetEnvironmentVariable("PROXY"));
+                break;
             default:
                 Console.Error.WriteLine("unknown provider: " + args[0]);
                 return 2;

@@ -48,7 +48,7 @@ namespace GarraNor
             }
 
             SqlCeCommand cmd = new SqlCeCommand();
-            cmd.CommandText = "CREATE TABLE GoogleDocsMetadata(ResourceId nvarchar(255) PRIMARY KEY, ParentId nvarchar(255), FileName nvarchar(255), IsFolder bit , Type nvarchar(max), Length bigint, IsShared bit, IsChanged bit, OnServer bit, LastModifiedTime bigint, ClientPath nvarchar(max), Category nvarchar(max), CategoryChanged bit, IsMoved bit, IsRenamed bit);";
+            cmd.CommandText = "CREATE TABLE GoogleDocsMetadata(ResourceId nvarchar(255) PRIMARY KEY, ParentId nvarchar(255), FileName nvarchar(255), IsFolder bit , Type nvarchar(max), Length bigint, IsShared bit, IsChanged bit, OnServer bit, LastModifiedTime bigint, ClientPath nvarchar(max), Category nvarchar(max), CategoryChanged bit, IsMoved bit, IsRenamed bit, IsDeleted bit default 0);";
             cmd.Connection = localMetadataConnection;
             try
             {
@@ -83,7 +83,7 @@ namespace GarraNor
                         (bool)dr["IsShared"],
                         (bool)dr["IsChanged"],
                         (bool)dr["OnServer"],
-                        (string)dr["Category"],
+                        dr["ClientPath"] as string,
                         (bool)dr["IsMoved"],
                         (bool)dr["IsRenamed"]
                     )
@@ -133,7 +133,7 @@ namespace GarraNor
                 GoogleDocsMetadataEntry rows = null;
                 while (dr.Read())
                 {
-                    rows = new GoogleDocsMetadataEntry((string)dr["ResourceId"], (string)dr["ParentId"], (long)dr["LastModifiedTime"], (string)dr["FileName"], (long)dr["Length"], (bool)dr["IsFolder"], (bool)dr["IsShared"], (bool)dr["IsChanged"], (bool)dr["OnServer"], (string)dr["Category"], (bool)dr["IsMoved"], (bool)dr["IsRenamed"]);
+                    rows = new GoogleDocsMetadataEntry((string)dr["ResourceId"], (string)dr["ParentId"], (long)dr["LastModifiedTime"], (string)dr["FileName"], (long)dr["Length"], (bool)dr["IsFolder"], (bool)dr["IsShared"], (bool)dr["IsChanged"], (bool)dr["OnServer"], dr["ClientPath"] as string, (bool)dr["IsMoved"], (bool)dr["IsRenamed"]);
                 }
                 return rows;
             }
@@ -289,17 +289,16 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// A set OnServer flag takes a row out of GetAllSyncFiles, GetLayerSyncFolders and
-        /// QueryFilesAndFolders, which all ask for OnServer = false. It also makes GetDeletedEntry
-        /// report the row once the resource is missing from a new listing. IsChanged is set too, so
+        /// A set IsDeleted flag takes a row out of GetAllSyncFiles, GetLayerSyncFolders and
+        /// QueryFilesAndFolders, which all ask for IsDeleted = false. IsChanged is set too, so
         /// GetChangedMetadataEntry picks the row up.
         /// </summary>
         public void MarkDeleteGoogleDocEntry(string resourceId)
         {
             SqlCeCommand cmd = new SqlCeCommand();
-            cmd.CommandText = "UPDATE GoogleDocsMetadata SET OnServer = @OnServer, IsChanged = @IsChanged WHERE ResourceId = @ResourceId;";
+            cmd.CommandText = "UPDATE GoogleDocsMetadata SET IsDeleted = @IsDeleted, IsChanged = @IsChanged WHERE ResourceId = @ResourceId;";
             cmd.Parameters.Add("@ResourceId", resourceId);
-            cmd.Parameters.Add("@OnServer", true);
+            cmd.Parameters.Add("@IsDeleted", true);
             cmd.Parameters.Add("@IsChanged", true);
             cmd.Connection = localMetadataConnection;
             cmd.ExecuteNonQuery();
@@ -369,15 +368,15 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// ResetFlags clears IsChanged, OnServer, IsRenamed and IsMoved together, which returns the
-        /// row to the normal listings. CategoryChanged is left as it is.
+        /// ResetFlags clears IsChanged, IsRenamed and IsMoved together and marks the row as on the
+        /// server. CategoryChanged is left as it is.
         /// </summary>
         public override void ResetFlags(string resourceId)
         {
             SqlCeCommand cmd = new SqlCeCommand();
             cmd.CommandText = "UPDATE GoogleDocsMetadata SET IsChanged = @IsChanged, OnServer = @OnServer, IsRenamed = @IsRenamed, IsMoved = @IsMoved WHERE ResourceId = @ResourceId;";
             cmd.Parameters.Add("@IsChanged", false);
-            cmd.Parameters.Add("@OnServer", false);
+            cmd.Parameters.Add("@OnServer", true);
             cmd.Parameters.Add("@IsRenamed", false);
             cmd.Parameters.Add("@IsMoved", false);
             cmd.Parameters.Add("@ResourceId", resourceId);
@@ -480,9 +479,9 @@ namespace GarraNor
         {
             List<SyncFile> fileList = new List<SyncFile>();
             SqlCeCommand cmd = new SqlCeCommand();
-            cmd.CommandText = "SELECT ResourceId, ParentId, LastModifiedTime, FileName, Category, Length, IsShared, Type, CategoryChanged, ClientPath FROM GoogleDocsMetadata WHERE IsFolder = @IsFolder AND OnServer = @OnServer";
+            cmd.CommandText = "SELECT ResourceId, ParentId, LastModifiedTime, FileName, Category, Length, IsShared, Type, CategoryChanged, ClientPath FROM GoogleDocsMetadata WHERE IsFolder = @IsFolder AND IsDeleted = @IsDeleted";
             cmd.Parameters.Add("@IsFolder", false);
-            cmd.Parameters.Add("@OnServer", false);
+            cmd.Parameters.Add("@IsDeleted", false);
             cmd.Connection = localMetadataConnection;
             SqlCeDataReader dr = cmd.ExecuteReader(CommandBehavior.Default);
             while (dr.Read())
@@ -528,15 +527,15 @@ namespace GarraNor
             // IS NULL form of the query.
             if (parentId != null)
             {
-                cmd.CommandText = "SELECT ResourceId, ParentId, LastModifiedTime, FileName, Length, IsShared, Category FROM GoogleDocsMetadata WHERE IsFolder = @IsFolder AND OnServer = @OnServer AND ParentId =@ParentId";
+                cmd.CommandText = "SELECT ResourceId, ParentId, LastModifiedTime, FileName, Length, IsShared, Category FROM GoogleDocsMetadata WHERE IsFolder = @IsFolder AND IsDeleted = @IsDeleted AND ParentId =@ParentId";
                 cmd.Parameters.Add("@ParentId", parentId);
             }
             else
             {
-                cmd.CommandText = "SELECT ResourceId, ParentId, LastModifiedTime, FileName, Length, IsShared, Category FROM GoogleDocsMetadata WHERE IsFolder = @IsFolder AND OnServer = @OnServer AND ParentId IS Null";
+                cmd.CommandText = "SELECT ResourceId, ParentId, LastModifiedTime, FileName, Length, IsShared, Category FROM GoogleDocsMetadata WHERE IsFolder = @IsFolder AND IsDeleted = @IsDeleted AND ParentId IS Null";
             }
             cmd.Parameters.Add("@IsFolder", true);
-            cmd.Parameters.Add("@OnServer", false);
+            cmd.Parameters.Add("@IsDeleted", false);
             cmd.Connection = localMetadataConnection;
             // On failure, the folders read so far are returned.
             try
@@ -563,7 +562,7 @@ namespace GarraNor
             cmd.CommandText = "SELECT ResourceId, ParentId, LastModifiedTime, FileName, Length, IsShared, Category FROM GoogleDocsMetadata WHERE IsFolder = @IsFolder";
             cmd.Parameters.Add("@IsFolder", true);
             cmd.Connection = localMetadataConnection;
-            // This lists every folder row, including those whose OnServer flag is set.
+            // This lists every folder row, including those whose IsDeleted flag is set.
             try
             {
                 SqlCeDataReader dr = cmd.ExecuteReader(CommandBehavior.Default);
@@ -617,6 +616,15 @@ namespace GarraNor
             cmd.Parameters.Add("@ResourceId", resourceId);
             cmd.Connection = localMetadataConnection;
             cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// The resource id of the row whose local copy is in the GUID folder named; null when none.
+        /// </summary>
+        public string TryGetAbsPathResourceId(string guid)
+        {
+            GoogleDocsMetadataEntry entry = TryGetRowWithGuid(guid);
+            return entry == null ? null : entry.ResourceId;
         }
 
         /// <summary>
@@ -694,11 +702,11 @@ namespace GarraNor
             {
                 return;
             }
-            // New ids are appended with '#'. For example, an empty value plus id 4 gives "4", and
-            // then adding 7 gives "4#7".
+            // New ids are appended with ','. For example, an empty value plus id 4 gives "4", and
+            // then adding 7 gives "4,7".
             if (category.Length > 0)
             {
-                category += "#" + categoryId;
+                category += "," + categoryId;
             }
             else
             {
@@ -732,7 +740,7 @@ namespace GarraNor
             {
                 // The result holds one fewer id than before. It is filled from the end, so the
                 // remaining ids are stored in reverse order: 3, 5, 7 minus 5 is written as 7 then
-                // 3, joined with '#'.
+                // 3, joined with ','.
                 string[] newCategoryIds = new string[categoryIds.Length - 1];
                 int index = newCategoryIds.Length - 1;
                 foreach (string Id in categoryIds)
@@ -743,7 +751,7 @@ namespace GarraNor
                         index--;
                     }
                 }
-                string newCategory = string.Join("#", newCategoryIds);
+                string newCategory = string.Join(",", newCategoryIds);
                 {
                     SqlCeCommand cmd = new SqlCeCommand();
                     cmd.CommandText = "UPDATE GoogleDocsMetadata SET Category = @Category WHERE ResourceId = @ResourceId";
@@ -771,7 +779,8 @@ namespace GarraNor
             while (dr.Read())
             {
                 GoogleDocsMetadataEntry entry = new GoogleDocsMetadataEntry((string)dr["ResourceId"], (string)dr["ParentId"], (long)dr["LastModifiedTime"], (string)dr["FileName"],
-                    (long)dr["Length"], (bool)dr["IsFolder"], (bool)dr["IsShared"], (bool)dr["IsChanged"], (bool)dr["OnServer"], (string)dr["Category"], (bool)dr["IsMoved"], (bool)dr["IsRenamed"]);
+                    (long)dr["Length"], (bool)dr["IsFolder"], (bool)dr["IsShared"], (bool)dr["IsChanged"], (bool)dr["OnServer"], dr["ClientPath"] as string, (bool)dr["IsMoved"], (bool)dr["IsRenamed"]);
+                entry.IsDeleted = (bool)dr["IsDeleted"];
                 entryList.Add(entry);
             }
             return entryList;
@@ -891,7 +900,7 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// The total covers every file row, including those whose OnServer flag is set. It is 0
+        /// The total covers every file row, including those whose IsDeleted flag is set. It is 0
         /// when there are none.
         /// </summary>
         public override long GetTotalStorageSize()
@@ -911,7 +920,7 @@ namespace GarraNor
 
         public override void QueryFilesAndFolders(SyncFolder folder, CategoryObject category, out List<SyncFile> files, out List<SyncFolder> folders, bool ignoreFolder)
         {
-            // Setting ignoreFolder drops the folder. The query then lists every row whose OnServer
+            // Setting ignoreFolder drops the folder. The query then lists every row whose IsDeleted
             // flag is clear, as a flat list, and file names get no folder prefix.
             if (ignoreFolder) folder = null;
 
@@ -931,14 +940,14 @@ namespace GarraNor
 
             if (ignoreFolder)
             {
-                cmd.CommandText = "SELECT * FROM GoogleDocsMetadata WHERE OnServer = @OnServer";
+                cmd.CommandText = "SELECT * FROM GoogleDocsMetadata WHERE IsDeleted = @IsDeleted";
             }
             else
             {
-                cmd.CommandText = "SELECT * FROM GoogleDocsMetadata WHERE ParentId = @ParentId AND OnServer = @OnServer";
+                cmd.CommandText = "SELECT * FROM GoogleDocsMetadata WHERE ParentId = @ParentId AND IsDeleted = @IsDeleted";
                 cmd.Parameters.Add("@ParentId", rootId);
             }
-            cmd.Parameters.Add("@OnServer", false);
+            cmd.Parameters.Add("@IsDeleted", false);
             cmd.Connection = localMetadataConnection;
             SqlCeDataReader dr = cmd.ExecuteReader();
             while (dr.Read())

@@ -20,6 +20,8 @@ using Google.Documents;
 
 namespace GarraNor
 {
+    using JoukuuUtility;
+
     #region SyncEngine
     public sealed class GoogleSyncEngine : BaseSyncEngine
     {
@@ -176,7 +178,9 @@ namespace GarraNor
                             else //cloud wins
                             {
                                 this._upCloudUpdateList.Remove(upEntry);
+                                i--;
                             }
+                            break;
                         }
                     }
                 }
@@ -236,10 +240,10 @@ namespace GarraNor
             {
                 executeChangesBgWorker.ReportProgress(0, e.Result);
             }
-            renameCount_bg++;
-            _activedThread_bg++;
+            int finished = Interlocked.Increment(ref renameCount_bg);
+            Interlocked.Increment(ref _activedThread_bg);
             _resetEventBg.Set();
-            if (_maxThreadNum_bg == renameCount_bg)
+            if (_maxThreadNum_bg == finished)
             {
                 _resetEventFg.Set();
             }
@@ -430,6 +434,9 @@ namespace GarraNor
                         this.GoogleDocsMetadataStore.CommitResourceId(eachEntry.ResourceId, folder.ResourceId);
                         FixParent(eachEntry.ResourceId, folder.ResourceId);
                         this.GoogleDocsMetadataStore.ResetFlags(folder.ResourceId);
+                        // The row now stands for the server's folder: its time, and no local path.
+                        this.GoogleDocsMetadataStore.UpdateGoogleDocLmt(folder.ResourceId, folder.Updated.Ticks);
+                        this.GoogleDocsMetadataStore.RemoveGuid(folder.ResourceId);
                     }
                 }
             }
@@ -448,8 +455,8 @@ namespace GarraNor
                     BackgroundWorker uploadWorker = new BackgroundWorker();
                     uploadWorker.DoWork += new DoWorkEventHandler(uploadWorker_DoWork);
                     uploadWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(renameToLF_completehandler);
+                    Interlocked.Decrement(ref _activedThread_bg);
                     uploadWorker.RunWorkerAsync(eachEntry);
-                    _activedThread_bg--;
                 }
             }
 
@@ -497,11 +504,14 @@ namespace GarraNor
 
             if (result == true)
             {
-                currentUploaded++;
+                Interlocked.Increment(ref currentUploaded);
                 OnPropertyChanged(new PropertyChangedEventArgs("isRefresh"));
                 e.Result = new UploadedSignal(entry.ResourceId, result);
                 this.GoogleDocsMetadataStore.CommitResourceId(entry.ResourceId, newResourceId);
                 this.GoogleDocsMetadataStore.ResetFlags(newResourceId);
+                // The row now stands for the server's file: its time, and no local path.
+                this.GoogleDocsMetadataStore.UpdateGoogleDocLmt(newResourceId, _request.Retrieve<Document>(new Uri(DocumentsListQuery.documentsBaseUri + "/" + newResourceId)).Updated.Ticks);
+                this.GoogleDocsMetadataStore.RemoveGuid(newResourceId);
             }
             else
             {
@@ -1069,7 +1079,7 @@ namespace GarraNor
 
         /// <summary>
         /// Each subfolder of the server-doc folder is named by a GUID and holds a hidden
-        /// "&lt;guid&gt;.xml" metadata file. The folder is deleted when that metadata file is
+        /// "&lt;guid&gt;.metadata" file. The folder is deleted when that metadata file is
         /// missing, or when the visible file is not newer than the recorded timestamp. For example,
         /// write ticks 500 against recorded 500 means it is deleted, while 600 means it is kept.
         /// </summary>
@@ -1085,7 +1095,7 @@ namespace GarraNor
                 long fileLength = 0;
                 string tempGuid = Path.GetFileName(eachFoldrPath);
                 string[] tempFiles = Directory.GetFiles(eachFoldrPath);
-                if (!File.Exists(Path.Combine(eachFoldrPath, tempGuid) + ".xml"))
+                if (!File.Exists(Path.Combine(eachFoldrPath, tempGuid) + ".metadata"))
                 {
                     needDeleteFolder = true;
                 }
@@ -1097,7 +1107,7 @@ namespace GarraNor
                         currentLMT = fileInfo.LastWriteTime.Ticks;
                         fileLength = fileInfo.Length;
                     }
-                    if (JoukuuUtility.IsHidden(eachfile) && Path.GetFileName(eachfile) == Path.GetFileName(eachFoldrPath) + ".xml")
+                    if (JoukuuUtility.IsHidden(eachfile) && Path.GetFileName(eachfile) == Path.GetFileName(eachFoldrPath) + ".metadata")
                     {
                         ClientFileMetadataManager.GetMetadata(eachfile, out fileLength, out currentTimeStamp);
                     }
@@ -1547,7 +1557,7 @@ namespace GarraNor
             }
             catch (Exception)
             {
-
+                _liMimes = null;
                 ErrorList.Add(new SyncError(Properties.Resources.failedToConnectServer, CurrentProvider, Operation.ConnectServer, null));
                 doFinalChanges(null, (RunWorkerCompletedEventArgs)null);
                 return false;
@@ -2017,6 +2027,8 @@ namespace GarraNor
             catch (Exception)
             {
                 ErrorList.Add(new SyncError(Properties.Resources.failedToConnectServer, this.CurrentProvider, Operation.ConnectServer, string.Empty));
+                _rebuiltList = null;
+                return;
             }
             _rebuiltList = new List<GoogleDocsMetadataEntry>();
             foreach (Google.Documents.Document entry in _updatedFeed.Entries)

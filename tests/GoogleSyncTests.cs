@@ -1,0 +1,109 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Google.Documents;
+using Google.GData.Client;
+using Google.GData.Documents;
+using GarraNor;
+using Xunit;
+
+public class GoogleSyncTests
+{
+    string server, local;
+    GoogleSyncEngine engine;
+    DocumentsRequest web;
+
+    void Start(string password, string proxy = null)
+    {
+        server = Harness.NewFolder("google-server");
+        local = Harness.NewFolder("google-local");
+        Harness.Write(Path.Combine(server, "Docs", "a.txt"), "hello");
+        Harness.Write(Path.Combine(server, "top.txt"), "top");
+        GoogleDocsServer.Start(server, "alice", "secret");
+        DocumentsService service = new DocumentsService("test");
+        service.setUserCredentials("alice", "secret");
+        web = new DocumentsRequest(new RequestSettings("test", service.Credentials));
+        engine = new GoogleSyncEngine(local, new StorageProvider(StorageProvider.Google.Name, "alice"), password, null, proxy);
+    }
+
+    GoogleDocsSyncFile File(string path) { return (GoogleDocsSyncFile)engine.GetSyncFiles().Single(f => f.FilePath == path); }
+    string[] Files() { return engine.GetSyncFiles().Select(f => f.FilePath).OrderBy(p => p).ToArray(); }
+    string Errors() { return string.Join("; ", engine.ErrorList.Select(e => e.Operation + " " + e.Path)); }
+    string OnServer(string path) { return System.IO.File.ReadAllText(Path.Combine(server, path)); }
+
+    [Fact]
+    public void SyncCarriesChangesBothWays()
+    {
+        Harness.UseOpener();
+        Start("secret");
+        Harness.Sync(engine);
+        Assert.True(engine.ErrorList.Count == 0, Errors());
+        Assert.Equal(new[] { "Docs/a.txt", "top.txt" }, Files());
+
+        // Made locally: a folder with a file in it, and a file in the root; made on the server: one file.
+        Harness.Write(Path.Combine(local, "in", "New", "n.txt"), "new");
+        engine.ClientInsertFolder(Path.Combine(local, "in", "New"), null);
+        engine.ClientInsertFile(Harness.Write(Path.Combine(local, "in", "up.txt"), "up"), "");
+        Harness.Write(Path.Combine(server, "Docs", "made.txt"), "made on server");
+        // Edited each way: a local copy of top.txt, and a.txt (kept offline) on the server.
+        string topCopy = engine.OpenFile(File("top.txt"), false);
+        engine.SynchronizeFile(File("Docs/a.txt"));
+        for (int i = 0; i < 50 && !GuidManager.IsSyncGuid(engine.GetFileSyncGuid(File("Docs/a.txt"))); i++) Thread.Sleep(100);
+        string aCopy = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(topCopy))), engine.GetFileSyncGuid(File("Docs/a.txt"))), "a.txt").Single();
+        System.IO.File.WriteAllText(topCopy, "top edited here");
+        Thread.Sleep(50);
+        System.IO.File.WriteAllText(Path.Combine(server, "Docs", "a.txt"), "edited on server");
+        Harness.Sync(engine);
+
+        Assert.True(engine.ErrorList.Count == 0, Errors());
+        Assert.Equal("new", OnServer("New/n.txt"));
+        Assert.Equal("up", OnServer("up.txt"));
+        Assert.Equal("top edited here", OnServer("top.txt"));
+        Assert.Equal("edited on server", System.IO.File.ReadAllText(aCopy));
+        Assert.Equal(new[] { "Docs/a.txt", "Docs/made.txt", "New/n.txt", "top.txt", "up.txt" }, Files());
+
+        // Renamed, moved and deleted, each way.
+        string docs = File("Docs/a.txt").ParentId;
+        engine.ClientRenameFileAndFolder(File("up.txt").ResourceId, "up2.txt");
+        engine.ClientMoveFileAndFolder(File("New/n.txt").ResourceId, docs);
+        engine.ClientDeleteFileAndFolder(File("Docs/made.txt"));
+        DocumentEntry top = (DocumentEntry)web.Service.Get(DocumentsListQuery.documentsBaseUri + "/" + File("top.txt").ResourceId);
+        top.Title.Text = "top2.txt";
+        web.Service.Update(top);
+        web.Delete(new System.Uri(web.BaseUri + "/" + docs + "/contents/" + File("Docs/a.txt").ResourceId), "*");
+        Harness.Sync(engine);
+
+        Assert.True(engine.ErrorList.Count == 0, Errors());
+        Assert.Equal("up", OnServer("up2.txt"));
+        Assert.Equal("new", OnServer("Docs/n.txt"));
+        Assert.False(System.IO.File.Exists(Path.Combine(server, "Docs", "made.txt")));
+        Assert.Equal(new[] { "a.txt", "Docs/n.txt", "top2.txt", "up2.txt" }, Files());
+
+        web.Service.Delete(new System.Uri(DocumentsListQuery.documentsBaseUri + "/" + File("top2.txt").ResourceId), "*");
+        Harness.Sync(engine);
+        Assert.True(engine.ErrorList.Count == 0, Errors());
+        Assert.Equal(new[] { "a.txt", "Docs/n.txt", "up2.txt" }, Files());
+    }
+
+    [Fact]
+    public void WrongPasswordEndsTheRunWithAConnectError()
+    {
+        Start("wrong", "127.0.0.1:3128");
+        Harness.Sync(engine);
+        SyncError error = Assert.Single(engine.ErrorList);
+        Assert.Equal(Operation.ConnectServer, error.Operation);
+        Assert.Empty(engine.GetSyncFiles());
+
+        engine.UpdateCredential("secret");
+        engine.ClientInsertFile(Harness.Write(Path.Combine(local, "in", "up.txt"), "up"), "");
+        Harness.Sync(engine);
+        Assert.True(engine.ErrorList.Count == 0, Errors());
+        Assert.Equal("up", OnServer("up.txt"));
+        Assert.Equal(new[] { "Docs/a.txt", "top.txt", "up.txt" }, Files());
+        Assert.Equal(10, engine.StorageSize);
+        Assert.Equal(new System.Uri("http://127.0.0.1:3128/"), ((System.Net.WebProxy)GoogleDocsServer.Proxy).Address);
+        engine.StopSync();
+        engine.CloseMetadataConnection();
+        Assert.ThrowsAny<System.Exception>(() => engine.GetSyncFiles());
+    }
+}
