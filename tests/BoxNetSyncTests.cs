@@ -67,11 +67,13 @@ public class BoxNetSyncTests
 
         engine.ClientDeleteFileAndFolder(File("up2.txt"));
         web.DeleteObject(long.Parse(File("top2.txt").Id), ObjectType.File);
+        web.OverwriteFile("n.txt", long.Parse(File("Docs/n.txt").Id), new MemoryStream(System.Text.Encoding.UTF8.GetBytes("n edited on server")));
         Harness.Sync(engine);
 
         Assert.True(engine.ErrorList.Count == 0, string.Join("; ", engine.ErrorList.Select(e => e.Operation + " " + e.Path)));
         Assert.False(System.IO.File.Exists(Path.Combine(server, "up2.txt")));
         Assert.Equal(new[] { "Docs/n.txt", "New/a.txt" }, Files());
+        Assert.Equal(18, File("Docs/n.txt").Length);
     }
 
     [Fact]

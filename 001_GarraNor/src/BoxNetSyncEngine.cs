@@ -483,6 +483,8 @@ namespace GarraNor
                             BoxSync.Core.Primitives.File file = first.Key;
                             this.BoxNetMetadataStore.CommitId(entry.Id, file.ID.ToString());
                             this.BoxNetMetadataStore.ResetFlags(file.ID.ToString());
+                            // ClientPath held the upload's source path; the row has no local copy now.
+                            this.BoxNetMetadataStore.RemoveGuid(file.ID.ToString());
                             this.BoxNetMetadataStore.UpdateBoxNetEntry(file.ID.ToString(), file.Updated.Value.Ticks, file.Size, file.Name, file.IsShared.Value);
                             executeChangesBgWorker.ReportProgress(0, new UploadedSignal(entry.Id, true));
                         }

@@ -1447,11 +1447,11 @@ namespace GarraNor
             List<SyncFolder> folders = GetSyncFolders(null);
             foreach (SyncFile file in files)
             {
-                RemoveIndividualCategory(file.FilePath, categoryId, false);
+                RemoveIndividualCategory(((GoogleDocsSyncFile)file).ResourceId, categoryId, false);
             }
             foreach (SyncFolder folder in folders)
             {
-                RemoveIndividualCategory(folder.FolderPath, categoryId, true);
+                RemoveIndividualCategory(((GoogleDocsSyncFolder)folder).ResourceId, categoryId, true);
             }
         }
 
