@@ -56,13 +56,16 @@ public class BoxNetSyncTests
         // Renamed, moved and deleted, each way.
         engine.ClientRenameFileAndFolder(File("up.txt").Id, "up2.txt");
         engine.ClientMoveFileAndFolder(File("New/n.txt").Id, Folder("Docs").Id);
-        web.RenameObject(long.Parse(File("top.txt").Id), ObjectType.File, "top2.txt");
+        // top.txt is renamed on both sides: the server's later rename wins.
+        engine.ClientRenameFileAndFolder(File("top.txt").Id, "mine.txt");
+        web.RenameObject(long.Parse(File("mine.txt").Id), ObjectType.File, "top2.txt");
         web.MoveObject(long.Parse(File("Docs/a.txt").Id), ObjectType.File, long.Parse(Folder("New").Id));
         Harness.Sync(engine);
 
         Assert.True(engine.ErrorList.Count == 0, string.Join("; ", engine.ErrorList.Select(e => e.Operation + " " + e.Path)));
         Assert.True(System.IO.File.Exists(Path.Combine(server, "up2.txt")));
         Assert.True(System.IO.File.Exists(Path.Combine(server, "Docs", "n.txt")));
+        Assert.True(System.IO.File.Exists(Path.Combine(server, "top2.txt")));
         Assert.Equal(new[] { "Docs/n.txt", "New/a.txt", "top2.txt", "up2.txt" }, Files());
 
         engine.ClientDeleteFileAndFolder(File("up2.txt"));
@@ -133,6 +136,7 @@ public class BoxNetSharingTests
         string server = Harness.NewFolder("box-server");
         Harness.Write(Path.Combine(server, "b.txt"), "b");
         Harness.Write(Path.Combine(server, "c.txt"), "c");
+        Harness.Write(Path.Combine(server, "d.txt"), "d");
         BoxNetServer.Start(server, "alice", "secret");
         BoxNetSyncEngine engine = new BoxNetSyncEngine(Harness.NewFolder("box-local"), new StorageProvider(StorageProvider.BoxNet.Name, "alice"), "secret", null);
         Harness.Sync(engine);
@@ -144,7 +148,7 @@ public class BoxNetSharingTests
         engine.ShareWith(users, c, 1, "look", ObjectType.File);
         Assert.ThrowsAny<System.Exception>(() => engine.ShareWith(users, "999", 0, "", ObjectType.File));
         Harness.Sync(engine);
-        Assert.All(engine.GetSyncFiles(), f => Assert.True(f.IsShared));
+        Assert.Equal(new[] { "b.txt", "c.txt" }, engine.GetSyncFiles().Where(f => f.IsShared).Select(f => f.FilePath).OrderBy(p => p));
 
         engine.MarkIsShared(b, false);
         Assert.False(engine.GetSyncFiles().Single(f => f.FilePath == "b.txt").IsShared);

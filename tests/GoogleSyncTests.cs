@@ -67,7 +67,9 @@ public class GoogleSyncTests
         engine.ClientRenameFileAndFolder(File("up.txt").ResourceId, "up2.txt");
         engine.ClientMoveFileAndFolder(File("New/n.txt").ResourceId, docs);
         engine.ClientDeleteFileAndFolder(File("Docs/made.txt"));
-        DocumentEntry top = (DocumentEntry)web.Service.Get(DocumentsListQuery.documentsBaseUri + "/" + File("top.txt").ResourceId);
+        // top.txt is renamed on both sides: the server's later rename wins.
+        engine.ClientRenameFileAndFolder(File("top.txt").ResourceId, "mine.txt");
+        DocumentEntry top = (DocumentEntry)web.Service.Get(DocumentsListQuery.documentsBaseUri + "/" + File("mine.txt").ResourceId);
         top.Title.Text = "top2.txt";
         web.Service.Update(top);
         web.Delete(new System.Uri(web.BaseUri + "/" + docs + "/contents/" + File("Docs/a.txt").ResourceId), "*");
@@ -77,6 +79,7 @@ public class GoogleSyncTests
         Assert.Equal("up", OnServer("up2.txt"));
         Assert.Equal("new", OnServer("Docs/n.txt"));
         Assert.False(System.IO.File.Exists(Path.Combine(server, "Docs", "made.txt")));
+        Assert.Equal("top edited here", OnServer("top2.txt"));
         Assert.Equal(new[] { "a.txt", "Docs/n.txt", "top2.txt", "up2.txt" }, Files());
 
         web.Service.Delete(new System.Uri(DocumentsListQuery.documentsBaseUri + "/" + File("top2.txt").ResourceId), "*");

@@ -127,6 +127,21 @@ namespace GarraNor
             isShared = newIsShared;
         }
 
+        /// <summary>
+        /// Two entries for the same item are equal, so a server entry finds the item's pending
+        /// local change in a list.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            BoxNetMetadataEntry other = obj as BoxNetMetadataEntry;
+            return other != null && other.id == id;
+        }
+
+        public override int GetHashCode()
+        {
+            return id == null ? 0 : id.GetHashCode();
+        }
+
 
 
     }

@@ -280,10 +280,7 @@ namespace GarraNor
             foreach (BoxSync.Core.Primitives.File file in folder.Files)
             {
                 currentIndexed++;
-                if (file.IsShared.Value)
-                    shared = true;
-
-                enumerateServerList.Add(new BoxNetMetadataEntry(file.Name, file.Updated.Value.Ticks, file.Size, false, file.ID.ToString(), folder.ID.ToString(), shared));
+                enumerateServerList.Add(new BoxNetMetadataEntry(file.Name, file.Updated.Value.Ticks, file.Size, false, file.ID.ToString(), folder.ID.ToString(), shared || file.IsShared.Value));
             }
         }
 

@@ -38,5 +38,20 @@ namespace GarraNor
         public bool IsFolder { get; private set; }
         public bool IsShared { get; private set; }
         public bool IsChanged { get; private set; }
+
+        /// <summary>
+        /// Two entries for the same item are equal, so a server entry finds the item's pending
+        /// local change in a list.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            GoogleDocsMetadataEntry other = obj as GoogleDocsMetadataEntry;
+            return other != null && other.ResourceId == ResourceId;
+        }
+
+        public override int GetHashCode()
+        {
+            return ResourceId == null ? 0 : ResourceId.GetHashCode();
+        }
     }
 }
