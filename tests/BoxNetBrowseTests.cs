@@ -41,6 +41,8 @@ public class BoxNetBrowseTests
         engine.SearchFileAndFolder("old", docs, out files, out folders);
         Assert.Equal(new[] { "old report.txt" }, files.Select(f => f.FileName));
         Assert.Equal(new[] { "Old" }, folders.Select(f => f.FolderName));
+        engine.SearchFileAndFolder("old", new BoxNetSyncFolder(((BoxNetSyncFolder)docs).Id, "0", "Docs", new StorageProvider(StorageProvider.BoxNet.Name, "bob"), 0, false, null), out files, out folders);
+        Assert.Empty(files);
 
         // Open: downloaded into a GUID folder the first time, the same copy the second.
         using (StreamReader reader = new StreamReader(engine.GetServerStream(report.Id)))

@@ -54,6 +54,8 @@ public class GoogleBrowseTests
         engine.SearchFileAndFolder("old", docs, out files, out folders);
         Assert.Equal(new[] { "old report.txt" }, files.Select(f => f.FileName));
         Assert.Equal(new[] { "Old" }, folders.Select(f => f.FolderName));
+        engine.SearchFileAndFolder("old", new GoogleDocsSyncFolder(docs.ResourceId, "", "Docs", new StorageProvider(StorageProvider.Google.Name, "bob"), 0, false, null), out files, out folders);
+        Assert.Empty(files);
 
         // Open: downloaded into a GUID folder the first time, the same copy the second; downloads.
         using (StreamReader reader = new StreamReader(engine.GetServerStream(report.ResourceId)))

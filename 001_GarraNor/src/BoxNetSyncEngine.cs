@@ -773,6 +773,7 @@ namespace GarraNor
                 {
                     syncFiles = new List<SyncFile>();
                     syncFolders = new List<SyncFolder>();
+                    return;
                 }
             }
 

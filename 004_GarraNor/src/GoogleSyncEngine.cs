@@ -886,6 +886,7 @@ namespace GarraNor
                 {
                     syncFiles = new List<SyncFile>();
                     syncFolders = new List<SyncFolder>();
+                    return;
                 }
             }
             this.GoogleDocsMetadataStore.SearchFileAndFolderEntry(keyword, (GoogleDocsSyncFolder)folder, out syncFiles, out syncFolders);
