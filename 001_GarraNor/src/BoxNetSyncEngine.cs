@@ -400,7 +400,9 @@ namespace GarraNor
 
         void synchronizeBackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            syncCompleted(this, this.ErrorList, this.NotificationList, e.UserState as UploadedSignal);
+            // A listener may have left before a late progress report arrives.
+            if (syncCompleted != null)
+                syncCompleted(this, this.ErrorList, this.NotificationList, e.UserState as UploadedSignal);
         }
 
 

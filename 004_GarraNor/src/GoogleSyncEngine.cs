@@ -99,7 +99,9 @@ namespace GarraNor
 
         void apGetAllLocalFiles(object sender, ProgressChangedEventArgs e)
         {
-            _syncCompletedHandler(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
+            // A listener may have left before a late progress report arrives.
+            if (_syncCompletedHandler != null)
+                _syncCompletedHandler(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
         }
         #region Bg Worker metadata and files enumerator
 
