@@ -63,9 +63,14 @@ public class BoxNetBrowseTests
         engine.UnSynchronizeFile(notes);
         Assert.False(Directory.Exists(synced));
         Assert.True(string.IsNullOrEmpty(engine.GetFileSyncGuid(notes)));
+        engine.SearchFileAndFolder("notes", null, out files, out folders);
+        Assert.Single(files);
 
-        // ClearTempFolder keeps an edited copy and drops an untouched one.
+        // ClearTempFolder keeps an edited copy and drops an untouched one, also of a file deleted on the server.
         string old = engine.OpenFile(engine.GetSyncFiles().Single(f => f.FileName == "old report.txt"), false);
+        File.Delete(Path.Combine(server, "Docs", "Old", "old report.txt"));
+        Harness.Sync(engine);
+        Assert.Equal(new[] { "notes.txt", "report.txt" }, engine.GetSyncFiles().Select(f => f.FileName).OrderBy(n => n));
         File.SetLastWriteTime(opened, System.DateTime.Now.AddMinutes(1));
         engine.ClearTempFolder();
         Assert.True(File.Exists(opened));

@@ -56,26 +56,30 @@ public class BoxNetSyncTests
         // Renamed, moved and deleted, each way.
         engine.ClientRenameFileAndFolder(File("up.txt").Id, "up2.txt");
         engine.ClientMoveFileAndFolder(File("New/n.txt").Id, Folder("Docs").Id);
-        // top.txt is renamed on both sides: the server's later rename wins.
+        // top.txt is renamed on both sides: the server's later rename, with a move, wins.
         engine.ClientRenameFileAndFolder(File("top.txt").Id, "mine.txt");
         web.RenameObject(long.Parse(File("mine.txt").Id), ObjectType.File, "top2.txt");
+        web.MoveObject(long.Parse(File("mine.txt").Id), ObjectType.File, long.Parse(Folder("New").Id));
         web.MoveObject(long.Parse(File("Docs/a.txt").Id), ObjectType.File, long.Parse(Folder("New").Id));
         Harness.Sync(engine);
 
         Assert.True(engine.ErrorList.Count == 0, string.Join("; ", engine.ErrorList.Select(e => e.Operation + " " + e.Path)));
         Assert.True(System.IO.File.Exists(Path.Combine(server, "up2.txt")));
         Assert.True(System.IO.File.Exists(Path.Combine(server, "Docs", "n.txt")));
-        Assert.True(System.IO.File.Exists(Path.Combine(server, "top2.txt")));
-        Assert.Equal(new[] { "Docs/n.txt", "New/a.txt", "top2.txt", "up2.txt" }, Files());
+        Assert.Equal(new[] { "Docs/n.txt", "New/a.txt", "New/top2.txt", "up2.txt" }, Files());
 
+        // Two deleted in one round, one of them uploaded here; a.txt, moved by the server, is moved back.
         engine.ClientDeleteFileAndFolder(File("up2.txt"));
-        web.DeleteObject(long.Parse(File("top2.txt").Id), ObjectType.File);
+        engine.ClientDeleteFileAndFolder(File("New/top2.txt"));
+        engine.ClientMoveFileAndFolder(File("New/a.txt").Id, Folder("Docs").Id);
         web.OverwriteFile("n.txt", long.Parse(File("Docs/n.txt").Id), new MemoryStream(System.Text.Encoding.UTF8.GetBytes("n edited on server")));
         Harness.Sync(engine);
 
         Assert.True(engine.ErrorList.Count == 0, string.Join("; ", engine.ErrorList.Select(e => e.Operation + " " + e.Path)));
         Assert.False(System.IO.File.Exists(Path.Combine(server, "up2.txt")));
-        Assert.Equal(new[] { "Docs/n.txt", "New/a.txt" }, Files());
+        Assert.False(System.IO.File.Exists(Path.Combine(server, "New", "top2.txt")));
+        Assert.True(System.IO.File.Exists(Path.Combine(server, "Docs", "a.txt")));
+        Assert.Equal(new[] { "Docs/a.txt", "Docs/n.txt" }, Files());
         Assert.Equal(18, File("Docs/n.txt").Length);
     }
 

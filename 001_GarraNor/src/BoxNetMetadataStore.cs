@@ -517,9 +517,8 @@ namespace GarraNor
         {
             SqlCeCommand cmd = new SqlCeCommand();
             cmd.CommandText = @"UPDATE Boxnet SET ClientPath = @GuidFolder WHERE ID = @ID";
-            // ClientPath is set back to NULL, which removes the entry from queries that require
-            // ClientPath IS NOT NULL.
-            cmd.Parameters.Add("@GuidFolder", DBNull.Value);
+            // ClientPath is set back to the empty string that server rows hold.
+            cmd.Parameters.Add("@GuidFolder", string.Empty);
             cmd.Parameters.Add("@ID", id);
             cmd.Connection = this.localMetadataConnection;
             cmd.ExecuteNonQuery();

@@ -290,10 +290,9 @@ namespace GarraNor
 
             // Reconciles the server snapshot with the stored metadata. An id with no row is new
             // locally. A name change counts as a rename only when the server Lmt is strictly
-            // newer. A parent change counts as a move when the server Lmt is strictly newer too. Any
-            // other difference in Lmt or the shared flag is a content or share update. The
-            // branches exclude each other, so an entry that was both renamed and moved is recorded
-            // only as a rename.
+            // newer. A parent change counts as a move when the server Lmt is strictly newer too, so
+            // an entry that was both renamed and moved is recorded as both. Any other difference in
+            // Lmt or the shared flag is a content or share update.
             BoxNetMetadataEntry row = null;
             BoxNetMetadataStore.LoadOldMetadataList();
             foreach (BoxNetMetadataEntry entry in enumerateServerList)
@@ -303,9 +302,9 @@ namespace GarraNor
                 {
                     lInsertList.Add(entry);
                 }
-                else if (row.Name != entry.Name)
+                else if (row.Name != entry.Name || row.DirId != entry.DirId)
                 {
-                    if (entry.Lmt > row.Lmt)
+                    if (row.Name != entry.Name && entry.Lmt > row.Lmt)
                     {
                         renameLList.Add(entry);
                         // When the server rename wins, the matching local rename is dropped.
@@ -314,10 +313,7 @@ namespace GarraNor
                         if (renameSList.Contains(entry))
                             renameSList.Remove(row);
                     }
-                }
-                else if (row.DirId != entry.DirId)
-                {
-                    if (entry.Lmt > row.Lmt)
+                    if (row.DirId != entry.DirId && entry.Lmt > row.Lmt)
                     {
                         moveLList.Add(entry);
                         if (moveSList.Contains(entry))
@@ -696,6 +692,7 @@ namespace GarraNor
             foreach (BoxNetMetadataEntry entry in moveLList)
             {
                 BoxNetMetadataStore.MoveBoxNetEntry(entry.Id, entry.DirId, false, false);
+                BoxNetMetadataStore.UpdateBoxNetEntry(entry.Id, entry.Lmt);
             }
             moveLList = null;
         }
@@ -942,6 +939,8 @@ namespace GarraNor
         {
             BoxNetSyncFile file = syncFile as BoxNetSyncFile;
             string guid = this.BoxNetMetadataStore.GetFileSyncGuid(file.Id);
+            if (string.IsNullOrEmpty(guid))
+                return;
             this.BoxNetMetadataStore.RemoveGuid(file.Id);
             string path = Path.Combine(storagePath, guid);
             if (Directory.Exists(path))
@@ -1041,7 +1040,8 @@ namespace GarraNor
                     {
                         JoukuuUtility.JoukuuUtility.DeleteDirectory(directory);
                         BoxNetMetadataEntry file = BoxNetMetadataStore.TryGetRowWithGuid(folderId);
-                        this.BoxNetMetadataStore.RemoveGuid(file.Id.ToString());
+                        if (file != null)
+                            this.BoxNetMetadataStore.RemoveGuid(file.Id.ToString());
                     }
                     catch (IOException ex)
                     {
