@@ -9,15 +9,16 @@ using Xunit;
 public class DropBoxBrowseTests
 {
     DropBoxSyncEngine engine;
-    string local;
+    string local, server;
 
     void Start()
     {
-        string server = Harness.NewFolder("dropbox-server");
+        server = Harness.NewFolder("dropbox-server");
         local = Harness.NewFolder("dropbox-local");
         Harness.Write(Path.Combine(server, "Docs", "report.txt"), "report");
         Harness.Write(Path.Combine(server, "Docs", "Old", "old report.txt"), "old");
         Harness.Write(Path.Combine(server, "notes.txt"), "notes");
+        Harness.Write(Path.Combine(server, "README"), "read me");
         DropBoxServer.Start(server, "alice", "secret");
         engine = new DropBoxSyncEngine(local, new StorageProvider(StorageProvider.DropBox.Name, "alice"), "secret", null, null);
         Harness.Sync(engine);
@@ -36,7 +37,7 @@ public class DropBoxBrowseTests
         Assert.Equal("/Docs/Old", Assert.Single(engine.GetSyncFolders(docs)).FolderPath);
         List<SyncFile> files; List<SyncFolder> folders;
         engine.QueryFilesAndFolders(null, engine.CurrentProvider, null, out files, out folders, false);
-        Assert.Equal(new[] { "/notes.txt" }, files.Select(f => f.FilePath));
+        Assert.Equal(new[] { "/notes.txt", "/README" }, files.Select(f => f.FilePath).OrderBy(n => n));
         Assert.Equal(new[] { "/Docs" }, folders.Select(f => f.FolderPath));
         engine.QueryFilesAndFolders(docs, engine.CurrentProvider, null, out files, out folders, false);
         Assert.Equal(new[] { "/Docs/report.txt" }, files.Select(f => f.FilePath));
@@ -61,6 +62,7 @@ public class DropBoxBrowseTests
         Assert.Equal(opened, engine.OpenFile(report, false));
         Thread.Sleep(500);
         Assert.Equal(new[] { opened, opened }, File.ReadAllLines(log));
+        Assert.Equal("read me", File.ReadAllText(engine.OpenFile(engine.GetSyncFile("/README"), false)));
 
         // Offline copies: a synchronized file gets a synced GUID folder; unsynchronized, it is gone.
         SyncFile notes = engine.GetSyncFile("/notes.txt");
@@ -72,8 +74,11 @@ public class DropBoxBrowseTests
         Assert.False(Directory.Exists(synced));
         Assert.True(string.IsNullOrEmpty(engine.GetFileSyncGuid(notes)));
 
-        // ClearTempFolder keeps an edited copy and drops an untouched one.
+        // ClearTempFolder keeps an edited copy and drops an untouched one, also of a file deleted on the server.
         string old = engine.OpenFile(engine.GetSyncFile("/Docs/Old/old report.txt"), false);
+        File.Delete(Path.Combine(server, "Docs", "Old", "old report.txt"));
+        Harness.Sync(engine);
+        Assert.Null(engine.GetSyncFile("/Docs/Old/old report.txt"));
         File.SetLastWriteTime(opened, System.DateTime.Now.AddMinutes(1));
         engine.ClearTempFolder();
         Assert.True(File.Exists(opened));
@@ -94,6 +99,8 @@ public class DropBoxBrowseTests
         Assert.Equal(new[] { "/Docs" }, folders.Select(f => f.FolderPath));
         engine.QueryFilesAndFolders(docs, engine.CurrentProvider, work, out files, out folders, false);
         Assert.Equal(new[] { "/Docs/report.txt" }, files.Select(f => f.FilePath));
+        engine.QueryFilesAndFolders(null, engine.CurrentProvider, work, out files, out folders, true);
+        Assert.Equal(new[] { "/Docs/Old/old report.txt", "/Docs/report.txt", "/notes.txt" }, files.Select(f => f.FilePath).OrderBy(n => n));
 
         engine.RemoveIndividualCategory("/Docs", work.Id, true);
         engine.QueryFilesAndFolders(docs, engine.CurrentProvider, work, out files, out folders, false);

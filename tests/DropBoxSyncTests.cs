@@ -58,21 +58,48 @@ public class DropBoxSyncTests
 
         // Renamed, moved and deleted, each way.
         engine.ClientRenameFileAndFolder("/up.txt", "up2.txt");
-        engine.ClientMoveFileAndFolder("/New/n.txt", "/Docs");
+        engine.ClientMoveFileAndFolder("/New", "/Docs");
+        Assert.Contains("/Docs/New/n.txt", Files());
         System.IO.File.Move(Path.Combine(server, "Docs", "s.txt"), Path.Combine(server, "s2.txt"));
         System.IO.File.Delete(Path.Combine(server, "top.txt"));
         Harness.Sync(engine);
 
         Assert.True(engine.ErrorList.Count == 0, Errors());
         Assert.Equal("up", OnServer("up2.txt"));
-        Assert.Equal("new", OnServer("Docs/n.txt"));
-        Assert.Equal(new[] { "/Docs/a.txt", "/Docs/n.txt", "/s2.txt", "/up2.txt" }, Files());
+        Assert.Equal("new", OnServer("Docs/New/n.txt"));
+        Assert.Equal(new[] { "/Docs/a.txt", "/Docs/New/n.txt", "/s2.txt", "/up2.txt" }, Files());
 
+        // s2.txt came in with the last sync: its offline copy is edited, and goes up with a new file.
+        engine.SynchronizeFile(File("/s2.txt"));
+        for (int i = 0; i < 50 && !GuidManager.IsSyncGuid(engine.GetFileSyncGuid(File("/s2.txt")) ?? ""); i++) System.Threading.Thread.Sleep(100);
+        string guid = engine.GetFileSyncGuid(File("/s2.txt"));
+        System.IO.File.WriteAllText(Path.Combine(local, "Sync", "DropBox", "alice", guid, "s2.txt"), "s2 edited here");
+        engine.ClientInsertFile(Harness.Write(Path.Combine(local, "in", "late.txt"), "late"), "/");
         engine.ClientDeleteFileAndFolder(File("/up2.txt"));
+        engine.ClientRenameFileAndFolder("/Docs", "Papers");
+        Assert.Contains("/Papers/New/n.txt", Files());
         Harness.Sync(engine);
         Assert.True(engine.ErrorList.Count == 0, Errors());
         Assert.False(System.IO.File.Exists(Path.Combine(server, "up2.txt")));
-        Assert.Equal(new[] { "/Docs/a.txt", "/Docs/n.txt", "/s2.txt" }, Files());
+        Assert.Equal("s2 edited here", OnServer("s2.txt"));
+        Assert.Equal("late", OnServer("late.txt"));
+        Assert.Equal("new", OnServer("Papers/New/n.txt"));
+        Assert.Equal(guid, engine.GetFileSyncGuid(File("/s2.txt")));
+        Assert.Equal(new[] { "/late.txt", "/Papers/a.txt", "/Papers/New/n.txt", "/s2.txt" }, Files());
+    }
+
+    [Fact]
+    public void ARenameTheServerRefusesIsUndoneOnce()
+    {
+        Start("secret");
+        Harness.Write(Path.Combine(server, "b.txt"), "b");
+        Harness.Sync(engine);
+        engine.ClientRenameFileAndFolder("/top.txt", "b.txt");
+        Harness.Sync(engine);
+        Assert.Equal(Operation.Rename, Assert.Single(engine.ErrorList).Operation);
+        Assert.Equal(new[] { "/b.txt", "/Docs/a.txt", "/top.txt" }, Files());
+        Harness.Sync(engine);
+        Assert.True(engine.ErrorList.Count == 0, Errors());
     }
 
     [Fact]

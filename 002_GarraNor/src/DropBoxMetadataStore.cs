@@ -63,9 +63,9 @@ namespace GarraNor
         
         public override void LoadOldMetadataList()
         {
-            // This always starts a fresh list. Deletion detection and TryGetRow both depend on
-            // this snapshot.
-            oldMetadataList = new List<DropBoxMetadataEntry>();
+            // This always starts a fresh list, put in place once it is whole. Deletion detection and
+            // TryGetRow both depend on this snapshot.
+            List<DropBoxMetadataEntry> rows = new List<DropBoxMetadataEntry>();
 
             SqlCeCommand LocalMetadataCommand = new SqlCeCommand();
             LocalMetadataCommand.CommandText = "select * from LocalMetadata";
@@ -90,8 +90,9 @@ namespace GarraNor
                 // OriRelativeName is null unless the entry has been renamed or moved.
                 // GetDeletedEntry uses it to tell a renamed entry apart from a deleted one.
                 FCEntry.OriRelativeName = LocalMetadataReader["OriRelativeName"] as string;
-                oldMetadataList.Add(FCEntry);
+                rows.Add(FCEntry);
             }
+            oldMetadataList = rows;
         }
 
         #region Basic Functions
@@ -261,11 +262,10 @@ namespace GarraNor
                     // "/x/y.txt".
                     var newName = newRelativeName + ((string)folderReader["RelativeName"]).Substring(oldRelativeName.Length);
                     SqlCeCommand updateFolderTableCommand = new SqlCeCommand();
-                    // This update matches rows on OriRelativeName, not on RelativeName, even
-                    // though the parameter value comes from the child's current RelativeName.
-                    updateFolderTableCommand.CommandText = "update LocalMetadata set RelativeName=@newRelativeName, OriRelativeName=@oriRelativeName where OriRelativeName=@oldRelativeName";
+                    // A child keeps its own first name, or takes the one it had until now.
+                    updateFolderTableCommand.CommandText = "update LocalMetadata set RelativeName=@newRelativeName, OriRelativeName=@oriRelativeName where RelativeName=@oldRelativeName";
                     updateFolderTableCommand.Parameters.Add("@newRelativeName", newName);
-                    updateFolderTableCommand.Parameters.Add("@oriRelativeName", (string)folderReader["OriRelativeName"]);
+                    updateFolderTableCommand.Parameters.Add("@oriRelativeName", folderReader["OriRelativeName"] as string ?? (string)folderReader["RelativeName"]);
                     updateFolderTableCommand.Parameters.Add("@oldRelativeName", (string)folderReader["RelativeName"]);
                     updateFolderTableCommand.Connection = localMetadataConnection;
                     updateFolderTableCommand.ExecuteNonQuery();
@@ -320,7 +320,7 @@ namespace GarraNor
                     var oldName = (string)folderReader["RelativeName"];
 
                     SqlCeCommand updateFolderTableCommand = new SqlCeCommand();
-                    updateFolderTableCommand.CommandText = "update LocalMetadata set RelativeName=@newRelativeName, OriRelativeName=@oriRelativeName where OriRelativeName=@oldRelativeName";
+                    updateFolderTableCommand.CommandText = "update LocalMetadata set RelativeName=@newRelativeName, OriRelativeName=@oriRelativeName where RelativeName=@oldRelativeName";
                     updateFolderTableCommand.Parameters.Add("@newRelativeName", newName);
                     updateFolderTableCommand.Parameters.Add("@oriRelativeName", LocalMetadataName != null ? LocalMetadataName : oldName);
                     updateFolderTableCommand.Parameters.Add("@oldRelativeName", oldName);
@@ -491,6 +491,22 @@ namespace GarraNor
                 updateFolderTableCommand.Connection = localMetadataConnection;
                 updateFolderTableCommand.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>
+        /// Puts a row whose rename the server refused, and the rows below it, back under the name
+        /// each had before; a row that already held the new name has no OriRelativeName and stays.
+        /// </summary>
+        public void RestoreOriRelativeName(string relativeName)
+        {
+            SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
+            LocalMetadataTableCommand.CommandText = "update LocalMetadata set RelativeName=OriRelativeName, OriRelativeName=@oriRelativeName"
+                + " where OriRelativeName is not null and (RelativeName=@relativeName or RelativeName like @children)";
+            LocalMetadataTableCommand.Parameters.Add("@oriRelativeName", DBNull.Value);
+            LocalMetadataTableCommand.Parameters.Add("@relativeName", relativeName);
+            LocalMetadataTableCommand.Parameters.Add("@children", relativeName + "/%");
+            LocalMetadataTableCommand.Connection = localMetadataConnection;
+            LocalMetadataTableCommand.ExecuteNonQuery();
         }
 
         public override void ResetFlags(string relativeName)
@@ -937,8 +953,7 @@ namespace GarraNor
 
         public override void QueryFilesAndFolders(SyncFolder folder, CategoryObject category, out List<SyncFile> files, out List<SyncFolder> folders, bool ignoreFolder)
         {
-            // ignoreFolder lists files from every folder. It also forces folderParent to "/", so
-            // the single-slash filter below still applies.
+            // ignoreFolder lists files from every folder, with no depth filter.
             if (ignoreFolder)
             {
                 folder = null;
@@ -987,15 +1002,15 @@ namespace GarraNor
             SqlCeDataReader LocalMetadataReader = LocalMetadataTableCommand.ExecuteReader(CommandBehavior.Default);
             while (LocalMetadataReader.Read())
             {
-                if (folderParent == "/")
+                if (folderParent == "/" && !ignoreFolder)
                 {
                     if (JoukuuUtility.CountChar((string)LocalMetadataReader["RelativeName"], '/') != 1)
                     {
                         continue;
                     }
                 }
-                else if (folderParent == (string)LocalMetadataReader["RelativeName"] ||
-                    JoukuuUtility.CountChar((string)LocalMetadataReader["RelativeName"], '/') != depth + 1)
+                else if (!ignoreFolder && (folderParent == (string)LocalMetadataReader["RelativeName"] ||
+                    JoukuuUtility.CountChar((string)LocalMetadataReader["RelativeName"], '/') != depth + 1))
                 {
                     continue;
                 }

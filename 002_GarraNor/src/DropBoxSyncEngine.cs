@@ -524,10 +524,10 @@ namespace GarraNor
 
                 folder = Path.Combine(folder, syncFile.FileName);
 
-                // Files without an extension get the type of the SyncFile appended, so that the
-                // shell can choose an application to open them. Example: "report" with Type "pdf"
-                // becomes "report.pdf".
-                if (!System.IO.Path.HasExtension(folder))
+                // Files without an extension get the type of the SyncFile, when it has one, appended,
+                // so that the shell can choose an application to open them. Example: "report" with
+                // Type "pdf" becomes "report.pdf".
+                if (!System.IO.Path.HasExtension(folder) && !string.IsNullOrEmpty(syncFile.Type))
                 {
                     folder = folder + "." + syncFile.Type;
                 }
@@ -632,6 +632,8 @@ namespace GarraNor
             // The guid is read before RemoveGuid clears it, because it names the folder that has
             // to be deleted.
             string temp = DropBoxMetadataStore.GetFileSyncGuid(dbsFile.FilePath);
+            if (string.IsNullOrEmpty(temp))
+                return;
             DropBoxMetadataStore.RemoveGuid(dbsFile.FilePath);
             string strFolder = Path.Combine(storagePath, temp);
 
@@ -768,7 +770,8 @@ namespace GarraNor
                         // is left in place, so the store keeps pointing at the folder that is
                         // still there.
                         DropBoxMetadataEntry dMet = this.DropBoxMetadataStore.TryGetRowWithGuid(syncGuid);
-                        this.DropBoxMetadataStore.RemoveGuid(dMet.RelativeName);
+                        if (dMet != null)
+                            this.DropBoxMetadataStore.RemoveGuid(dMet.RelativeName);
 
                     }
                     catch (IOException)
@@ -804,13 +807,15 @@ namespace GarraNor
             bw.DoWork += delegate(object s, DoWorkEventArgs arg)
             {
                 {
+                    // The rows the last sync added are read in first.
+                    this.DropBoxMetadataStore.LoadOldMetadataList();
                     DropBoxMetadataEntry entry = this.DropBoxMetadataStore.TryGetRow(((DropBoxSyncFile)syncFile).FilePath);
                     // The copy goes into a new synced guid folder, which UnSynchronizeFile removes.
                     string guid = GuidManager.GenSyncedGuid();
                     string fileName = Path.Combine(Path.Combine(this.storagePath, guid), syncFile.FileName);
                     JoukuuUtility.CreateLocalFolder(Path.GetDirectoryName(fileName), false);
 
-                    if (!Path.HasExtension(fileName))
+                    if (!Path.HasExtension(fileName) && !string.IsNullOrEmpty(syncFile.Type))
                     {
                         fileName = fileName + "." + syncFile.Type;
                     }
@@ -1046,6 +1051,8 @@ namespace GarraNor
             // This waits half a second before scanning, presumably so that files which have just
             // been written can settle.
             Thread.Sleep(500);
+            // The run starts from the store as it is now, with the rows and GUIDs set since the last run.
+            this.DropBoxMetadataStore.LoadOldMetadataList();
             this.localFilesToUpdate = new List<DropBoxMetadataEntry>();
             string[] terTemp = Directory.GetDirectories(storagePath);
             FileInfo tempFileInfo;
@@ -1138,8 +1145,9 @@ namespace GarraNor
                 oldMetadata = this.DropBoxMetadataStore.TryGetRow(entry.RelativeName);
                 if (oldMetadata == null)
                 {
-                    // A path that a local rename or move has yet to carry to the server is not new.
-                    if (this.localPathMetadata.Exists(p => p.OriRelativeName == entry.RelativeName))
+                    // A path that a local rename or move has yet to carry to the server, or one
+                    // below such a folder, is not new.
+                    if (this.localPathMetadata.Exists(p => p.OriRelativeName != null && (p.OriRelativeName == entry.RelativeName || entry.RelativeName.StartsWith(p.OriRelativeName + "/"))))
                         continue;
                     this.spFilesToInsert.Add(entry);
                     continue;
@@ -1677,8 +1685,7 @@ namespace GarraNor
                     else
                     {
                         this.DropBoxMetadataStore.ResetFlags(entry.RelativeName);
-                        this.DropBoxMetadataStore.RenameDropBoxEntry(entry.RelativeName, entry.OriRelativeName);
-                        this.DropBoxMetadataStore.RemoveOriRelativeName(entry.OriRelativeName, entry.IsFolder);
+                        this.DropBoxMetadataStore.RestoreOriRelativeName(entry.RelativeName);
                         // This throws only to reach the shared error logging below.
                         throw new Exception();
                     }
@@ -1748,7 +1755,7 @@ namespace GarraNor
 
         protected override void SetProxySetting(WebProxy webProxy)
         {
-            string str = webProxy.Address.Authority;
+            string str = webProxy.Address.Host + ":" + webProxy.Address.Port;
             string[] temp = str.Split(new char[]{':'});
 
             if(temp.Length<2)
