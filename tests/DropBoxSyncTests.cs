@@ -103,6 +103,26 @@ public class DropBoxSyncTests
     }
 
     [Fact]
+    public void StopSyncEndsTheRunOnceWithNothingCarried()
+    {
+        Start("secret");
+        Harness.Sync(engine);
+        engine.ClientInsertFile(Harness.Write(Path.Combine(local, "in", "up.txt"), "up"), "/");
+        int ends = 0;
+        System.Threading.ManualResetEvent done = new System.Threading.ManualResetEvent(false);
+        engine.SyncCompleted += (sender, errors, notes, signal) => { if (signal == null) { ends++; done.Set(); } };
+        engine.StartSync();
+        engine.StopSync();
+        Assert.True(done.WaitOne(10000));
+        System.Threading.Thread.Sleep(1000);
+        Assert.Equal(1, ends);
+        Assert.False(System.IO.File.Exists(Path.Combine(server, "up.txt")));
+
+        Harness.Sync(engine);
+        Assert.Equal("up", OnServer("up.txt"));
+    }
+
+    [Fact]
     public void WrongPasswordEndsTheRunWithAConnectErrorUntilTheCredentialIsUpdated()
     {
         Start("wrong", proxy: "proxy.example:8080");

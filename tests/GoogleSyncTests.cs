@@ -82,10 +82,13 @@ public class GoogleSyncTests
         Assert.Equal("top edited here", OnServer("top2.txt"));
         Assert.Equal(new[] { "a.txt", "Docs/n.txt", "top2.txt", "up2.txt" }, Files());
 
+        // A folder deleted here takes its files with it.
         web.Service.Delete(new System.Uri(DocumentsListQuery.documentsBaseUri + "/" + File("top2.txt").ResourceId), "*");
+        engine.ClientDeleteFileAndFolder(engine.GetAllSyncFolders().Single(f => f.FolderName == "Docs"));
         Harness.Sync(engine);
         Assert.True(engine.ErrorList.Count == 0, Errors());
-        Assert.Equal(new[] { "a.txt", "Docs/n.txt", "up2.txt" }, Files());
+        Assert.False(Directory.Exists(Path.Combine(server, "Docs")));
+        Assert.Equal(new[] { "a.txt", "up2.txt" }, Files());
     }
 
     [Fact]

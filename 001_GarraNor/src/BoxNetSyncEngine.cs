@@ -222,6 +222,8 @@ namespace GarraNor
         //5
         void providerBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
+            if (SyncStopped)
+                return;
             OnPropertyChanged(new PropertyChangedEventArgs("CurrentIndexed"));
             this.currentIndexed = 0;
 
@@ -334,6 +336,8 @@ namespace GarraNor
         //8
         void executeChangesBgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
+            if (SyncStopped)
+                return;
             if (lUpdateList != null && cUpdateList != null)
             {
                 for (int i = 0; i < lUpdateList.Count; i++)

@@ -225,6 +225,8 @@ namespace GarraNor
         /// </summary>
         void providerBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
+            if (SyncStopped)
+                return;
 
             currentIndexed = 0;
             OnPropertyChanged(new PropertyChangedEventArgs("ErrorList"));
@@ -270,6 +272,8 @@ namespace GarraNor
         /// </summary>
         void executeChangesBgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
+            if (SyncStopped)
+                return;
             if (providerBgEnumerator != null)
             {
                 providerBgEnumerator.Dispose();

@@ -141,6 +141,8 @@ namespace GarraNor
 
         void enumerateProviderFiles(object sender, DoWorkEventArgs e)
         {
+            if (SyncStopped)
+                return;
             OnPropertyChanged(new PropertyChangedEventArgs("currentIndexed"));
             currentIndexed = 0;
             GetAllOnlineMetadata();
@@ -157,6 +159,8 @@ namespace GarraNor
 
         void doFinalChanges(object sender, DoWorkEventArgs e)
         {
+            if (SyncStopped)
+                return;
             #region We cross check if a file is updated locally, and also updated at cloud.
 
             // A file changed on both sides is kept in only one update list. The side with the
@@ -643,6 +647,11 @@ namespace GarraNor
 
                 if (result)
                 {
+                    // The rows below a deleted folder go with it.
+                    List<object> children = new List<object>();
+                    this.GoogleDocsMetadataStore.GetChildrenOf(ref children, entry.ResourceId);
+                    foreach (object child in children)
+                        this.GoogleDocsMetadataStore.DeleteGoogleDocEntry(child is GoogleDocsSyncFolder ? ((GoogleDocsSyncFolder)child).ResourceId : ((GoogleDocsSyncFile)child).ResourceId);
                     this.GoogleDocsMetadataStore.DeleteGoogleDocEntry(entry.ResourceId);
                 }
             }
@@ -1578,6 +1587,7 @@ namespace GarraNor
 
         public override void StopSync()
         {
+            base.StopSync();
         }
 
         public override void CloseMetadataConnection()

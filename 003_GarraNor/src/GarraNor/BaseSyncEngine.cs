@@ -66,16 +66,25 @@ namespace GarraNor
         /// </summary>
         public void StartSync()
         {
+            SyncStopped = false;
             clearAllChangeList();
             if (!InitializeService()) return;
             localFilesBgEnumerator.RunWorkerAsync();
         }
 
+        /// <summary>
+        /// Stops the run in progress: the steps of the chain that have not started do nothing, and
+        /// the run ends with SyncCompleted as usual. A worker's own cancel flag is cleared when it
+        /// completes, so the stop is kept for the run in SyncStopped.
+        /// </summary>
         public virtual void StopSync()
         {
+            SyncStopped = true;
             if (providerBgEnumerator.WorkerSupportsCancellation) providerBgEnumerator.CancelAsync();
             if (executeChangesBgWorker.WorkerSupportsCancellation) executeChangesBgWorker.CancelAsync();
         }
+
+        protected bool SyncStopped { get; private set; }
 
         /// <summary>
         /// An engine whose files are keyed by their path finds the file among GetSyncFiles.
