@@ -19,10 +19,12 @@ public class GoogleBrowseTests
         Harness.Write(Path.Combine(server, "Docs", "Old", "old report.txt"), "old");
         Harness.Write(Path.Combine(server, "notes.txt"), "notes");
         GoogleDocsServer.Start(server, "alice", "secret");
-        engine = new GoogleSyncEngine(local, new StorageProvider(StorageProvider.Google.Name, "alice"), "secret", null, null);
+        engine = Restart();
         Harness.Sync(engine);
         Assert.Empty(engine.ErrorList);
     }
+
+    GoogleSyncEngine Restart() { return new GoogleSyncEngine(local, new StorageProvider(StorageProvider.Google.Name, "alice"), "secret", null, null); }
 
     GoogleDocsSyncFile File(string name) { return (GoogleDocsSyncFile)engine.GetSyncFiles().Single(f => f.FileName == name); }
 
@@ -87,7 +89,8 @@ public class GoogleBrowseTests
         Assert.True(System.IO.File.Exists(opened));
         Assert.False(System.IO.File.Exists(old));
 
-        // A delete sent straight to the server.
+        // A delete sent straight to the server, by a program started again that has not synced yet.
+        engine = Restart();
         Assert.True(engine.ServerDeleteFileAndFolder(notes.ResourceId, notes.FileName));
         Assert.False(System.IO.File.Exists(Path.Combine(server, "notes.txt")));
         Assert.False(engine.ServerDeleteFileAndFolder(notes.ResourceId, notes.FileName));
@@ -130,6 +133,8 @@ public class GoogleBrowseTests
         ShareUser carol = new ShareUser("carol@example.org", ShareUser.RoleValue.writer, ShareUser.ScopeType.user);
         string Users() => string.Join(" ", engine.GetShareUsers(engine.GetDocumentEntry(id)).Select(u => u.Email + ":" + u.Role).OrderBy(u => u));
 
+        // The first share comes from a program started again that has not synced yet.
+        engine = Restart();
         engine.ShareWith(new[] { owner, bob, carol }, id);
         Assert.Equal("alice:owner bob@example.org:reader carol@example.org:writer", Users());
         Harness.Sync(engine);

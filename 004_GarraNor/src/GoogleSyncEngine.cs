@@ -1153,6 +1153,10 @@ namespace GarraNor
         {
             try
             {
+                if (_request == null)
+                {
+                    InitializeService();
+                }
                 _request.Service.Delete(new Uri(DocumentsListQuery.documentsBaseUri + "/" + resourceId), "*");
                 return true;
             }
@@ -2330,6 +2334,10 @@ namespace GarraNor
             }
             else
             {
+                if (_request == null)
+                {
+                    InitializeService();
+                }
                 entry = _request.Retrieve<Document>(new Uri(DocumentsListQuery.documentsAclUri + "/" + resourceId));
             }
 
