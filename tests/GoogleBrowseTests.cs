@@ -19,12 +19,12 @@ public class GoogleBrowseTests
         Harness.Write(Path.Combine(server, "Docs", "Old", "old report.txt"), "old");
         Harness.Write(Path.Combine(server, "notes.txt"), "notes");
         GoogleDocsServer.Start(server, "alice", "secret");
-        engine = Restart();
+        engine = NewEngine();
         Harness.Sync(engine);
         Assert.Empty(engine.ErrorList);
     }
 
-    GoogleSyncEngine Restart() { return new GoogleSyncEngine(local, new StorageProvider(StorageProvider.Google.Name, "alice"), "secret", null, null); }
+    GoogleSyncEngine NewEngine() { return new GoogleSyncEngine(local, new StorageProvider(StorageProvider.Google.Name, "alice"), "secret", null, null); }
 
     GoogleDocsSyncFile File(string name) { return (GoogleDocsSyncFile)engine.GetSyncFiles().Single(f => f.FileName == name); }
 
@@ -90,7 +90,7 @@ public class GoogleBrowseTests
         Assert.False(System.IO.File.Exists(old));
 
         // A delete sent straight to the server, by a program started again that has not synced yet.
-        engine = Restart();
+        engine = NewEngine();
         Assert.True(engine.ServerDeleteFileAndFolder(notes.ResourceId, notes.FileName));
         Assert.False(System.IO.File.Exists(Path.Combine(server, "notes.txt")));
         Assert.False(engine.ServerDeleteFileAndFolder(notes.ResourceId, notes.FileName));
@@ -134,7 +134,7 @@ public class GoogleBrowseTests
         string Users() => string.Join(" ", engine.GetShareUsers(engine.GetDocumentEntry(id)).Select(u => u.Email + ":" + u.Role).OrderBy(u => u));
 
         // The first share comes from a program started again that has not synced yet.
-        engine = Restart();
+        engine = NewEngine();
         engine.ShareWith(new[] { owner, bob, carol }, id);
         Assert.Equal("alice:owner bob@example.org:reader carol@example.org:writer", Users());
         Harness.Sync(engine);
