@@ -89,6 +89,10 @@ public class GoogleBrowseTests
         Assert.True(System.IO.File.Exists(opened));
         Assert.False(System.IO.File.Exists(old));
 
+        // A copy deleted from its GUID folder is downloaded again.
+        System.IO.File.Delete(opened);
+        Assert.Equal("report", System.IO.File.ReadAllText(engine.OpenFile(report, false)));
+
         // A delete sent straight to the server, by a program started again that has not synced yet.
         engine = NewEngine();
         Assert.True(engine.ServerDeleteFileAndFolder(notes.ResourceId, notes.FileName));
@@ -144,6 +148,12 @@ public class GoogleBrowseTests
         Assert.Equal("alice:owner bob@example.org:writer", Users());
         engine.ShareWith(new[] { owner }, id);
         Assert.Equal("alice:owner", Users());
+        // An entry with no scope value that is listed again is kept.
+        ShareUser anyone = new ShareUser(null, ShareUser.RoleValue.reader, ShareUser.ScopeType.@default);
+        engine.ShareWith(new[] { owner, anyone }, id);
+        engine.ShareWith(new[] { owner, anyone }, id);
+        Assert.Equal(":reader alice:owner", Users());
+        engine.ShareWith(new[] { owner }, id);
         Harness.Sync(engine);
         Assert.False(File("notes.txt").IsShared);
 

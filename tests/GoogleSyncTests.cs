@@ -89,6 +89,17 @@ public class GoogleSyncTests
         Assert.True(engine.ErrorList.Count == 0, Errors());
         Assert.False(Directory.Exists(Path.Combine(server, "Docs")));
         Assert.Equal(new[] { "a.txt", "up2.txt" }, Files());
+
+        // A server edit whose download fails is reported; the offline copy stays and the run goes on.
+        string kept = System.IO.File.ReadAllText(aCopy);
+        System.IO.File.WriteAllText(Path.Combine(server, "a.txt"), "edited, then gone");
+        engine.ClientRenameFileAndFolder(File("up2.txt").ResourceId, "up3.txt");
+        System.Uri gone = new System.Uri(DocumentsListQuery.documentsBaseUri + "/" + File("a.txt").ResourceId);
+        engine.PropertyChanged += (sender, e) => { if (engine.CurrentIndexed == 1 && gone != null) { web.Service.Delete(gone, "*"); gone = null; } };
+        Harness.Sync(engine);
+        Assert.Equal(Operation.LocalUpdate, Assert.Single(engine.ErrorList).Operation);
+        Assert.Equal(kept, System.IO.File.ReadAllText(aCopy));
+        Assert.Equal("up", OnServer("up3.txt"));
     }
 
     [Fact]

@@ -228,8 +228,7 @@ namespace GarraNor
             this.currentIndexed = 0;
 
             // If the root listing fails, the error is reported and the completed handler fires
-            // here. The worker's RunWorkerCompleted still starts executeChangesBgWorker
-            // afterwards.
+            // here. The run is then marked cancelled, so executeChangesBgWorker is not started.
             GetFolderStructureResponse getFolderStructureResponse = boxManager.GetRootFolderStructure(RetrieveFolderStructureOptions.NoZip);
             if (getFolderStructureResponse.Status == GetAccountTreeStatus.listOK)
             {
@@ -242,13 +241,14 @@ namespace GarraNor
                 ErrorList.Add(new SyncError(Properties.Resources.failedToConnectServer, this.CurrentProvider, Operation.None, null));
                 if (syncCompleted != null)
                     syncCompleted(this, ErrorList, NotificationList, null);
+                e.Cancel = true;
             }
         }
 
         //6
         void providerBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (!executeChangesBgWorker.IsBusy)
+            if (!e.Cancelled && !executeChangesBgWorker.IsBusy)
             {
                 executeChangesBgWorker.RunWorkerAsync();
             }
@@ -582,6 +582,7 @@ namespace GarraNor
                 catch (System.Exception ex)
                 {
                     ErrorList.Add(new SyncError(Properties.Resources.failedToUpdate, this.CurrentProvider, Operation.Update, Path.GetFileName(entry.ClientPath)));
+                    continue;
                 }
                 // On success the stored row is refreshed from the server's file info, so the next
                 // comparison sees the server's own Lmt and size and does not detect a change that

@@ -552,11 +552,11 @@ namespace GarraNor
 
                     // With openWith set, the Windows "Open with" dialog is shown through shell32's
                     // OpenAs_RunDLL, instead of opening the file with its default program.
-                    ProcessStartInfo openWithTarget = new ProcessStartInfo("shell32.dll");
+                    ProcessStartInfo openWithTarget = new ProcessStartInfo("rundll32.exe");
                     openWithTarget.CreateNoWindow = true;
                     openWithTarget.UseShellExecute = true;
                     openWithTarget.WindowStyle = ProcessWindowStyle.Normal;
-                    openWithTarget.Arguments = "OpenAs_RunDLL " + folder;
+                    openWithTarget.Arguments = "shell32.dll,OpenAs_RunDLL " + folder;
                     Process.Start(openWithTarget);
 
                 }

@@ -543,7 +543,7 @@ namespace GarraNor
                 SqlCeDataReader dr = cmd.ExecuteReader(CommandBehavior.Default);
                 while (dr.Read())
                 {
-                    GoogleDocsSyncFolder folder = new GoogleDocsSyncFolder((string)dr["ResourceId"], (string)dr["ParentId"],
+                    GoogleDocsSyncFolder folder = new GoogleDocsSyncFolder((string)dr["ResourceId"], dr["ParentId"] as string,
                         (string)dr["FileName"], rootProvider, (long)dr["LastModifiedTime"], (bool)dr["IsShared"], ParseCategories((string)dr["Category"]));
                     folderList.Add(folder);
                 }

@@ -303,15 +303,15 @@ namespace GarraNor
                             desfileName = desfileName + "." + entry.Type;
                         }
 
-                        using (Stream desStream = File.Create(desfileName))
+                        using (Stream serverStream = GetServerStream(entry.ResourceId))
                         {
-                            using (Stream serverStream = GetServerStream(entry.ResourceId))
+                            using (Stream desStream = File.Create(desfileName))
                             {
                                 JoukuuUtility.CopyStream(serverStream, desStream);
                             }
                         }
                     }
-                    catch (IOException)
+                    catch (Exception)
                     {
                         ErrorList.Add(new SyncError(Properties.Resources.failedToUpdateDesktop, this.CurrentProvider, Operation.LocalUpdate, entry.FileName));
                         continue;
@@ -595,6 +595,7 @@ namespace GarraNor
 
                         HttpWebResponse editResponse = editRequest.GetResponse() as HttpWebResponse;
                         Uri retrievedUri = new Uri(editResponse.Headers.Get(Properties.Resources.gslocation));
+                        editResponse.Close();
 
                         if (retrievedUri != null)
                         {
@@ -907,7 +908,8 @@ namespace GarraNor
         /// Chooses where the local copy lives. With no GUID, a new non-synced GUID folder goes
         /// under the server-doc folder. A synced GUID uses storagePath/&lt;guid&gt;, or gets a
         /// fresh synced GUID if that folder is gone. A non-synced GUID with an existing folder
-        /// reuses its file. Anything else gets a new folder under the upload-temp folder.
+        /// reuses its file. A GUID folder with no visible file left gets a fresh GUID of its kind.
+        /// Anything else gets a new folder under the upload-temp folder.
         /// </summary>
         public override String OpenFile(SyncFile syncFile, bool openWith)
         {
@@ -926,7 +928,7 @@ namespace GarraNor
                 if (Directory.Exists(Path.Combine(this.storagePath, syncGuid)))
                 {
                     uploadTempPath = Path.Combine(this.storagePath, syncGuid);
-                    uploadTempPath = GetFileInGuid(uploadTempPath);
+                    uploadTempPath = GetFileInGuid(uploadTempPath) ?? this.storagePath;
                 }
                 else
                 {
@@ -938,7 +940,7 @@ namespace GarraNor
             else if (Directory.Exists(Path.Combine(Path.Combine(this.storagePath, Properties.Resources.gsserverdoc), syncGuid)))
             {
                 uploadTempPath = Path.Combine(Path.Combine(this.storagePath, Properties.Resources.gsserverdoc), syncGuid);
-                uploadTempPath = GetFileInGuid(uploadTempPath);
+                uploadTempPath = GetFileInGuid(uploadTempPath) ?? Path.Combine(this.storagePath, Properties.Resources.gsserverdoc);
             }
             else
             {
@@ -1242,6 +1244,7 @@ namespace GarraNor
 
                 HttpWebResponse response = createRequest.GetResponse() as HttpWebResponse;
                 Uri retrievedUri = new Uri(response.Headers.Get(Properties.Resources.gslocation));
+                response.Close();
 
                 if (retrievedUri != null)
                 {
@@ -2051,7 +2054,7 @@ namespace GarraNor
             foreach (Google.Documents.Document entry in _updatedFeed.Entries)
             {
                 this.currentIndexed++;
-                OnPropertyChanged(new PropertyChangedEventArgs("currentUploaded"));
+                OnPropertyChanged(new PropertyChangedEventArgs("currentIndexed"));
                 bool isSharedValue;
                 this.RetrieveShareStatus(entry.DocumentEntry, out isSharedValue);
 
@@ -2402,11 +2405,11 @@ namespace GarraNor
                                 batchFeed.Entries.Add(aclEntry1);
 
                             }
-                            // A matched entry is taken out of aclEntries so the delete loop below
-                            // leaves it alone.
-                            aclEntries.RemoveAt(i);
-                            break;
                         }
+                        // A matched entry is taken out of aclEntries so the delete loop below
+                        // leaves it alone.
+                        aclEntries.RemoveAt(i);
+                        break;
                     }
                 }
 
