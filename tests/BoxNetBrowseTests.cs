@@ -53,6 +53,10 @@ public class BoxNetBrowseTests
         Assert.Equal(opened, engine.OpenFile(report, false));
         Thread.Sleep(500);
         Assert.Equal(new[] { opened, opened }, File.ReadAllLines(log));
+        // A copy deleted from its GUID folder is downloaded again.
+        File.Delete(opened);
+        opened = engine.OpenFile(report, false);
+        Assert.Equal("report", File.ReadAllText(opened));
 
         // Offline copies: a synchronized file gets a synced GUID folder; unsynchronized, it is gone.
         SyncFile notes = engine.GetSyncFiles().Single(f => f.FileName == "notes.txt");

@@ -62,6 +62,10 @@ public class DropBoxBrowseTests
         Assert.Equal(opened, engine.OpenFile(report, false));
         Thread.Sleep(500);
         Assert.Equal(new[] { opened, opened }, File.ReadAllLines(log));
+        // A copy deleted from its GUID folder is downloaded again.
+        File.Delete(opened);
+        opened = engine.OpenFile(report, false);
+        Assert.Equal("report", File.ReadAllText(opened));
         Assert.Equal("read me", File.ReadAllText(engine.OpenFile(engine.GetSyncFile("/README"), false)));
 
         // Offline copies: a synchronized file gets a synced GUID folder; unsynchronized, it is gone.

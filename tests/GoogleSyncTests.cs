@@ -117,6 +117,12 @@ public class GoogleSyncTests
         Assert.True(engine.ErrorList.Count == 0, Errors());
         Assert.Equal("up", OnServer("up.txt"));
         Assert.Equal(new[] { "Docs/a.txt", "top.txt", "up.txt" }, Files());
+        // A listing refused after the sign-in leaves the stored files as they are.
+        bool refused = false;
+        engine.PropertyChanged += (sender, e) => { if (e.PropertyName == "currentIndexed" && !refused) { refused = true; GoogleDocsServer.Start(server, "alice", "changed"); } };
+        Harness.Sync(engine);
+        Assert.Equal(Operation.ConnectServer, Assert.Single(engine.ErrorList).Operation);
+        Assert.Equal(new[] { "Docs/a.txt", "top.txt", "up.txt" }, Files());
         Assert.Equal(10, engine.StorageSize);
         Assert.Equal(new System.Uri("http://127.0.0.1:3128/"), ((System.Net.WebProxy)GoogleDocsServer.Proxy).Address);
         engine.StopSync();

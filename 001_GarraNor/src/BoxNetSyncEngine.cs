@@ -807,7 +807,7 @@ namespace GarraNor
                 if (Directory.Exists(Path.Combine(storagePath, guid)))
                 {
                     path = Path.Combine(storagePath, guid);
-                    path = GetFileInGuidFolder(path);
+                    path = GetFileInGuidFolder(path) ?? storagePath;
                 }
                 else
                 {
@@ -821,7 +821,7 @@ namespace GarraNor
                 if (Directory.Exists(Path.Combine(Path.Combine(storagePath, "Temp"), guid)))
                 {
                     path = Path.Combine(Path.Combine(storagePath, "Temp"), guid);
-                    path = GetFileInGuidFolder(path);
+                    path = GetFileInGuidFolder(path) ?? Path.Combine(storagePath, "Temp");
                 }
                 else
                 {

@@ -453,9 +453,9 @@ namespace GarraNor
         }
         /// <summary>
         /// Opens a cloud file and downloads it first when needed. Synced files are kept under
-        /// storagePath/&lt;sync guid&gt;. Unsynced files are kept under Temp/&lt;guid&gt;, or are
-        /// newly downloaded into Untitled/&lt;new guid&gt;. The method returns the local path it
-        /// ended on.
+        /// storagePath/&lt;sync guid&gt;. Unsynced files are kept under Temp/&lt;guid&gt; (a new guid
+        /// when the copy there is gone), or are newly downloaded into Untitled/&lt;new guid&gt;. The
+        /// method returns the local path it ended on.
         /// </summary>
         public override string OpenFile(SyncFile syncFile, bool openWith)
         {
@@ -477,7 +477,7 @@ namespace GarraNor
                     if (Directory.Exists(System.IO.Path.Combine(this.storagePath, syncedGuid)))
                     {
                         folder = System.IO.Path.Combine(this.storagePath, syncedGuid);
-                        folder = GetFileInGuidFolder(folder);
+                        folder = GetFileInGuidFolder(folder) ?? this.storagePath;
                     }
                     else
                     {
@@ -494,7 +494,7 @@ namespace GarraNor
                     {
 
                         folder = Path.Combine(Path.Combine(storagePath, "Temp"), syncedGuid);
-                        folder = GetFileInGuidFolder(folder);
+                        folder = GetFileInGuidFolder(folder) ?? Path.Combine(storagePath, "Temp");
                     }
                     else
                     {

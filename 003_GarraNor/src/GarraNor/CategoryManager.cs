@@ -58,6 +58,7 @@ namespace GarraNor
             catch (Exception e)
             {
                 String info = e.Message;                
+                throw;
             }
         }
 
