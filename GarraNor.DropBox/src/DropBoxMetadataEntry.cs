@@ -16,38 +16,38 @@ namespace GarraNor
         /// </summary>
         public String OriRelativeName
         {
-            get { return this.an; }
-            set { this.an = value; }
+            get { return this.oriRelativeName; }
+            set { this.oriRelativeName = value; }
         }
 
         public String Id
         {
-            get { return this.ao; }
-            private set { this.ao = value; }
+            get { return this.id; }
+            private set { this.id = value; }
         }
 
         public String RelativeName
         {
-            get { return this.ap; }
-            private set { this.ap = value; }
+            get { return this.relativeName; }
+            private set { this.relativeName = value; }
         }
 
         public Boolean IsFolder
         {
-            get { return this.aq; }
-            private set { this.aq = value; }
+            get { return this.isFolder; }
+            private set { this.isFolder = value; }
         }
 
         public Boolean IsShared
         {
-            get { return this.ar; }
-            private set { this.ar = value; }
+            get { return this.isShared; }
+            private set { this.isShared = value; }
         }
 
         public String Hash
         {
-            get { return this.at; }
-            private set { this.at = value; }
+            get { return this.hash; }
+            private set { this.hash = value; }
         }
 
         #endregion
@@ -81,17 +81,17 @@ namespace GarraNor
 
         #region Fields
 
-        private String an;
+        private String oriRelativeName;
 
-        private String ao;
+        private String id;
 
-        private String ap;
+        private String relativeName;
 
-        private Boolean aq;
+        private Boolean isFolder;
 
-        private Boolean ar;
+        private Boolean isShared;
 
-        private String at;
+        private String hash;
 
         #endregion
     }
