@@ -76,7 +76,7 @@ namespace GarraNor
             executeChangesBgWorker = new BackgroundWorker();
             executeChangesBgWorker.DoWork += new DoWorkEventHandler(executeChangesBgWorker_DoWork);
             executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
-            executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(synchronizeBackgroundWorker_ProgressChanged);
+            executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
             executeChangesBgWorker.WorkerReportsProgress = true;
 
 
@@ -398,7 +398,7 @@ namespace GarraNor
 
         }
 
-        void synchronizeBackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // A listener may have left before a late progress report arrives.
             if (syncCompleted != null)

@@ -120,10 +120,9 @@ namespace GarraNor
             executeChangesBgWorker.DoWork += new DoWorkEventHandler(executeChangesBgWorker_DoWork);
             executeChangesBgWorker.WorkerSupportsCancellation = true;
             executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
-            // ReportProgress from the executor goes to the ProgressChanged overload of
-            // localFilesBgEnumerator_DoWork. That overload raises SyncCompleted with an
-            // UploadedSignal for each uploaded file.
-            executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(localFilesBgEnumerator_DoWork);
+            // ReportProgress from the executor raises SyncCompleted with an UploadedSignal for
+            // each uploaded file.
+            executeChangesBgWorker.ProgressChanged += new ProgressChangedEventHandler(executeChangesBgWorker_ProgressChanged);
             executeChangesBgWorker.WorkerReportsProgress = true;
 
             // The Untitled folder has to exist, because OpenFile downloads unsynced files into it.
@@ -167,10 +166,10 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// This is the progress handler, not a DoWork handler. It forwards each UploadedSignal to
-        /// the SyncCompleted subscribers while the sync is still running.
+        /// Forwards each UploadedSignal to the SyncCompleted subscribers while the sync is still
+        /// running.
         /// </summary>
-        void localFilesBgEnumerator_DoWork(object _, ProgressChangedEventArgs e)
+        void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             if (syncComplete != null)
             {

@@ -50,13 +50,13 @@ namespace GarraNor
         private List<GoogleDocsFileMime> _liMimes;
         private List<GoogleDocsFileMime> _liExportMimes;
         /// <summary>
-        /// _activedThread_bg holds the free worker slots: it starts at 10, drops by one per started
-        /// worker and rises by one per completion. renameCount_bg counts completions, and
-        /// _maxThreadNum_bg is how many file jobs the current batch expects.
+        /// _freeWorkerSlots starts at 10, drops by one per started worker and rises by one per
+        /// completion. _finishedWorkers counts completions, and _expectedWorkers is how many file
+        /// jobs the current batch expects.
         /// </summary>
-        private int _activedThread_bg;
-        private int renameCount_bg;
-        private int _maxThreadNum_bg;
+        private int _freeWorkerSlots;
+        private int _finishedWorkers;
+        private int _expectedWorkers;
         private AutoResetEvent _resetEventBg = new AutoResetEvent(false);
         private AutoResetEvent _resetEventFg = new AutoResetEvent(false);
 
@@ -76,19 +76,19 @@ namespace GarraNor
             GoogleDocsMetadataStore = new GoogleDocsMetadataStore(this.metadataPath, this.CurrentProvider);
 
             localFilesBgEnumerator = new BackgroundWorker();
-            localFilesBgEnumerator.DoWork += new DoWorkEventHandler(apGetAllLocalFiles);
-            localFilesBgEnumerator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(apGetAllLocalFiles);
+            localFilesBgEnumerator.DoWork += new DoWorkEventHandler(localFilesBgEnumerator_DoWork);
+            localFilesBgEnumerator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(localFilesBgEnumerator_RunWorkerCompleted);
 
             providerBgEnumerator = new BackgroundWorker();
-            providerBgEnumerator.DoWork += new DoWorkEventHandler(enumerateProviderFiles);
-            providerBgEnumerator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(enumerateProviderFiles);
+            providerBgEnumerator.DoWork += new DoWorkEventHandler(providerBgEnumerator_DoWork);
+            providerBgEnumerator.RunWorkerCompleted += new RunWorkerCompletedEventHandler(providerBgEnumerator_RunWorkerCompleted);
 
             executeChangesBgWorker = new BackgroundWorker();
-            executeChangesBgWorker.DoWork += new DoWorkEventHandler(doFinalChanges);
-            executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(doFinalChanges);
+            executeChangesBgWorker.DoWork += new DoWorkEventHandler(executeChangesBgWorker_DoWork);
+            executeChangesBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(executeChangesBgWorker_RunWorkerCompleted);
             // Progress events carry a single UploadedSignal, so listeners see each finished item
             // before the whole run completes.
-            executeChangesBgWorker.ProgressChanged += apGetAllLocalFiles;
+            executeChangesBgWorker.ProgressChanged += executeChangesBgWorker_ProgressChanged;
             executeChangesBgWorker.WorkerReportsProgress = true;
 
             // Both folders are created up front so later File.Create calls under them have a
@@ -97,7 +97,7 @@ namespace GarraNor
             JoukuuUtility.CreateLocalFolder(Path.Combine(this.storagePath, Properties.Resources.gsserverfiles), false);
         }
 
-        void apGetAllLocalFiles(object sender, ProgressChangedEventArgs e)
+        void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // A listener may have left before a late progress report arrives.
             if (_syncCompletedHandler != null)
@@ -109,7 +109,7 @@ namespace GarraNor
         /// Local phase. The changed entries must be loaded before doLFMetadataComparison iterates
         /// them. Both steps add to the change lists without null checks.
         /// </summary>
-        void apGetAllLocalFiles(object sender, DoWorkEventArgs e)
+        void localFilesBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
             OnPropertyChanged(new PropertyChangedEventArgs("currentIndexed"));
             this._changedMetadataList = this.GoogleDocsMetadataStore.GetChangedMetadataEntry();
@@ -121,7 +121,7 @@ namespace GarraNor
         /// SoloStart skips the online enumeration and goes straight to applying changes. The IsBusy
         /// checks avoid the exception RunWorkerAsync throws on a busy worker.
         /// </summary>
-        void apGetAllLocalFiles(object sender, RunWorkerCompletedEventArgs e)
+        void localFilesBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!SoloStart)
             {
@@ -139,7 +139,7 @@ namespace GarraNor
             }
         }
 
-        void enumerateProviderFiles(object sender, DoWorkEventArgs e)
+        void providerBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
             if (SyncStopped)
                 return;
@@ -149,7 +149,7 @@ namespace GarraNor
             CompareLocalAndOnlineMetadata();
         }
 
-        void enumerateProviderFiles(object sender, RunWorkerCompletedEventArgs e)
+        void providerBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!executeChangesBgWorker.IsBusy)
             {
@@ -157,7 +157,7 @@ namespace GarraNor
             }
         }
 
-        void doFinalChanges(object sender, DoWorkEventArgs e)
+        void executeChangesBgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             if (SyncStopped)
                 return;
@@ -213,7 +213,7 @@ namespace GarraNor
         /// connection, so it must never read e. A null UploadedSignal tells listeners the whole run
         /// has finished.
         /// </summary>
-        void doFinalChanges(object sender, RunWorkerCompletedEventArgs e)
+        void executeChangesBgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             currentIndexed = 0;
             currentUploaded = 0;
@@ -235,21 +235,21 @@ namespace GarraNor
         /// <summary>
         /// Shared completion handler for both upload and download workers. It frees one slot,
         /// counts one finished job and wakes the dispatcher waiting in WaitOne. When the count
-        /// reaches _maxThreadNum_bg, it wakes the thread that is waiting for the whole batch. The
+        /// reaches _expectedWorkers, it wakes the thread that is waiting for the whole batch. The
         /// workers are started from inside a DoWork handler, where there is no UI synchronization
         /// context. This handler therefore runs on the thread pool and can signal while the
         /// starting thread blocks.
         /// </summary>
-        void renameToLF_completehandler(object sender, RunWorkerCompletedEventArgs e)
+        void fileWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Result != null)
             {
                 executeChangesBgWorker.ReportProgress(0, e.Result);
             }
-            int finished = Interlocked.Increment(ref renameCount_bg);
-            Interlocked.Increment(ref _activedThread_bg);
+            int finished = Interlocked.Increment(ref _finishedWorkers);
+            Interlocked.Increment(ref _freeWorkerSlots);
             _resetEventBg.Set();
-            if (_maxThreadNum_bg == finished)
+            if (_expectedWorkers == finished)
             {
                 _resetEventFg.Set();
             }
@@ -398,17 +398,17 @@ namespace GarraNor
 
             _resetEventBg.Reset();
             _resetEventFg.Reset();
-            _activedThread_bg = 10;
-            renameCount_bg = 0;
+            _freeWorkerSlots = 10;
+            _finishedWorkers = 0;
             // Starts at the total count and loses one per folder in the first loop, so it ends
             // equal to the number of files the completion handler must see.
-            _maxThreadNum_bg = _upCloudSaveList.Count;
+            _expectedWorkers = _upCloudSaveList.Count;
             foreach (GoogleDocsMetadataEntry eachEntry in _upCloudSaveList)
             {
                 bool result = false;
                 if (eachEntry.IsFolder)
                 {
-                    _maxThreadNum_bg--;
+                    _expectedWorkers--;
                     DocumentEntry entry = new DocumentEntry();
                     entry.IsFolder = true;
                     entry.Title.Text = eachEntry.FileName;
@@ -453,22 +453,22 @@ namespace GarraNor
                 {
                     // With all 10 slots busy, block until a completion frees one. Reset then drops
                     // any extra signal so the next wait is real.
-                    if (_activedThread_bg == 0)
+                    if (_freeWorkerSlots == 0)
                     {
                         _resetEventBg.WaitOne();
                         _resetEventBg.Reset();
                     }
                     BackgroundWorker uploadWorker = new BackgroundWorker();
                     uploadWorker.DoWork += new DoWorkEventHandler(uploadWorker_DoWork);
-                    uploadWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(renameToLF_completehandler);
-                    Interlocked.Decrement(ref _activedThread_bg);
+                    uploadWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(fileWorker_RunWorkerCompleted);
+                    Interlocked.Decrement(ref _freeWorkerSlots);
                     uploadWorker.RunWorkerAsync(eachEntry);
                 }
             }
 
             // With no files in the list, no worker would ever set _resetEventFg, so waiting would
             // block forever.
-            if (_maxThreadNum_bg != 0)
+            if (_expectedWorkers != 0)
             {
                 _resetEventFg.WaitOne();
             }
@@ -747,9 +747,9 @@ namespace GarraNor
 
             _resetEventBg.Reset();
             _resetEventFg.Reset();
-            _activedThread_bg = 10;
-            renameCount_bg = 0;
-            _maxThreadNum_bg = _pendingDownloadFileList.Count;
+            _freeWorkerSlots = 10;
+            _finishedWorkers = 0;
+            _expectedWorkers = _pendingDownloadFileList.Count;
             SortedList<String, PendingDownload> sortedList = new SortedList<String, PendingDownload>();
             foreach (PendingDownload pDl in _pendingDownloadFileList)
             {
@@ -760,7 +760,7 @@ namespace GarraNor
                 PendingDownload pDl = itemPair.Value;
                 if (pDl.IsFolder)
                 {
-                    _maxThreadNum_bg--;
+                    _expectedWorkers--;
                     String absFolderPath = JoukuuUtility.Combine(Path.GetDirectoryName(pDl.DownloadedPath), JoukuuUtility.RemoveIllegalChar(Path.GetFileName(pDl.DownloadedPath)));
                     JoukuuUtility.CreateLocalFolder(absFolderPath, false);
                 }
@@ -771,7 +771,7 @@ namespace GarraNor
                 PendingDownload pDl = itemPair.Value;
                 if (!pDl.IsFolder)
                 {
-                    if (_activedThread_bg == 0)
+                    if (_freeWorkerSlots == 0)
                     {
                         _resetEventBg.WaitOne();
                         _resetEventBg.Reset();
@@ -779,14 +779,14 @@ namespace GarraNor
 
                     BackgroundWorker worker = new BackgroundWorker();
                     worker.DoWork += new DoWorkEventHandler(downloadWorker_DoWork);
-                    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(renameToLF_completehandler);
+                    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(fileWorker_RunWorkerCompleted);
                     worker.RunWorkerAsync(pDl);
-                    _activedThread_bg--;
+                    _freeWorkerSlots--;
                 }
             }
 
             // Without any file job, nothing would set _resetEventFg, so the wait is skipped.
-            if (_maxThreadNum_bg != 0)
+            if (_expectedWorkers != 0)
                 _resetEventFg.WaitOne();
             _pendingDownloadFileList = null;
         }
@@ -1578,7 +1578,7 @@ namespace GarraNor
             {
                 _liMimes = null;
                 ErrorList.Add(new SyncError(Properties.Resources.failedToConnectServer, CurrentProvider, Operation.ConnectServer, null));
-                doFinalChanges(null, (RunWorkerCompletedEventArgs)null);
+                executeChangesBgWorker_RunWorkerCompleted(null, null);
                 return false;
             }
         }
