@@ -50,7 +50,6 @@ namespace GarraNor
         //fileid == fileid && parentfileid != parentfileid : oneWay -> move
         private List<BoxNetMetadataEntry> moveSList;
         private List<BoxNetMetadataEntry> moveLList;
-        private SyncCompletedHandler syncCompleted;
 
         /// <summary>
         /// storagePath is built as &lt;localPath&gt;/Metadata/&lt;provider&gt;/&lt;account&gt;
@@ -82,36 +81,7 @@ namespace GarraNor
 
             JoukuuUtility.JoukuuUtility.CreateLocalFolder(Path.Combine(storagePath, "Temp"), false);
         }
-        /// <summary>
-        /// The add and remove accessors use a compare-and-swap loop: the combined delegate is
-        /// stored only if the field still holds the value that was read. If another thread changed
-        /// the field in between, the loop retries with the newer value.
-        /// </summary>
-        public override event SyncCompletedHandler SyncCompleted
-        {
-            add
-            {
-                SyncCompletedHandler sc = syncCompleted;
-                SyncCompletedHandler sc2;
-                do
-                {
-                    sc2 = sc;
-                    SyncCompletedHandler sc3 = (SyncCompletedHandler)Delegate.Combine(sc2, value);
-                    sc = Interlocked.CompareExchange(ref syncCompleted, sc3, sc2);
-                } while (sc != sc2);
-            }
-            remove
-            {
-                SyncCompletedHandler sc = syncCompleted;
-                SyncCompletedHandler sc2;
-                do
-                {
-                    sc2 = sc;
-                    SyncCompletedHandler sc3 = (SyncCompletedHandler)Delegate.Remove(sc2, value);
-                    sc = Interlocked.CompareExchange(ref syncCompleted, sc3, sc2);
-                } while (sc != sc2);
-            }
-        }
+        public override event SyncCompletedHandler SyncCompleted;
 
         #endregion
 
@@ -239,8 +209,8 @@ namespace GarraNor
             else
             {
                 ErrorList.Add(new SyncError(Properties.Resources.failedToConnectServer, this.CurrentProvider, Operation.None, null));
-                if (syncCompleted != null)
-                    syncCompleted(this, ErrorList, NotificationList, null);
+                if (SyncCompleted != null)
+                    SyncCompleted(this, ErrorList, NotificationList, null);
                 e.Cancel = true;
             }
         }
@@ -393,16 +363,16 @@ namespace GarraNor
 
             if (enumerateServerList != null)
                 enumerateServerList.GetEnumerator().Dispose();
-            if (syncCompleted != null)
-                syncCompleted(this, this.ErrorList, this.NotificationList, null);
+            if (SyncCompleted != null)
+                SyncCompleted(this, this.ErrorList, this.NotificationList, null);
 
         }
 
         void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // A listener may have left before a late progress report arrives.
-            if (syncCompleted != null)
-                syncCompleted(this, this.ErrorList, this.NotificationList, e.UserState as UploadedSignal);
+            if (SyncCompleted != null)
+                SyncCompleted(this, this.ErrorList, this.NotificationList, e.UserState as UploadedSignal);
         }
 
 

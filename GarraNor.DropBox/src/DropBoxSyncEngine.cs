@@ -52,11 +52,6 @@ namespace GarraNor
         /// </summary>
         private ICloudStorageAccessToken currentToken;
 
-        /// <summary>
-        /// SyncCompleted event hanlder
-        /// </summary>
-        private SyncCompletedHandler syncComplete;
-
         //GLOBAL METADATA LIST
         public DropBoxMetadataStore DropBoxMetadataStore;
         private List<DropBoxMetadataEntry> localPathMetadata;
@@ -133,37 +128,7 @@ namespace GarraNor
         #endregion
 
         #region Exposed Functions
-        /// <summary>
-        /// Handlers are added and removed with a compare-and-swap loop, so subscribers on different
-        /// threads cannot lose each other's changes. If another thread changes syncComplete between
-        /// the read and the swap, the loop tries again with the new value.
-        /// </summary>
-        public override event SyncCompletedHandler SyncCompleted
-        {
-            add
-            {
-                SyncCompletedHandler handler = this.syncComplete;
-                SyncCompletedHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    SyncCompletedHandler value2 = (SyncCompletedHandler)Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<SyncCompletedHandler>(ref this.syncComplete, value2, handler2);
-                }
-                while (handler != handler2);
-            } remove
-            {
-                SyncCompletedHandler handler = this.syncComplete;
-                SyncCompletedHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    SyncCompletedHandler value2 = (SyncCompletedHandler)Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<SyncCompletedHandler>(ref this.syncComplete, value2, handler2);
-                }
-                while (handler != handler2);
-            }
-        }
+        public override event SyncCompletedHandler SyncCompleted;
 
         /// <summary>
         /// Forwards each UploadedSignal to the SyncCompleted subscribers while the sync is still
@@ -171,11 +136,11 @@ namespace GarraNor
         /// </summary>
         void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            if (syncComplete != null)
+            if (SyncCompleted != null)
             {
                 // The handler delegate is read twice here. If a subscriber is removed on another
                 // thread in between, the call can see null.
-                syncComplete(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
+                SyncCompleted(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
             }
         }
 
@@ -352,11 +317,11 @@ namespace GarraNor
                 this.providerMetadata.GetEnumerator().Dispose();
             }
 
-            if (syncComplete != null)
+            if (SyncCompleted != null)
             {
                 // A null UploadedSignal is what marks the end of the whole sync, as opposed to the
                 // progress for a single file.
-                syncComplete(this, ErrorList, NotificationList, null);
+                SyncCompleted(this, ErrorList, NotificationList, null);
             }
 
         }

@@ -46,7 +46,6 @@ namespace GarraNor
         private List<GoogleDocsMetadataEntry> _upCloudRenameList;
         private List<GoogleDocsMetadataEntry> _upCloudMoveList;
         private List<PendingDownload> _pendingDownloadFileList;
-        private SyncCompletedHandler _syncCompletedHandler;
         private List<GoogleDocsFileMime> _liMimes;
         private List<GoogleDocsFileMime> _liExportMimes;
         /// <summary>
@@ -100,8 +99,8 @@ namespace GarraNor
         void executeChangesBgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // A listener may have left before a late progress report arrives.
-            if (_syncCompletedHandler != null)
-                _syncCompletedHandler(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
+            if (SyncCompleted != null)
+                SyncCompleted(this, ErrorList, NotificationList, e.UserState as UploadedSignal);
         }
         #region Bg Worker metadata and files enumerator
 
@@ -224,8 +223,8 @@ namespace GarraNor
                 _updatedFeed.Entries.GetEnumerator().Dispose();
             if (_rebuiltList != null)
                 _rebuiltList.GetEnumerator().Dispose();
-            if (_syncCompletedHandler != null)
-                _syncCompletedHandler(this, ErrorList, NotificationList, null);
+            if (SyncCompleted != null)
+                SyncCompleted(this, ErrorList, NotificationList, null);
         }
 
         #endregion
@@ -2280,37 +2279,7 @@ namespace GarraNor
             return absolutePath;
         }
 
-        /// <summary>
-        /// Lock-free add and remove. The swap is retried until no other thread has changed the
-        /// field between the read and the CompareExchange.
-        /// </summary>
-        public override event SyncCompletedHandler SyncCompleted
-        {
-            add
-            {
-                SyncCompletedHandler handler = _syncCompletedHandler;
-                SyncCompletedHandler assumeHandler;
-                do
-                {
-                    assumeHandler = handler;
-                    SyncCompletedHandler newHandler = (SyncCompletedHandler)Delegate.Combine(assumeHandler, value);
-                    handler = Interlocked.CompareExchange<SyncCompletedHandler>(ref _syncCompletedHandler, newHandler, assumeHandler);
-                }
-                while (handler != assumeHandler);
-            }
-            remove
-            {
-                SyncCompletedHandler handler = _syncCompletedHandler;
-                SyncCompletedHandler assumeHandler;
-                do
-                {
-                    assumeHandler = handler;
-                    SyncCompletedHandler newHandler = (SyncCompletedHandler)Delegate.Remove(assumeHandler, value);
-                    handler = Interlocked.CompareExchange<SyncCompletedHandler>(ref _syncCompletedHandler, newHandler, assumeHandler);
-                }
-                while (handler != assumeHandler);
-            }
-        }
+        public override event SyncCompletedHandler SyncCompleted;
 
         #region webshare and internal sharing
         public List<SyncFolder> GetAllSyncFolders()
