@@ -88,7 +88,6 @@ namespace GarraNor
         #region BG Worker Methods
 
 
-        //1
         void localFilesBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
             OnPropertyChanged(new PropertyChangedEventArgs("CurrentIndexed"));
@@ -97,7 +96,6 @@ namespace GarraNor
             doLFMetadataComparison();
         }
 
-        //2
         void localFilesBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // With SoloStart the server enumeration is skipped and changes are applied from local
@@ -119,7 +117,6 @@ namespace GarraNor
                 }
             }
         }
-        //3
         protected override void enumerateLFDirectory()
         {
 
@@ -127,10 +124,10 @@ namespace GarraNor
             string[] allDirectories = Directory.GetDirectories(storagePath);
             foreach (string directory in allDirectories)
             {
-                string direcotryName = Path.GetFileName(directory);
+                string directoryName = Path.GetFileName(directory);
                 // Temp and backup are compared without regard to case, so "TEMP" is skipped as
                 // well.
-                if (string.Compare(direcotryName, "Temp", true) != 0 && string.Compare(direcotryName, "backup", true) != 0)
+                if (string.Compare(directoryName, "Temp", true) != 0 && string.Compare(directoryName, "backup", true) != 0)
                 {
 
                     FileInfo fileinfo = isFileUpdated(directory);
@@ -168,7 +165,6 @@ namespace GarraNor
                 }
             }
         }
-        //4
         protected override void doLFMetadataComparison()
         {
             // A deleted entry only goes to the delete list, even if it was also renamed or moved.
@@ -189,7 +185,6 @@ namespace GarraNor
                 }
             }
         }
-        //5
         void providerBgEnumerator_DoWork(object sender, DoWorkEventArgs e)
         {
             if (SyncStopped)
@@ -215,7 +210,6 @@ namespace GarraNor
             }
         }
 
-        //6
         void providerBgEnumerator_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!e.Cancelled && !executeChangesBgWorker.IsBusy)
@@ -225,7 +219,6 @@ namespace GarraNor
         }
 
 
-        //7.1
         void enumerateBNDirectory(BoxSync.Core.Primitives.Folder folder, bool shared)
         {
             OnPropertyChanged(new PropertyChangedEventArgs("CurrentIndexing"));
@@ -256,7 +249,6 @@ namespace GarraNor
             }
         }
 
-        //7.2
         void getBNMetadataEntry()
         {
 
@@ -303,7 +295,6 @@ namespace GarraNor
             deleteList = BoxNetMetadataStore.GetDeletedEntry(enumerateServerList);
         }
 
-        //8
         void executeChangesBgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             if (SyncStopped)
@@ -351,7 +342,6 @@ namespace GarraNor
             this.moveToSP();
         }
 
-        //9
         void executeChangesBgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
 
@@ -407,18 +397,18 @@ namespace GarraNor
 
                     try
                     {
-                        CreateFolderResponse respons = boxManager.CreateFolder(Path.GetFileName(entry.ClientPath), long.Parse(entry.DirId), false);
-                        if (respons.Status == CreateFolderStatus.folderCreated)
+                        CreateFolderResponse response = boxManager.CreateFolder(Path.GetFileName(entry.ClientPath), long.Parse(entry.DirId), false);
+                        if (response.Status == CreateFolderStatus.folderCreated)
                         {
                             currentUploaded++;
                             OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
 
-                            this.BoxNetMetadataStore.CommitId(entry.Id, respons.Folder.ID.ToString());
-                            this.updateIDs(entry.Id, respons.Folder.ID.ToString());
-                            this.BoxNetMetadataStore.ResetFlags(respons.Folder.ID.ToString());
-                            this.BoxNetMetadataStore.UpdateBoxNetEntry(respons.Folder.ID.ToString(), respons.Folder.Updated.Ticks);
+                            this.BoxNetMetadataStore.CommitId(entry.Id, response.Folder.ID.ToString());
+                            this.updateIDs(entry.Id, response.Folder.ID.ToString());
+                            this.BoxNetMetadataStore.ResetFlags(response.Folder.ID.ToString());
+                            this.BoxNetMetadataStore.UpdateBoxNetEntry(response.Folder.ID.ToString(), response.Folder.Updated.Ticks);
 
-                            executeChangesBgWorker.ReportProgress(0, new UploadedSignal(entry.Id, true, respons.Folder.ID.ToString()));
+                            executeChangesBgWorker.ReportProgress(0, new UploadedSignal(entry.Id, true, response.Folder.ID.ToString()));
                         }
                     }
                     catch (System.Exception ex)
@@ -437,18 +427,17 @@ namespace GarraNor
                 {
                     try
                     {
-                        UploadFileResponse respons = null;
-                        BoxNetMetadataEntry folder = this.BoxNetMetadataStore.TryGetRow(entry.Id);
+                        UploadFileResponse response = null;
+                        BoxNetMetadataEntry row = this.BoxNetMetadataStore.TryGetRow(entry.Id);
                         using (Stream fileStream = System.IO.File.OpenRead(entry.ClientPath))
                         {
-                            string dirId = (folder.DirId);
-                            respons = boxManager.AddFile(Path.GetFileName(entry.ClientPath), long.Parse(dirId), fileStream);
+                            response = boxManager.AddFile(Path.GetFileName(entry.ClientPath), long.Parse(row.DirId), fileStream);
                         }
-                        if (respons.Status == UploadFileStatus.Succeed)
+                        if (response.Status == UploadFileStatus.Succeed)
                         {
                             currentUploaded++;
                             OnPropertyChanged(new PropertyChangedEventArgs("CurrentUploaded"));
-                            KeyValuePair<BoxSync.Core.Primitives.File, UploadFileError> first = respons.UploadedFileStatus.First();
+                            KeyValuePair<BoxSync.Core.Primitives.File, UploadFileError> first = response.UploadedFileStatus.First();
                             BoxSync.Core.Primitives.File file = first.Key;
                             this.BoxNetMetadataStore.CommitId(entry.Id, file.ID.ToString());
                             this.BoxNetMetadataStore.ResetFlags(file.ID.ToString());
@@ -483,8 +472,7 @@ namespace GarraNor
             // and the row is updated only when the download succeeds.
             foreach (BoxNetMetadataEntry entry in cUpdateList)
             {
-                string guid;
-                guid = this.BoxNetMetadataStore.GetFileSyncGuid(entry.Id.ToString());
+                string guid = this.BoxNetMetadataStore.GetFileSyncGuid(entry.Id);
 
                 if (string.IsNullOrEmpty(guid) || entry.IsDir)
                 {
@@ -588,7 +576,7 @@ namespace GarraNor
             if (deleteSList == null || deleteSList.Count == 0)
                 return;
             // Deepest paths first, so children go before their folders.
-            deleteSList.Sort(comparefolder2);
+            deleteSList.Sort(compareFolderDeepestFirst);
             foreach (BoxNetMetadataEntry entry in deleteSList)
             {
                 bool isDeleted;
@@ -649,8 +637,8 @@ namespace GarraNor
                     }
                     else
                     {
-                        BoxSync.Core.Primitives.GetFileInfoResponse respones = boxManager.GetFileInfo(long.Parse(entry.Id));
-                        BoxNetMetadataStore.UpdateBoxNetEntry(entry.Id, respones.File.Updated.Value.Ticks);
+                        BoxSync.Core.Primitives.GetFileInfoResponse response = boxManager.GetFileInfo(long.Parse(entry.Id));
+                        BoxNetMetadataStore.UpdateBoxNetEntry(entry.Id, response.File.Updated.Value.Ticks);
                     }
                 }
                 else
@@ -942,7 +930,7 @@ namespace GarraNor
                 string id = Guid.NewGuid().ToString();
                 BoxNetMetadataStore.InsertBoxNetEntry(id, parentId, 0, 0, true, Path.GetFileName(folderPath), false, string.Empty, true,false,folderPath);
 
-                creatMetadataList(folderPath, id);
+                createMetadataList(folderPath, id);
             }
             else
             {
@@ -980,8 +968,8 @@ namespace GarraNor
         /// </summary>
         public override void ClearTempFolder()
         {
-            string backupPath = JoukuuUtility.JoukuuUtility.Combine(storagePath, "Temp");
-            string[] directories = Directory.GetDirectories(backupPath);
+            string tempPath = JoukuuUtility.JoukuuUtility.Combine(storagePath, "Temp");
+            string[] directories = Directory.GetDirectories(tempPath);
             foreach (string directory in directories)
             {
                 bool deleteThis = false;
@@ -1016,7 +1004,7 @@ namespace GarraNor
                         JoukuuUtility.JoukuuUtility.DeleteDirectory(directory);
                         BoxNetMetadataEntry file = BoxNetMetadataStore.TryGetRowWithGuid(folderId);
                         if (file != null)
-                            this.BoxNetMetadataStore.RemoveGuid(file.Id.ToString());
+                            this.BoxNetMetadataStore.RemoveGuid(file.Id);
                     }
                     catch (IOException ex)
                     {
@@ -1036,7 +1024,7 @@ namespace GarraNor
         /// GUID as the temporary id. Each row is marked as not on the server, so the next sync
         /// uploads it. Folders are recursed depth-first.
         /// </summary>
-        private void creatMetadataList(string parentPath, string parentId)
+        private void createMetadataList(string parentPath, string parentId)
         {
             string[] folders = Directory.GetDirectories(parentPath);
 
@@ -1045,13 +1033,11 @@ namespace GarraNor
                 if (JoukuuUtility.JoukuuUtility.IsHidden(folder))
                     continue;
 
-                var folderguid = Guid.NewGuid();
+                string folderId = Guid.NewGuid().ToString();
 
-                String strFolderGuid = folderguid.ToString();
+                this.BoxNetMetadataStore.InsertBoxNetEntry(folderId, parentId, 0, 0, true, Path.GetFileName(folder), false, string.Empty, true, false, folder);
 
-                this.BoxNetMetadataStore.InsertBoxNetEntry(strFolderGuid, parentId, 0, 0, true, Path.GetFileName(folder), false, string.Empty, true, false, folder);
-
-                creatMetadataList(folder, strFolderGuid);
+                createMetadataList(folder, folderId);
             }
 
             string[] files = Directory.GetFiles(parentPath);
@@ -1074,10 +1060,10 @@ namespace GarraNor
         /// </summary>
         private bool deleteFromServer(string id, string name, bool isFolder)
         {
-            ObjectType dBType = ObjectType.File;
+            ObjectType type = ObjectType.File;
             if (isFolder)
-                dBType = ObjectType.Folder;
-            var deleteResponse = boxManager.DeleteObject(long.Parse(id), dBType);
+                type = ObjectType.Folder;
+            var deleteResponse = boxManager.DeleteObject(long.Parse(id), type);
             if (deleteResponse == BoxSync.Core.Statuses.DeleteObjectStatus.objectDeleted)
                 return true;
 
@@ -1106,11 +1092,11 @@ namespace GarraNor
 
         private bool renameOnServer(long id, string name, bool isFolder)
         {
-            ObjectType dBType = ObjectType.File;
+            ObjectType type = ObjectType.File;
             if (isFolder)
-                dBType = ObjectType.Folder;
-            var deleteResponse = boxManager.RenameObject(id, dBType, name);
-            if (deleteResponse == BoxSync.Core.Statuses.RenameObjectStatus.objectRenamed)
+                type = ObjectType.Folder;
+            var renameResponse = boxManager.RenameObject(id, type, name);
+            if (renameResponse == BoxSync.Core.Statuses.RenameObjectStatus.objectRenamed)
                 return true;
 
             return false;
@@ -1361,8 +1347,8 @@ namespace GarraNor
                 InitializeService();
             if (shareOption == 0)
             {
-                PublicShareResponse respons = boxManager.PublicShare(long.Parse(id), type, null, body, users);
-                if (respons.Status != PublicShareStatus.publicShareSucceeded)
+                PublicShareResponse response = boxManager.PublicShare(long.Parse(id), type, null, body, users);
+                if (response.Status != PublicShareStatus.publicShareSucceeded)
                     throw new Exception(Properties.Resources.failedToShare);
             }
             else
@@ -1436,7 +1422,7 @@ namespace GarraNor
         /// The reverse of compareFolder: longer paths come first, so the deepest entries come
         /// before their parents.
         /// </summary>
-        private static int comparefolder2(BoxNetMetadataEntry x, BoxNetMetadataEntry y)
+        private static int compareFolderDeepestFirst(BoxNetMetadataEntry x, BoxNetMetadataEntry y)
         {
             if (x.ClientPath.Length == y.ClientPath.Length) return 0;
             if (x.ClientPath.Length < y.ClientPath.Length) return 1;
