@@ -75,7 +75,7 @@ namespace GarraNor
             LocalMetadataReader = LocalMetadataCommand.ExecuteReader(CommandBehavior.Default);
             while (LocalMetadataReader.Read())
             {
-                DropBoxMetadataEntry FCEntry = new DropBoxMetadataEntry(LocalMetadataReader["RelativeName"].ToString(),
+                DropBoxMetadataEntry entry = new DropBoxMetadataEntry(LocalMetadataReader["RelativeName"].ToString(),
                     LocalMetadataReader["RelativeName"].ToString(),
                     (long)LocalMetadataReader["Lmt"],
                     (long)LocalMetadataReader["Length"],
@@ -89,8 +89,8 @@ namespace GarraNor
                     LocalMetadataReader["HashRepresentation"] as string);
                 // OriRelativeName is null unless the entry has been renamed or moved.
                 // GetDeletedEntry uses it to tell a renamed entry apart from a deleted one.
-                FCEntry.OriRelativeName = LocalMetadataReader["OriRelativeName"] as string;
-                rows.Add(FCEntry);
+                entry.OriRelativeName = LocalMetadataReader["OriRelativeName"] as string;
+                rows.Add(entry);
             }
             oldMetadataList = rows;
         }
@@ -218,8 +218,8 @@ namespace GarraNor
 
         public void RenameDropBoxEntry(string oldRelativeName, string newRelativeName)
         {
-            string LocalMetadataName = null;
-            bool LocalMetadataIsDir = false;
+            string oriRelativeName = null;
+            bool isDir = false;
             SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
             LocalMetadataTableCommand.CommandText = "select OriRelativeName, IsDir from LocalMetadata where RelativeName=@oldRelativeName";
             LocalMetadataTableCommand.Parameters.Add("@oldRelativeName", oldRelativeName);
@@ -227,8 +227,8 @@ namespace GarraNor
             SqlCeDataReader LocalMetadataReader = LocalMetadataTableCommand.ExecuteReader(CommandBehavior.SingleResult);
             if (LocalMetadataReader.Read())
             {
-                LocalMetadataName = LocalMetadataReader["OriRelativeName"] as string;
-                LocalMetadataIsDir = (bool)LocalMetadataReader["IsDir"];
+                oriRelativeName = LocalMetadataReader["OriRelativeName"] as string;
+                isDir = (bool)LocalMetadataReader["IsDir"];
             }
             // Update LocalMetadataTable
             SqlCeCommand newLocalMetadataTableCommand = new SqlCeCommand();
@@ -238,13 +238,13 @@ namespace GarraNor
             newLocalMetadataTableCommand.Parameters.Add("@oldRelativeName", oldRelativeName);
             // OriRelativeName keeps the very first name across repeated renames. It is set only
             // when the row has none yet, so renaming A to B and then B to C still records A.
-            newLocalMetadataTableCommand.Parameters.Add("@oriRelativeName", LocalMetadataName != null ? LocalMetadataName.ToString() : oldRelativeName);
+            newLocalMetadataTableCommand.Parameters.Add("@oriRelativeName", oriRelativeName != null ? oriRelativeName : oldRelativeName);
             newLocalMetadataTableCommand.Parameters.Add("@isChanged", true);
             newLocalMetadataTableCommand.Parameters.Add("@isRenamed", true);
             newLocalMetadataTableCommand.Connection = localMetadataConnection;
             newLocalMetadataTableCommand.ExecuteNonQuery();
 
-            if (LocalMetadataIsDir)
+            if (isDir)
             {
                 SqlCeCommand folderTableCommand = new SqlCeCommand();
                 // The pattern "old/%" only picks up entries strictly below the folder. The folder
@@ -276,8 +276,8 @@ namespace GarraNor
 
         public void MoveDropBoxEntry(string oldRelativeName, string newRelativeName)
         {
-            string LocalMetadataName = null;
-            bool LocalMetadataIsDir = false;
+            string oriRelativeName = null;
+            bool isDir = false;
             SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
             LocalMetadataTableCommand.CommandText = "select OriRelativeName, IsDir from LocalMetadata where RelativeName=@oldRelativeName";
             LocalMetadataTableCommand.Parameters.Add("@oldRelativeName", oldRelativeName);
@@ -285,8 +285,8 @@ namespace GarraNor
             SqlCeDataReader LocalMetadataReader = LocalMetadataTableCommand.ExecuteReader(CommandBehavior.SingleResult);
             if (LocalMetadataReader.Read())
             {
-                LocalMetadataName = LocalMetadataReader["OriRelativeName"] as string;
-                LocalMetadataIsDir = (bool)LocalMetadataReader["IsDir"];
+                oriRelativeName = LocalMetadataReader["OriRelativeName"] as string;
+                isDir = (bool)LocalMetadataReader["IsDir"];
             }
             // Update LocalMetadataTable
             SqlCeCommand newLocalMetadataTableCommand = new SqlCeCommand();
@@ -295,14 +295,14 @@ namespace GarraNor
             newLocalMetadataTableCommand.Parameters.Add("@newRelativeName", newRelativeName);
             // Like a rename, a move keeps the earliest known name in OriRelativeName. The
             // difference is that a move sets IsMoved instead of IsRenamed.
-            newLocalMetadataTableCommand.Parameters.Add("@oriRelativeName", LocalMetadataName != null ? LocalMetadataName : oldRelativeName);
+            newLocalMetadataTableCommand.Parameters.Add("@oriRelativeName", oriRelativeName != null ? oriRelativeName : oldRelativeName);
             newLocalMetadataTableCommand.Parameters.Add("@oldRelativeName", oldRelativeName);
             newLocalMetadataTableCommand.Parameters.Add("@isChanged", true);
             newLocalMetadataTableCommand.Parameters.Add("@isMoved", true);
             newLocalMetadataTableCommand.Connection = localMetadataConnection;
             newLocalMetadataTableCommand.ExecuteNonQuery();
 
-            if (LocalMetadataIsDir)
+            if (isDir)
             {
                 SqlCeCommand folderTableCommand = new SqlCeCommand();
                 folderTableCommand.CommandText = "select RelativeName, OriRelativeName from LocalMetadata where RelativeName like @oldRelativeName";
@@ -314,7 +314,7 @@ namespace GarraNor
                 {
                     // For children, OriRelativeName is taken from each child row itself, so a
                     // child that was renamed earlier keeps its own first name.
-                    LocalMetadataName = folderReader["OriRelativeName"] as string;
+                    oriRelativeName = folderReader["OriRelativeName"] as string;
 
                     var newName = newRelativeName + ((string)folderReader["RelativeName"]).Substring(oldRelativeName.Length);
                     var oldName = (string)folderReader["RelativeName"];
@@ -322,7 +322,7 @@ namespace GarraNor
                     SqlCeCommand updateFolderTableCommand = new SqlCeCommand();
                     updateFolderTableCommand.CommandText = "update LocalMetadata set RelativeName=@newRelativeName, OriRelativeName=@oriRelativeName where RelativeName=@oldRelativeName";
                     updateFolderTableCommand.Parameters.Add("@newRelativeName", newName);
-                    updateFolderTableCommand.Parameters.Add("@oriRelativeName", LocalMetadataName != null ? LocalMetadataName : oldName);
+                    updateFolderTableCommand.Parameters.Add("@oriRelativeName", oriRelativeName != null ? oriRelativeName : oldName);
                     updateFolderTableCommand.Parameters.Add("@oldRelativeName", oldName);
                     updateFolderTableCommand.Connection = localMetadataConnection;
                     updateFolderTableCommand.ExecuteNonQuery();
@@ -570,10 +570,10 @@ namespace GarraNor
 
             if (LocalMetadataReader != null)
             {
-                DropBoxMetadataEntry FCEntry = null;
+                DropBoxMetadataEntry entry = null;
                 while (LocalMetadataReader.Read())
                 {
-                    FCEntry = new DropBoxMetadataEntry(LocalMetadataReader["RelativeName"].ToString(),
+                    entry = new DropBoxMetadataEntry(LocalMetadataReader["RelativeName"].ToString(),
                     LocalMetadataReader["RelativeName"].ToString(),
                     (long)LocalMetadataReader["Lmt"],
                     (long)LocalMetadataReader["Length"],
@@ -588,7 +588,7 @@ namespace GarraNor
                 }
                 // If more than one row shares the same hash, the last row read is the one
                 // returned. If no row matches, the result is null.
-                return FCEntry;
+                return entry;
             }
             else
                 return null;
@@ -780,11 +780,11 @@ namespace GarraNor
             }
             return result;
         }
-        internal string GetRelativeNameWithGuid(string value)
+        internal string GetRelativeNameWithGuid(string guid)
         {
             SqlCeCommand LocalMetadataTableCommand = new SqlCeCommand();
             LocalMetadataTableCommand.CommandText = "select RelativeName from LocalMetadata where HashRepresentation=@guid";
-            LocalMetadataTableCommand.Parameters.Add("@guid", value);
+            LocalMetadataTableCommand.Parameters.Add("@guid", guid);
             LocalMetadataTableCommand.Connection = localMetadataConnection;
             object result = LocalMetadataTableCommand.ExecuteScalar();
             if (result == null)

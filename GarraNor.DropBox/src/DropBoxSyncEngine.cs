@@ -423,7 +423,7 @@ namespace GarraNor
         /// </summary>
         public override string OpenFile(SyncFile syncFile, bool openWith)
         {
-            string folder = null;
+            string path = null;
             string syncedGuid = GetFileSyncGuid(syncFile);
             bool isSynced = false;
             bool downloadRequired = false;
@@ -431,7 +431,7 @@ namespace GarraNor
             //Determine it download location to temp or not.
             if (string.IsNullOrEmpty(syncedGuid))
             {
-                folder = System.IO.Path.Combine(this.storagePath, "Temp");
+                path = System.IO.Path.Combine(this.storagePath, "Temp");
                 downloadRequired = true;
             }
             else
@@ -440,12 +440,12 @@ namespace GarraNor
                 {
                     if (Directory.Exists(System.IO.Path.Combine(this.storagePath, syncedGuid)))
                     {
-                        folder = System.IO.Path.Combine(this.storagePath, syncedGuid);
-                        folder = GetFileInGuidFolder(folder) ?? this.storagePath;
+                        path = System.IO.Path.Combine(this.storagePath, syncedGuid);
+                        path = GetFileInGuidFolder(path) ?? this.storagePath;
                     }
                     else
                     {
-                        folder = this.storagePath;
+                        path = this.storagePath;
                         downloadRequired = true;
                     }
                     // The file counts as synced whether or not its folder still exists, so a fresh
@@ -457,12 +457,12 @@ namespace GarraNor
                     if (Directory.Exists(Path.Combine(Path.Combine(storagePath, "Temp"), syncedGuid)))
                     {
 
-                        folder = Path.Combine(Path.Combine(storagePath, "Temp"), syncedGuid);
-                        folder = GetFileInGuidFolder(folder) ?? Path.Combine(storagePath, "Temp");
+                        path = Path.Combine(Path.Combine(storagePath, "Temp"), syncedGuid);
+                        path = GetFileInGuidFolder(path) ?? Path.Combine(storagePath, "Temp");
                     }
                     else
                     {
-                        folder = Path.Combine(this.storagePath, "Untitled");
+                        path = Path.Combine(this.storagePath, "Untitled");
                         downloadRequired = true;
                     }
                 }
@@ -470,7 +470,7 @@ namespace GarraNor
 
             //check if file missing
 
-            if(!File.Exists(folder))
+            if(!File.Exists(path))
             {
                 downloadRequired = true;
             }
@@ -481,35 +481,35 @@ namespace GarraNor
                 if (isSynced)
                 {
                     syncedGuid = GuidManager.GenSyncedGuid();
-                    folder = Path.Combine(folder, syncedGuid);
+                    path = Path.Combine(path, syncedGuid);
                 }
                 else
                 {
                     syncedGuid = GuidManager.GenNonSyncedGuid();
-                    folder = Path.Combine(folder, syncedGuid);
+                    path = Path.Combine(path, syncedGuid);
                 }
-                JoukuuUtility.CreateLocalFolder(folder, false);
+                JoukuuUtility.CreateLocalFolder(path, false);
 
-                folder = Path.Combine(folder, syncFile.FileName);
+                path = Path.Combine(path, syncFile.FileName);
 
                 // Files without an extension get the type of the SyncFile, when it has one, appended,
                 // so that the shell can choose an application to open them. Example: "report" with
                 // Type "pdf" becomes "report.pdf".
-                if (!System.IO.Path.HasExtension(folder) && !string.IsNullOrEmpty(syncFile.Type))
+                if (!System.IO.Path.HasExtension(path) && !string.IsNullOrEmpty(syncFile.Type))
                 {
-                    folder = folder + "." + syncFile.Type;
+                    path = path + "." + syncFile.Type;
                 }
 
                 // The download goes into the guid folder under the cloud file name. The path built
                 // above is assumed to match that name when it is opened and tracked.
-                storage.DownloadFile(((DropBoxSyncFile)syncFile).FilePath, Path.GetDirectoryName(folder));
+                storage.DownloadFile(((DropBoxSyncFile)syncFile).FilePath, Path.GetDirectoryName(path));
                 this.DropBoxMetadataStore.SetGuid(syncedGuid, ((DropBoxSyncFile)syncFile).FilePath);
-                ClientFileMetadataManager.SetMetadata(folder, syncedGuid);
+                ClientFileMetadataManager.SetMetadata(path, syncedGuid);
             }
 
 
 
-            if (File.Exists(folder))
+            if (File.Exists(path))
             {
                 if (openWith)
                 {
@@ -520,26 +520,25 @@ namespace GarraNor
                     openWithTarget.CreateNoWindow = true;
                     openWithTarget.UseShellExecute = true;
                     openWithTarget.WindowStyle = ProcessWindowStyle.Normal;
-                    openWithTarget.Arguments = "shell32.dll,OpenAs_RunDLL " + folder;
+                    openWithTarget.Arguments = "shell32.dll,OpenAs_RunDLL " + path;
                     Process.Start(openWithTarget);
 
                 }
                 else
                 {
-                    Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
                 }
             }
-            return folder;
+            return path;
         }
         /// <summary>
         /// Only the store is changed here. The server rename happens in renameToSP, the next time a
-        /// sync runs. The result is named oldRelativeName but holds the new path: the same
-        /// directory with newName in it.
+        /// sync runs. The new path is the same directory with newName in it.
         /// </summary>
         public override void ClientRenameFileAndFolder(string oriRelativeName, string newName)
         {
-            string oldRelativeName = Path.Combine(Path.GetDirectoryName(oriRelativeName), newName).Replace('\\', '/');
-            this.DropBoxMetadataStore.RenameDropBoxEntry(oriRelativeName, oldRelativeName);
+            string newRelativeName = Path.Combine(Path.GetDirectoryName(oriRelativeName), newName).Replace('\\', '/');
+            this.DropBoxMetadataStore.RenameDropBoxEntry(oriRelativeName, newRelativeName);
         }
         public override SyncFolder GetSyncFolder(string relativeName)
         {
@@ -563,12 +562,12 @@ namespace GarraNor
         {
             if (obj is DropBoxSyncFolder)
             {
-                DropBoxSyncFolder dbsf = obj as DropBoxSyncFolder;
-                this.DropBoxMetadataStore.MarkDeleteDropBoxEntry(dbsf.FolderPath);
+                DropBoxSyncFolder syncFolder = obj as DropBoxSyncFolder;
+                this.DropBoxMetadataStore.MarkDeleteDropBoxEntry(syncFolder.FolderPath);
                 //Get all children.
                 List<SyncFile> syncFiles;
                 List<SyncFolder> syncFolders;
-                this.DropBoxMetadataStore.GetChildrenOf(dbsf.FolderPath, out syncFiles, out syncFolders);
+                this.DropBoxMetadataStore.GetChildrenOf(syncFolder.FolderPath, out syncFiles, out syncFolders);
 
                 foreach (DropBoxSyncFile dbsFile in syncFiles)
                 {
@@ -599,17 +598,17 @@ namespace GarraNor
             DropBoxSyncFile dbsFile = syncFile as DropBoxSyncFile;
             // The guid is read before RemoveGuid clears it, because it names the folder that has
             // to be deleted.
-            string temp = DropBoxMetadataStore.GetFileSyncGuid(dbsFile.FilePath);
-            if (string.IsNullOrEmpty(temp))
+            string guid = DropBoxMetadataStore.GetFileSyncGuid(dbsFile.FilePath);
+            if (string.IsNullOrEmpty(guid))
                 return;
             DropBoxMetadataStore.RemoveGuid(dbsFile.FilePath);
-            string strFolder = Path.Combine(storagePath, temp);
+            string folder = Path.Combine(storagePath, guid);
 
-            if (Directory.Exists(strFolder))
+            if (Directory.Exists(folder))
             {
                 try
                 {
-                    JoukuuUtility.DeleteDirectory(strFolder);
+                    JoukuuUtility.DeleteDirectory(folder);
                 }
                 catch (Exception)
                 {
@@ -737,9 +736,9 @@ namespace GarraNor
                         // The directory is deleted first. If that throws an IOException, the guid
                         // is left in place, so the store keeps pointing at the folder that is
                         // still there.
-                        DropBoxMetadataEntry dMet = this.DropBoxMetadataStore.TryGetRowWithGuid(syncGuid);
-                        if (dMet != null)
-                            this.DropBoxMetadataStore.RemoveGuid(dMet.RelativeName);
+                        DropBoxMetadataEntry row = this.DropBoxMetadataStore.TryGetRowWithGuid(syncGuid);
+                        if (row != null)
+                            this.DropBoxMetadataStore.RemoveGuid(row.RelativeName);
 
                     }
                     catch (IOException)
@@ -1022,11 +1021,11 @@ namespace GarraNor
             // The run starts from the store as it is now, with the rows and GUIDs set since the last run.
             this.DropBoxMetadataStore.LoadOldMetadataList();
             this.localFilesToUpdate = new List<DropBoxMetadataEntry>();
-            string[] terTemp = Directory.GetDirectories(storagePath);
+            string[] directories = Directory.GetDirectories(storagePath);
             FileInfo tempFileInfo;
             string tempRelativeName;
             DropBoxMetadataEntry entryTracked;
-            foreach (string d in terTemp)
+            foreach (string d in directories)
             {
                 if (string.Compare(Path.GetFileName(d), "Temp", true) != 0
                     && string.Compare(Path.GetFileName(d), "Untitled", true) != 0)
@@ -1046,8 +1045,8 @@ namespace GarraNor
                     }
                 }
             }
-            string[] termTemp = Directory.GetDirectories(Path.Combine(storagePath, @"Temp"));
-            foreach (string d in termTemp)
+            string[] tempDirectories = Directory.GetDirectories(Path.Combine(storagePath, @"Temp"));
+            foreach (string d in tempDirectories)
             {
 
                 tempFileInfo = base.isFileUpdated(d);
@@ -1198,7 +1197,7 @@ namespace GarraNor
         /// unchanged, and its subtree is skipped. A changed folder is added as an insert or update
         /// that carries the new hash, and its children are compared one by one.
         /// </summary>
-        private void preventEnumerateCloudDirectory(ICloudDirectoryEntry folder, bool isSharedFolder)
+        private void enumerateChangedCloudDirectory(ICloudDirectoryEntry folder, bool isSharedFolder)
         {
             string parentHash = null;
             string hashChange = null;
@@ -1241,7 +1240,7 @@ namespace GarraNor
                         newIsShared = true;
                     }
 
-                    this.preventEnumerateCloudDirectory(file as ICloudDirectoryEntry, newIsShared);
+                    this.enumerateChangedCloudDirectory(file as ICloudDirectoryEntry, newIsShared);
                 }
                 else
                 {
@@ -1723,18 +1722,18 @@ namespace GarraNor
 
         protected override void SetProxySetting(WebProxy webProxy)
         {
-            string str = webProxy.Address.Host + ":" + webProxy.Address.Port;
-            string[] temp = str.Split(new char[]{':'});
+            string hostAndPort = webProxy.Address.Host + ":" + webProxy.Address.Port;
+            string[] parts = hostAndPort.Split(new char[]{':'});
 
-            if(temp.Length<2)
+            if(parts.Length<2)
             {
                 throw new Exception(Properties.Resources.failedToDetectProxySetupFromRegistry);
             }
 
             int port = 0;
-            if(int.TryParse(temp[1],out port))
+            if(int.TryParse(parts[1],out port))
             {
-                WebRequestManager.Instance.SetProxySettings(temp[0], port, webProxy.Credentials);
+                WebRequestManager.Instance.SetProxySettings(parts[0], port, webProxy.Credentials);
             }
         }
         #endregion
@@ -1748,16 +1747,16 @@ namespace GarraNor
         private int createNecessaryFolder()
         {
             int count = 0;
-            string tempDownEntry = null;
+            string folderPath = null;
             foreach (DropBoxMetadataEntry metaEntry in this.spFilesToInsert)
             {
                 if (metaEntry.IsFolder)
                 {
-                    tempDownEntry = JoukuuUtility.Combine(storagePath, metaEntry.RelativeName);
-                    if (!Directory.Exists(tempDownEntry))
+                    folderPath = JoukuuUtility.Combine(storagePath, metaEntry.RelativeName);
+                    if (!Directory.Exists(folderPath))
                     {
-                        Directory.CreateDirectory(tempDownEntry);
-                        NotificationList.Add(new Notification(metaEntry.RelativeName, this.CurrentProvider, Directory.GetLastWriteTime(tempDownEntry), NotificationStatus.Update));
+                        Directory.CreateDirectory(folderPath);
+                        NotificationList.Add(new Notification(metaEntry.RelativeName, this.CurrentProvider, Directory.GetLastWriteTime(folderPath), NotificationStatus.Update));
                     }
                     count++;
                 }
@@ -1772,24 +1771,24 @@ namespace GarraNor
         private void ClientInsertFolderRecursion(string folder, string pathInFolder)
         {
             string[] directories = Directory.GetDirectories(folder);
-            foreach (string strIterator in directories)
+            foreach (string directory in directories)
             {
-                if (!JoukuuUtility.IsHidden(strIterator))
+                if (!JoukuuUtility.IsHidden(directory))
                 {
-                    string relativeName = Path.Combine(pathInFolder, Path.GetFileName(strIterator)).Replace('\\', '/');
-                    this.DropBoxMetadataStore.InsertDropBoxEntry(relativeName, DateTime.Now.Ticks, 0, true, false, string.Empty, true, false, strIterator);
-                    ClientInsertFolderRecursion(strIterator, relativeName);
+                    string relativeName = Path.Combine(pathInFolder, Path.GetFileName(directory)).Replace('\\', '/');
+                    this.DropBoxMetadataStore.InsertDropBoxEntry(relativeName, DateTime.Now.Ticks, 0, true, false, string.Empty, true, false, directory);
+                    ClientInsertFolderRecursion(directory, relativeName);
                 }
             }
 
             string[] files = Directory.GetFiles(folder);
-            foreach (string strIterator in files)
+            foreach (string file in files)
             {
 
-                if (!JoukuuUtility.IsHidden(strIterator))
+                if (!JoukuuUtility.IsHidden(file))
                 {
-                    string relativeName = Path.Combine(pathInFolder, Path.GetFileName(strIterator)).Replace('\\', '/');
-                    this.DropBoxMetadataStore.InsertDropBoxEntry(relativeName, DateTime.Now.Ticks, 0, false, false, string.Empty, true, false, strIterator);
+                    string relativeName = Path.Combine(pathInFolder, Path.GetFileName(file)).Replace('\\', '/');
+                    this.DropBoxMetadataStore.InsertDropBoxEntry(relativeName, DateTime.Now.Ticks, 0, false, false, string.Empty, true, false, file);
                 }
             }
         }
