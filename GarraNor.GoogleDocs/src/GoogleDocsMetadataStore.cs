@@ -130,12 +130,12 @@ namespace GarraNor
             }
             if (dr != null)
             {
-                GoogleDocsMetadataEntry rows = null;
+                GoogleDocsMetadataEntry row = null;
                 while (dr.Read())
                 {
-                    rows = new GoogleDocsMetadataEntry((string)dr["ResourceId"], (string)dr["ParentId"], (long)dr["LastModifiedTime"], (string)dr["FileName"], (long)dr["Length"], (bool)dr["IsFolder"], (bool)dr["IsShared"], (bool)dr["IsChanged"], (bool)dr["OnServer"], dr["ClientPath"] as string, (bool)dr["IsMoved"], (bool)dr["IsRenamed"]);
+                    row = new GoogleDocsMetadataEntry((string)dr["ResourceId"], (string)dr["ParentId"], (long)dr["LastModifiedTime"], (string)dr["FileName"], (long)dr["Length"], (bool)dr["IsFolder"], (bool)dr["IsShared"], (bool)dr["IsChanged"], (bool)dr["OnServer"], dr["ClientPath"] as string, (bool)dr["IsMoved"], (bool)dr["IsRenamed"]);
                 }
-                return rows;
+                return row;
             }
             else
             {
@@ -204,12 +204,12 @@ namespace GarraNor
             }
             if (dr != null)
             {
-                GoogleDocsMetadataEntry rows = null;
+                GoogleDocsMetadataEntry row = null;
                 while (dr.Read())
                 {
-                    rows = new GoogleDocsMetadataEntry((string)dr["ResourceId"], (string)dr["ParentId"], (long)dr["LastModifiedTime"], (string)dr["FileName"], (long)dr["Length"], (string)dr["Type"], (bool)dr["IsShared"]);
+                    row = new GoogleDocsMetadataEntry((string)dr["ResourceId"], (string)dr["ParentId"], (long)dr["LastModifiedTime"], (string)dr["FileName"], (long)dr["Length"], (string)dr["Type"], (bool)dr["IsShared"]);
                 }
-                return rows;
+                return row;
             }
             else
             {
@@ -399,8 +399,8 @@ namespace GarraNor
                 SqlCeDataReader dr = cmd.ExecuteReader();
                 while (dr.Read())
                 {
-                    GoogleDocsSyncFile temp = new GoogleDocsSyncFile(dr["ResourceId"].ToString(), dr["ParentId"].ToString(), (long)dr["LastModifiedTime"], dr["FileName"].ToString(), rootProvider, dr["Type"].ToString(), (long)dr["Length"], (bool)dr["IsShared"], ParseCategories((string)dr["Category"]), (bool)dr["CategoryChanged"], dr["ClientPath"] as string);
-                    fileList.Add(temp);
+                    GoogleDocsSyncFile file = new GoogleDocsSyncFile(dr["ResourceId"].ToString(), dr["ParentId"].ToString(), (long)dr["LastModifiedTime"], dr["FileName"].ToString(), rootProvider, dr["Type"].ToString(), (long)dr["Length"], (bool)dr["IsShared"], ParseCategories((string)dr["Category"]), (bool)dr["CategoryChanged"], dr["ClientPath"] as string);
+                    fileList.Add(file);
                 }
             }
             catch (Exception e)
@@ -606,7 +606,7 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// Writing NULL here means TryGetRowWithGuid and GetParenId no longer find this row.
+        /// Writing NULL here means TryGetRowWithGuid and GetParentId no longer find this row.
         /// </summary>
         public override void RemoveGuid(string resourceId)
         {
@@ -630,7 +630,7 @@ namespace GarraNor
         /// <summary>
         /// No matching row gives null, and a NULL ParentId gives an empty string.
         /// </summary>
-        internal string GetParenId(string clientPath)
+        internal string GetParentId(string clientPath)
         {
             SqlCeCommand cmd = new SqlCeCommand();
             cmd.CommandText = "SELECT ParentId FROM GoogleDocsMetadata WHERE ClientPath=@GUID";
@@ -659,10 +659,10 @@ namespace GarraNor
                 {
                     if (!(bool)dr["IsFolder"])
                     {
-                        GoogleDocsSyncFile temp = new GoogleDocsSyncFile(dr["ResourceId"].ToString(), dr["ParentId"].ToString(),
+                        GoogleDocsSyncFile file = new GoogleDocsSyncFile(dr["ResourceId"].ToString(), dr["ParentId"].ToString(),
                             (long)dr["LastModifiedTime"], dr["FileName"].ToString(), rootProvider, dr["Type"].ToString(),
                             (long)dr["Length"], (bool)dr["IsShared"], ParseCategories((string)dr["Category"]), (bool)dr["CategoryChanged"], dr["ClientPath"] as string);
-                        children.Add(temp);
+                        children.Add(file);
                     }
                     else
                     {
@@ -743,11 +743,11 @@ namespace GarraNor
                 // 3, joined with ','.
                 string[] newCategoryIds = new string[categoryIds.Length - 1];
                 int index = newCategoryIds.Length - 1;
-                foreach (string Id in categoryIds)
+                foreach (string id in categoryIds)
                 {
-                    if (Id != categoryId.ToString())
+                    if (id != categoryId.ToString())
                     {
-                        newCategoryIds[index] = Id;
+                        newCategoryIds[index] = id;
                         index--;
                     }
                 }
@@ -790,7 +790,7 @@ namespace GarraNor
         /// This follows ParentId links upward through the given folder list until it reaches
         /// rootId. An id with no folder in the list, or an empty id, ends the walk with false.
         /// </summary>
-        private bool dfs(string searchId, string rootId, List<SyncFolder> allFolder)
+        private bool isSameOrBelow(string searchId, string rootId, List<SyncFolder> allFolder)
         {
             if (searchId == string.Empty) return false;
             if (searchId == rootId) return true;
@@ -801,7 +801,7 @@ namespace GarraNor
                     GoogleDocsSyncFolder folder = sf as GoogleDocsSyncFolder;
                     if (searchId == folder.ResourceId)
                     {
-                        return dfs(folder.ParentId, rootId, allFolder);
+                        return isSameOrBelow(folder.ParentId, rootId, allFolder);
                     }
                 }
             }
@@ -954,30 +954,30 @@ namespace GarraNor
             {
                 if ((bool)dr["IsFolder"])
                 {
-                    List<string> lstCategory = ParseCategories((string)dr["Category"]);
+                    List<string> categories = ParseCategories((string)dr["Category"]);
                     // Filtering compares the category id as a string against the parsed list. A
                     // null category keeps every row.
                     if(category != null)
                     {
-                        if(!lstCategory.Contains(category.Id.ToString()))
+                        if(!categories.Contains(category.Id.ToString()))
                         {
                             continue;
                         }
                     }
                     folders.Add(new GoogleDocsSyncFolder((string)dr["ResourceId"], (string)dr["ParentId"],
-                        (string)dr["FileName"], rootProvider, (long)dr["LastModifiedTime"], (bool)dr["IsShared"], lstCategory));
+                        (string)dr["FileName"], rootProvider, (long)dr["LastModifiedTime"], (bool)dr["IsShared"], categories));
                 }
                 else
                 {
                     string type = (string)dr["Type"];
-                    List<string> lstCategory = ParseCategories((string)dr["Category"]);
+                    List<string> categories = ParseCategories((string)dr["Category"]);
                     // GetExtTypeAndCategory may change both the type and the category list. The
                     // category filter below therefore sees the adjusted list, not only the stored
                     // one.
-                    GetExtTypeAndCategory((string)dr["FileName"],ref type,ref lstCategory);
+                    GetExtTypeAndCategory((string)dr["FileName"],ref type,ref categories);
                     if (category != null)
                     {
-                        if (!lstCategory.Contains(category.Id.ToString()))
+                        if (!categories.Contains(category.Id.ToString()))
                         {
                             continue;
                         }
@@ -991,7 +991,7 @@ namespace GarraNor
                         type,
                         (long)dr["Length"],
                         (bool)dr["IsShared"],
-                        lstCategory,
+                        categories,
                         (bool)dr["CategoryChanged"],
                         dr["ClientPath"] as string
                         ));

@@ -604,13 +604,13 @@ namespace GarraNor
                             // The entry is read back after the upload so the store records the
                             // server's new Lmt, title, parent and share state. Without this, the
                             // next comparison would treat the file's own upload as a cloud change.
-                            DocumentEntry entry2 = _request.Retrieve<Google.Documents.Document>(new Uri(DocumentsListQuery.documentsAclUri + "/" + entry.ResourceId)).DocumentEntry;
+                            DocumentEntry updatedEntry = _request.Retrieve<Google.Documents.Document>(new Uri(DocumentsListQuery.documentsAclUri + "/" + entry.ResourceId)).DocumentEntry;
 
                             bool isSharedValue;
-                            this.RetrieveShareStatus(entry2, out isSharedValue);
+                            this.RetrieveShareStatus(updatedEntry, out isSharedValue);
 
                             this.GoogleDocsMetadataStore.UpdateGoogleDocEntry(entry.ResourceId,
-                             this.DetectGoogleDocsParent(entry2), entry2.Updated.Ticks, entry2.Title.Text, isSharedValue, false);
+                             this.DetectGoogleDocsParent(updatedEntry), updatedEntry.Updated.Ticks, updatedEntry.Title.Text, isSharedValue, false);
 
                             ClientFileMetadataManager.UpdateMetadata(this.GoogleDocsMetadataStore.GetFileSyncGuid(entry.ResourceId), entry.ClientPath);
                         }
@@ -681,8 +681,8 @@ namespace GarraNor
                     // The read-only case is recognised only by exact message text.
                     if (ex.Message == Properties.Resources.cannotUpdateReadOnly)
                     {
-                        var upentry = _request.Retrieve<Google.Documents.Document>(new Uri(DocumentsListQuery.documentsBaseUri + "/" + entry.ResourceId));
-                        this.GoogleDocsMetadataStore.RenameGoogleDocEntry(entry.ResourceId, upentry.Title, false, false);
+                        var serverEntry = _request.Retrieve<Google.Documents.Document>(new Uri(DocumentsListQuery.documentsBaseUri + "/" + entry.ResourceId));
+                        this.GoogleDocsMetadataStore.RenameGoogleDocEntry(entry.ResourceId, serverEntry.Title, false, false);
                         this.GoogleDocsMetadataStore.ResetFlags(entry.ResourceId);
                     }
                     ErrorList.Add(new SyncError(Properties.Resources.failedToRename, this.CurrentProvider, Operation.RemoteRename, entry.FileName));
@@ -750,25 +750,25 @@ namespace GarraNor
             _finishedWorkers = 0;
             _expectedWorkers = _pendingDownloadFileList.Count;
             SortedList<String, PendingDownload> sortedList = new SortedList<String, PendingDownload>();
-            foreach (PendingDownload pDl in _pendingDownloadFileList)
+            foreach (PendingDownload download in _pendingDownloadFileList)
             {
-                sortedList.Add(pDl.DownloadedPath, pDl);
+                sortedList.Add(download.DownloadedPath, download);
             }
             foreach (KeyValuePair<String, PendingDownload> itemPair in sortedList)
             {
-                PendingDownload pDl = itemPair.Value;
-                if (pDl.IsFolder)
+                PendingDownload download = itemPair.Value;
+                if (download.IsFolder)
                 {
                     _expectedWorkers--;
-                    String absFolderPath = JoukuuUtility.Combine(Path.GetDirectoryName(pDl.DownloadedPath), JoukuuUtility.RemoveIllegalChar(Path.GetFileName(pDl.DownloadedPath)));
+                    String absFolderPath = JoukuuUtility.Combine(Path.GetDirectoryName(download.DownloadedPath), JoukuuUtility.RemoveIllegalChar(Path.GetFileName(download.DownloadedPath)));
                     JoukuuUtility.CreateLocalFolder(absFolderPath, false);
                 }
             }
 
             foreach (KeyValuePair<String, PendingDownload> itemPair in sortedList)
             {
-                PendingDownload pDl = itemPair.Value;
-                if (!pDl.IsFolder)
+                PendingDownload download = itemPair.Value;
+                if (!download.IsFolder)
                 {
                     if (_freeWorkerSlots == 0)
                     {
@@ -779,7 +779,7 @@ namespace GarraNor
                     BackgroundWorker worker = new BackgroundWorker();
                     worker.DoWork += new DoWorkEventHandler(downloadWorker_DoWork);
                     worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(fileWorker_RunWorkerCompleted);
-                    worker.RunWorkerAsync(pDl);
+                    worker.RunWorkerAsync(download);
                     _freeWorkerSlots--;
                 }
             }
@@ -796,7 +796,7 @@ namespace GarraNor
 
         void downloadWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            PendingDownload pDl = e.Argument as PendingDownload;
+            PendingDownload download = e.Argument as PendingDownload;
 
             try
             {
@@ -804,19 +804,19 @@ namespace GarraNor
                 {
                     InitializeService();
                 }
-                Document entry = _request.Retrieve<Document>(new Uri(DocumentsListQuery.documentsBaseUri + "/" + pDl.SourceKey));
-                string desFilePath = pDl.DownloadedPath;
+                Document entry = _request.Retrieve<Document>(new Uri(DocumentsListQuery.documentsBaseUri + "/" + download.SourceKey));
+                string desFilePath = download.DownloadedPath;
                 if (!Path.HasExtension(desFilePath))
                 {
                     desFilePath = desFilePath + "." + CategoryType(entry);
                 }
 
-                DownloadFile(pDl.SourceKey, desFilePath);
+                DownloadFile(download.SourceKey, desFilePath);
 
             }
             catch (Exception)
             {
-                ErrorList.Add(new SyncError(Properties.Resources.failedToMove, CurrentProvider, Operation.Download, pDl.DownloadedPath.Substring(this.storagePath.Length).Replace('\\', '/')));
+                ErrorList.Add(new SyncError(Properties.Resources.failedToMove, CurrentProvider, Operation.Download, download.DownloadedPath.Substring(this.storagePath.Length).Replace('\\', '/')));
             }
         }
 
@@ -879,8 +879,7 @@ namespace GarraNor
 
         protected override long GetStorageSize()
         {
-            long size = this.GoogleDocsMetadataStore.GetTotalStorageSize();
-            return size;
+            return this.GoogleDocsMetadataStore.GetTotalStorageSize();
         }
 
         /// <summary>
@@ -912,73 +911,73 @@ namespace GarraNor
         /// </summary>
         public override String OpenFile(SyncFile syncFile, bool openWith)
         {
-            String uploadTempPath = null;
+            String path = null;
             string syncGuid = this.GetFileSyncGuid(syncFile);
-            bool specificFolder = false;
-            bool needGenFile = false;
+            bool isSynced = false;
+            bool needToDownload = false;
 
             if (String.IsNullOrEmpty(syncGuid))
             {
-                uploadTempPath = Path.Combine(this.storagePath, Properties.Resources.gsserverdoc);
-                needGenFile = true;
+                path = Path.Combine(this.storagePath, Properties.Resources.gsserverdoc);
+                needToDownload = true;
             }
             else if (GuidManager.IsSyncGuid(syncGuid))
             {
                 if (Directory.Exists(Path.Combine(this.storagePath, syncGuid)))
                 {
-                    uploadTempPath = Path.Combine(this.storagePath, syncGuid);
-                    uploadTempPath = GetFileInGuid(uploadTempPath) ?? this.storagePath;
+                    path = Path.Combine(this.storagePath, syncGuid);
+                    path = GetFileInGuid(path) ?? this.storagePath;
                 }
                 else
                 {
-                    uploadTempPath = this.storagePath;
-                    needGenFile = true;
+                    path = this.storagePath;
+                    needToDownload = true;
                 }
-                specificFolder = true;
+                isSynced = true;
             }
             else if (Directory.Exists(Path.Combine(Path.Combine(this.storagePath, Properties.Resources.gsserverdoc), syncGuid)))
             {
-                uploadTempPath = Path.Combine(Path.Combine(this.storagePath, Properties.Resources.gsserverdoc), syncGuid);
-                uploadTempPath = GetFileInGuid(uploadTempPath) ?? Path.Combine(this.storagePath, Properties.Resources.gsserverdoc);
+                path = Path.Combine(Path.Combine(this.storagePath, Properties.Resources.gsserverdoc), syncGuid);
+                path = GetFileInGuid(path) ?? Path.Combine(this.storagePath, Properties.Resources.gsserverdoc);
             }
             else
             {
-                uploadTempPath = Path.Combine(this.storagePath, Properties.Resources.gsuploadtemp);
-                needGenFile = true;
+                path = Path.Combine(this.storagePath, Properties.Resources.gsuploadtemp);
+                needToDownload = true;
             }
 
             // A path that is not an existing file, including a directory path, forces a fresh
             // download.
-            if (!File.Exists(uploadTempPath))
+            if (!File.Exists(path))
             {
-                needGenFile = true;
+                needToDownload = true;
             }
 
-            if (needGenFile)
+            if (needToDownload)
             {
-                if (specificFolder)
+                if (isSynced)
                 {
                     syncGuid = GuidManager.GenSyncedGuid();
-                    uploadTempPath = Path.Combine(uploadTempPath, syncGuid);
+                    path = Path.Combine(path, syncGuid);
                 }
                 else
                 {
                     syncGuid = GuidManager.GenNonSyncedGuid();
-                    uploadTempPath = Path.Combine(uploadTempPath, syncGuid);
+                    path = Path.Combine(path, syncGuid);
                 }
 
-                JoukuuUtility.CreateLocalFolder(uploadTempPath, false);
+                JoukuuUtility.CreateLocalFolder(path, false);
 
-                uploadTempPath = Path.Combine(uploadTempPath, LocalFileName(syncFile.FileName));
+                path = Path.Combine(path, LocalFileName(syncFile.FileName));
 
-                if (!Path.HasExtension(uploadTempPath))
+                if (!Path.HasExtension(path))
                 {
-                    uploadTempPath = uploadTempPath + "." + syncFile.Type;
+                    path = path + "." + syncFile.Type;
                 }
 
                 using (Stream serverStream = GetServerStream((syncFile as GoogleDocsSyncFile).ResourceId))
                 {
-                    using (Stream localStream = File.Create(uploadTempPath))
+                    using (Stream localStream = File.Create(path))
                     {
                         byte[] buffer = new byte[8192];
                         int amountRead;
@@ -989,10 +988,10 @@ namespace GarraNor
 
                 //We have to maintain a metadata file.
                 this.GoogleDocsMetadataStore.SetGuid(syncGuid, (syncFile as GoogleDocsSyncFile).ResourceId);
-                ClientFileMetadataManager.SetMetadata(uploadTempPath, syncGuid);
+                ClientFileMetadataManager.SetMetadata(path, syncGuid);
             }
 
-            if (File.Exists(uploadTempPath))
+            if (File.Exists(path))
             {
                 if (openWith)
                 {
@@ -1002,17 +1001,17 @@ namespace GarraNor
                     startInfo.CreateNoWindow = true;
                     startInfo.UseShellExecute = true;
                     startInfo.WindowStyle = ProcessWindowStyle.Normal;
-                    startInfo.Arguments = "shell32.dll,OpenAs_RunDLL " + uploadTempPath;
+                    startInfo.Arguments = "shell32.dll,OpenAs_RunDLL " + path;
                     Process.Start(startInfo);
                 }
                 else
                 {
-                    Process.Start(new ProcessStartInfo(uploadTempPath) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
                 }
             }
 
             // The path is returned even when no file could be opened there.
-            return uploadTempPath;
+            return path;
         }
 
         /// <summary>
@@ -1100,15 +1099,15 @@ namespace GarraNor
         {
             string tempFolder = JoukuuUtility.Combine(this.storagePath, Properties.Resources.gsserverdoc);
             string[] tempFolderList = Directory.GetDirectories(tempFolder);
-            foreach (string eachFoldrPath in tempFolderList)
+            foreach (string eachFolderPath in tempFolderList)
             {
                 bool needDeleteFolder = false;
                 long currentLMT = 0;
                 long currentTimeStamp = 0;
                 long fileLength = 0;
-                string tempGuid = Path.GetFileName(eachFoldrPath);
-                string[] tempFiles = Directory.GetFiles(eachFoldrPath);
-                if (!File.Exists(Path.Combine(eachFoldrPath, tempGuid) + ".metadata"))
+                string tempGuid = Path.GetFileName(eachFolderPath);
+                string[] tempFiles = Directory.GetFiles(eachFolderPath);
+                if (!File.Exists(Path.Combine(eachFolderPath, tempGuid) + ".metadata"))
                 {
                     needDeleteFolder = true;
                 }
@@ -1120,7 +1119,7 @@ namespace GarraNor
                         currentLMT = fileInfo.LastWriteTime.Ticks;
                         fileLength = fileInfo.Length;
                     }
-                    if (JoukuuUtility.IsHidden(eachfile) && Path.GetFileName(eachfile) == Path.GetFileName(eachFoldrPath) + ".metadata")
+                    if (JoukuuUtility.IsHidden(eachfile) && Path.GetFileName(eachfile) == Path.GetFileName(eachFolderPath) + ".metadata")
                     {
                         ClientFileMetadataManager.GetMetadata(eachfile, out fileLength, out currentTimeStamp);
                     }
@@ -1135,9 +1134,9 @@ namespace GarraNor
                 {
                     try
                     {
-                        JoukuuUtility.DeleteDirectory(eachFoldrPath);
-                        GoogleDocsMetadataEntry floder = this.GoogleDocsMetadataStore.TryGetRowWithGuid(Path.GetFileName(tempGuid));
-                        this.GoogleDocsMetadataStore.RemoveGuid(floder.ResourceId);
+                        JoukuuUtility.DeleteDirectory(eachFolderPath);
+                        GoogleDocsMetadataEntry row = this.GoogleDocsMetadataStore.TryGetRowWithGuid(Path.GetFileName(tempGuid));
+                        this.GoogleDocsMetadataStore.RemoveGuid(row.ResourceId);
                     }
                     catch (Exception)
                     {
@@ -1247,11 +1246,11 @@ namespace GarraNor
 
                 if (retrievedUri != null)
                 {
-                    HttpWebResponse response2 = ru.UploadStream(Properties.Resources.gsput, retrievedUri, clAuth, dataStream, createRequest.ContentType, null) as HttpWebResponse;
+                    HttpWebResponse uploadResponse = ru.UploadStream(Properties.Resources.gsput, retrievedUri, clAuth, dataStream, createRequest.ContentType, null) as HttpWebResponse;
 
                     try
                     {
-                        string slugLocation = response2.ResponseUri.AbsolutePath;
+                        string slugLocation = uploadResponse.ResponseUri.AbsolutePath;
                         string resourceId = null;
                         if (slugLocation.Contains(Properties.Resources.did))
                             resourceId = slugLocation.Substring(slugLocation.IndexOf(Properties.Resources.did) + 9);
@@ -1264,7 +1263,7 @@ namespace GarraNor
                     }
                     finally
                     {
-                        response2.Close();
+                        uploadResponse.Close();
                     }
                 }
 
@@ -1295,8 +1294,7 @@ namespace GarraNor
 
         public override string GetFileSyncGuid(SyncFile syncFile)
         {
-            string uniqueCode = this.GoogleDocsMetadataStore.GetFileSyncGuid((syncFile as GoogleDocsSyncFile).ResourceId);
-            return uniqueCode;
+            return this.GoogleDocsMetadataStore.GetFileSyncGuid((syncFile as GoogleDocsSyncFile).ResourceId);
         }
 
         /// <summary>
@@ -1344,13 +1342,13 @@ namespace GarraNor
 
                 try
                 {
-                    string contructedFullFileName = Path.Combine(savedAbsDir, LocalFileName(syncFile.FileName));
-                    if (!Path.HasExtension(contructedFullFileName))
+                    string filePath = Path.Combine(savedAbsDir, LocalFileName(syncFile.FileName));
+                    if (!Path.HasExtension(filePath))
                     {
-                        contructedFullFileName = contructedFullFileName + "." + syncFile.Type;
+                        filePath = filePath + "." + syncFile.Type;
                     }
 
-                    using (Stream localStream = File.Create(contructedFullFileName))
+                    using (Stream localStream = File.Create(filePath))
                     {
                         using (Stream serverStream = GetServerStream((syncFile as GoogleDocsSyncFile).ResourceId))
                         {
@@ -1360,7 +1358,7 @@ namespace GarraNor
                     msg = String.Format(Properties.Resources.syncOff, syncFile.FileName);
 
                     this.GoogleDocsMetadataStore.SetGuid(guid, (syncFile as GoogleDocsSyncFile).ResourceId);
-                    ClientFileMetadataManager.SetMetadata(contructedFullFileName, guid);
+                    ClientFileMetadataManager.SetMetadata(filePath, guid);
                 }
                 catch (Exception ex)
                 {
@@ -1442,8 +1440,7 @@ namespace GarraNor
         /// <returns></returns>
         public override List<SyncFile> GetSyncFiles()
         {
-            List<SyncFile> files = GoogleDocsMetadataStore.GetAllSyncFiles();
-            return files;
+            return GoogleDocsMetadataStore.GetAllSyncFiles();
         }
 
         /// <summary>
@@ -2073,7 +2070,7 @@ namespace GarraNor
         /// </summary>
         private void CompareLocalAndOnlineMetadata()
         {
-            GoogleDocsMetadataEntry entry0 = null;
+            GoogleDocsMetadataEntry row = null;
             GoogleDocsMetadataStore.LoadOldMetadataList();
             if (this._rebuiltList == null)
             {
@@ -2082,33 +2079,33 @@ namespace GarraNor
 
             foreach (GoogleDocsMetadataEntry eachEntry in _rebuiltList)
             {
-                entry0 = GoogleDocsMetadataStore.TryGetRow(eachEntry.ResourceId);
-                if (entry0 == null) //new file or folder in server should trigger a download action
+                row = GoogleDocsMetadataStore.TryGetRow(eachEntry.ResourceId);
+                if (row == null) //new file or folder in server should trigger a download action
                 {
 
                     this._downCloudSaveList.Add(eachEntry);
                 }
-                else if (eachEntry.FileName != entry0.FileName)//rename
+                else if (eachEntry.FileName != row.FileName)//rename
                 {
-                    if (eachEntry.Lmt > entry0.Lmt) //to test if a file name is changed in google, if we don't have this then, 
+                    if (eachEntry.Lmt > row.Lmt) //to test if a file name is changed in google, if we don't have this then, 
                         //we would download and we cause 2 file with same name//to test if the file rename time stamp is newer.//rename should trigger a Rename action
                     {
                         this._downCloudRenameList.Add(eachEntry);
 
                         if (this._upCloudRenameList.Contains(eachEntry))
-                            this._upCloudRenameList.Remove(entry0);
+                            this._upCloudRenameList.Remove(row);
                     }
                 }
                 else//move or update
                 {
                     // A pending local move wins over the server's parent, so no download move is
                     // queued while IsMoved is set.
-                    if (entry0.ParentId != eachEntry.ParentId && !entry0.IsMoved)
+                    if (row.ParentId != eachEntry.ParentId && !row.IsMoved)
                     {
                         this._downCloudMoveList.Add(eachEntry);
                     }
                     // A change in share status alone also counts as an update.
-                    if (entry0.Lmt < eachEntry.Lmt || entry0.IsShared != eachEntry.IsShared)
+                    if (row.Lmt < eachEntry.Lmt || row.IsShared != eachEntry.IsShared)
                     {
                         this._downCloudUpdateList.Add(eachEntry);
                     }
@@ -2331,7 +2328,7 @@ namespace GarraNor
             foreach (ShareUser shareUser in shareUsers)
             {
                 insert = true;
-                AclEntry aclEntry1 = new AclEntry();
+                AclEntry newAclEntry = new AclEntry();
                 AclScope aclScope = new AclScope();
                 aclScope.Type = shareUser.Scope.ToString().ToLower();
                 aclScope.Value = shareUser.Email;
@@ -2348,8 +2345,8 @@ namespace GarraNor
                 {
                     roleValue = Properties.Resources.gsowner;
                 }
-                aclEntry1.Role = new AclRole(roleValue);
-                aclEntry1.Scope = aclScope;
+                newAclEntry.Role = new AclRole(roleValue);
+                newAclEntry.Scope = aclScope;
 
                 for (int i = 0; i < aclEntries.Count; i++)
                 {
@@ -2368,10 +2365,10 @@ namespace GarraNor
                             {
                                 string id = Properties.Resources.gshtp + HttpUtility.UrlEncode(resourceId) + Properties.Resources.gsslash + shareUser.Scope.ToString().ToLower() + Properties.Resources.gscolon + valueStored;
                                 GDataBatchEntryData data = new GDataBatchEntryData(GDataBatchOperationType.update);
-                                aclEntry1.BatchData = data;
+                                newAclEntry.BatchData = data;
                                 AtomId newId = new AtomId(id);
-                                aclEntry1.Id = newId;
-                                batchFeed.Entries.Add(aclEntry1);
+                                newAclEntry.Id = newId;
+                                batchFeed.Entries.Add(newAclEntry);
 
                             }
                         }
@@ -2386,8 +2383,8 @@ namespace GarraNor
                 {
 
                     GDataBatchEntryData batchData = new GDataBatchEntryData(Guid.NewGuid().ToString(), GDataBatchOperationType.insert);
-                    aclEntry1.BatchData = batchData;
-                    batchFeed.Entries.Add(aclEntry1);
+                    newAclEntry.BatchData = batchData;
+                    batchFeed.Entries.Add(newAclEntry);
                 }
             }
             foreach (AtomEntry aclEntry in aclEntries)
@@ -2396,7 +2393,7 @@ namespace GarraNor
                 ShareUser.ScopeType type;
                 ShareUser.RoleValue role;
                 RetrieveUserShareInfo(aclEntry, out valueStored, out type, out role);
-                AclEntry aclEntry1 = new AclEntry();
+                AclEntry newAclEntry = new AclEntry();
                 AclScope aclScope = new AclScope();
                 aclScope.Type = type.ToString().ToLower();
                 aclScope.Value = valueStored;
@@ -2413,15 +2410,15 @@ namespace GarraNor
                 {
                     roleValue = Properties.Resources.gsowner;
                 }
-                aclEntry1.Role = new AclRole(roleValue);
-                aclEntry1.Scope = aclScope;
+                newAclEntry.Role = new AclRole(roleValue);
+                newAclEntry.Scope = aclScope;
 
-                string id1 = Properties.Resources.gshtp + HttpUtility.UrlEncode(resourceId) + Properties.Resources.gsslash + type.ToString().ToLower() + Properties.Resources.gscolon + valueStored;
+                string id = Properties.Resources.gshtp + HttpUtility.UrlEncode(resourceId) + Properties.Resources.gsslash + type.ToString().ToLower() + Properties.Resources.gscolon + valueStored;
                 GDataBatchEntryData data = new GDataBatchEntryData(GDataBatchOperationType.delete);
-                aclEntry1.BatchData = data;
-                AtomId newId1 = new AtomId(id1);
-                aclEntry1.Id = newId1;
-                batchFeed.Entries.Add(aclEntry1);
+                newAclEntry.BatchData = data;
+                AtomId newId = new AtomId(id);
+                newAclEntry.Id = newId;
+                batchFeed.Entries.Add(newAclEntry);
             }
 
             try
