@@ -55,9 +55,8 @@ namespace GarraNor
                 localMetadataConnection.ConnectionString = connstring;
                 localMetadataConnection.Open();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String info = e.Message;                
                 throw;
             }
         }
@@ -97,9 +96,9 @@ namespace GarraNor
         /// <param name="categoryName">nvarchar[max 25]</param>
         public void InsertCategory(string categoryName)
         {
-            const string cmdWhenNotExisted = "SELECT name FROM CATEGORY WHERE name = " + "@name";
+            const string cmdFindName = "SELECT name FROM CATEGORY WHERE name = " + "@name";
             SqlCeCommand cmd1 = new SqlCeCommand();
-            cmd1.CommandText = cmdWhenNotExisted;
+            cmd1.CommandText = cmdFindName;
             cmd1.Parameters.Add("@name", categoryName);
             cmd1.Connection = localMetadataConnection;
             // A matching row returns its name and no match returns null, so only a name not yet
@@ -109,11 +108,11 @@ namespace GarraNor
             if (obj != null)
                 throw new Exception("既存カテゴリ名を設定してください");
 
-            const string cmdWhenExisted =
+            const string cmdInsert =
                 "INSERT INTO CATEGORY (name) VALUES(@name)";
 
             SqlCeCommand cmd = new SqlCeCommand();
-            cmd.CommandText = cmdWhenExisted;
+            cmd.CommandText = cmdInsert;
             cmd.Parameters.Add("@name", categoryName);
             cmd.Connection = localMetadataConnection;
             cmd.ExecuteNonQuery();

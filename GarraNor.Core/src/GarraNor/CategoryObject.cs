@@ -10,10 +10,10 @@ namespace GarraNor
         int _id;
         public CategoryObject(int id, string name)
         {
-            set_id(id);
-            set_name(name);
+            setId(id);
+            setName(name);
         }
-        private void set_id(int val)
+        private void setId(int val)
         {
             _id = val;
         }
@@ -22,7 +22,7 @@ namespace GarraNor
             get { return _id; }
         }
 
-        private void set_name(string val)
+        private void setName(string val)
         {
             _name = val;
         }

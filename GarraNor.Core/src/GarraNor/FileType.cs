@@ -67,7 +67,7 @@ namespace GarraNor
         private static string musicPath = @"SkyDriveLocal\DefaultFolders\Music\small.png";
         private static string dllPath = @"SkyDriveLocal\DefaultFolders\Muted grey\small.png";
         private static string exePath = @"SkyDriveLocal\DefaultFolders\Powder blue\small.png";
-        private static string pdfMetadataPath = @"SkyDriveLocal\DefaultFolders\Lime green\small.png";
+        private static string pdfPath = @"SkyDriveLocal\DefaultFolders\Lime green\small.png";
         private static string zipPath = @"SkyDriveLocal\DefaultFolders\Tangerine\small.png";
         private static string htmlPath = @"SkyDriveLocal\DefaultFolders\Default folder\small.png";
         private static string xlsPath = @"SkyDriveLocal\DefaultFolders\Orange\small.png";
@@ -115,7 +115,7 @@ namespace GarraNor
         public static FileType Pdf
         {
             // PDF is a Document but has its own icon.
-            get { return new FileType(".pdf", Category.Document, pdfMetadataPath); }
+            get { return new FileType(".pdf", Category.Document, pdfPath); }
         }
         // Image
         public static FileType Jpg

@@ -23,8 +23,7 @@ namespace GarraNor
             do
             {
                 guid = Guid.NewGuid().ToString();
-                int charecterCheck;
-                numeric = int.TryParse(guid[0].ToString(), out charecterCheck);
+                numeric = int.TryParse(guid[0].ToString(), out _);
             }
             while (numeric);
             return guid;
@@ -40,8 +39,7 @@ namespace GarraNor
             do
             {
                 guid = Guid.NewGuid().ToString();
-                int charecterCheck;
-                numeric = int.TryParse(guid[0].ToString(), out charecterCheck);
+                numeric = int.TryParse(guid[0].ToString(), out _);
             }
             while (!numeric);
             return guid;
@@ -54,8 +52,7 @@ namespace GarraNor
             {
                 return false;
             }
-            int result;
-            bool isNum = int.TryParse(guid[0].ToString(), out result);
+            bool isNum = int.TryParse(guid[0].ToString(), out _);
             if (isNum) return false;
             return true;
         }
