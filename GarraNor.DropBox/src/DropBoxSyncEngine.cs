@@ -87,7 +87,7 @@ namespace GarraNor
             // the library's own proxy handling as it is.
             if (!string.IsNullOrEmpty(proxySetting))
             {
-                SetProxySetting(GetProxy(proxySetting) as WebProxy);
+                SetProxySetting(GetProxy(proxySetting));
             }
 
             this.token = token;

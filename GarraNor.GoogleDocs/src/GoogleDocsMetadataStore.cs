@@ -834,7 +834,7 @@ namespace GarraNor
                     // matches at any depth below it.
                     if (parentFolder == null || IsChildOf(folder, parent.ResourceId))
                     {
-                        folderList.Add(folder as SyncFolder);
+                        folderList.Add(folder);
                     }
                 }
                 else
@@ -854,7 +854,7 @@ namespace GarraNor
                         );
                     if (parentFolder == null || IsChildOf(file, parent.ResourceId))
                     {
-                        fileList.Add(file as SyncFile);
+                        fileList.Add(file);
                     }
                 }
             }

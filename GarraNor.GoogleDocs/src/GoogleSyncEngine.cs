@@ -1560,7 +1560,7 @@ namespace GarraNor
 
                 if (!String.IsNullOrEmpty(_proxyString))
                 {
-                    SetProxySetting(GetProxy(_proxyString) as WebProxy);
+                    SetProxySetting(GetProxy(_proxyString));
                 }
 
                 if (_liMimes == null || _liExportMimes == null)
@@ -2314,7 +2314,7 @@ namespace GarraNor
             {
                 return;
             }
-            FeedLink feedLink = (entry.DocumentEntry).FindExtension(Properties.Resources.gsacllink, Properties.Resources.gsnsgd) as FeedLink;
+            FeedLink feedLink = entry.DocumentEntry.FindExtension(Properties.Resources.gsacllink, Properties.Resources.gsnsgd) as FeedLink;
 
             List<AtomEntry> aclEntries = new List<AtomEntry>();
             foreach (AtomEntry aclEntry in feedLink.Feed.Entries)
@@ -2438,7 +2438,7 @@ namespace GarraNor
         /// </summary>
         public List<ShareUser> GetShareUsers(DocumentEntry entry)
         {
-            FeedLink feedLink = (entry as AtomEntry).FindExtension(Properties.Resources.gsacllink, Properties.Resources.gsnsgd) as FeedLink;
+            FeedLink feedLink = entry.FindExtension(Properties.Resources.gsacllink, Properties.Resources.gsnsgd) as FeedLink;
             ShareUser user = null;
             List<ShareUser> shareUsers = new List<ShareUser>();
             foreach (AtomEntry aclEntry in feedLink.Feed.Entries)
