@@ -39,9 +39,9 @@ namespace GarraNor
         private List<BoxNetMetadataEntry> sInsertList;
         private List<BoxNetMetadataEntry> deleteSList;
         //filepath,filename == filepath && updatetime(local) > updatetime(LocalDB) : OneWay -> Upload ba LMT baroztar shavand
-        private List<BoxNetMetadataEntry> lUpdateList;
+        private List<BoxNetMetadataEntry> updateSList;
 
-        private List<BoxNetMetadataEntry> cUpdateList;
+        private List<BoxNetMetadataEntry> updateLList;
         // dar db peyda mishavad ama server&local == null
         private List<BoxNetMetadataEntry> deleteList;
         //fileid == fileid && filepath != filepath : oneWay -> rename
@@ -140,7 +140,7 @@ namespace GarraNor
                         {
                             BoxNetMetadataEntry row = BoxNetMetadataStore.TryGetRow(id);
                             if (row != null)
-                                lUpdateList.Add(new BoxNetMetadataEntry(id, row.DirId, fileinfo.LastWriteTime.Ticks, fileinfo.Name, false, row.IsShared, row.IsDeleted, row.OnServer, fileinfo.FullName, row.IsRenamed, row.IsMoved));
+                                updateSList.Add(new BoxNetMetadataEntry(id, row.DirId, fileinfo.LastWriteTime.Ticks, fileinfo.Name, false, row.IsShared, row.IsDeleted, row.OnServer, fileinfo.FullName, row.IsRenamed, row.IsMoved));
                         }
                     }
                 }
@@ -160,7 +160,7 @@ namespace GarraNor
                     {
                         BoxNetMetadataEntry row = BoxNetMetadataStore.TryGetRow(id);
                         // In the Temp pass the row is not checked for null, unlike the first pass.
-                        lUpdateList.Add(new BoxNetMetadataEntry(id, row.DirId, fileinfo.LastWriteTime.Ticks, fileinfo.Name, false, row.IsShared, row.IsDeleted, row.OnServer, fileinfo.FullName, row.IsRenamed, row.IsMoved));
+                        updateSList.Add(new BoxNetMetadataEntry(id, row.DirId, fileinfo.LastWriteTime.Ticks, fileinfo.Name, false, row.IsShared, row.IsDeleted, row.OnServer, fileinfo.FullName, row.IsRenamed, row.IsMoved));
                     }
                 }
             }
@@ -286,7 +286,7 @@ namespace GarraNor
                 }
                 else if (row.Lmt != entry.Lmt || row.IsShared != entry.IsShared)
                 {
-                    cUpdateList.Add(entry);
+                    updateLList.Add(entry);
                 }
             }
 
@@ -299,25 +299,25 @@ namespace GarraNor
         {
             if (SyncStopped)
                 return;
-            if (lUpdateList != null && cUpdateList != null)
+            if (updateSList != null && updateLList != null)
             {
-                for (int i = 0; i < lUpdateList.Count; i++)
+                for (int i = 0; i < updateSList.Count; i++)
                 {
-                    for (int j = 0; j < cUpdateList.Count; j++)
+                    for (int j = 0; j < updateLList.Count; j++)
                     {
-                        if (lUpdateList[i].Id == cUpdateList[j].Id)
+                        if (updateSList[i].Id == updateLList[j].Id)
                         {
-                            if (lUpdateList[i].Lmt >= cUpdateList[j].Lmt)
+                            if (updateSList[i].Lmt >= updateLList[j].Lmt)
                             {
                                 // Removing at j and then doing j-- keeps the index pointing at the
                                 // next element. Removing at i and then i-- does the same for the
                                 // outer loop, so no entry is skipped after a removal.
-                                cUpdateList.Remove(cUpdateList[j]);
+                                updateLList.Remove(updateLList[j]);
                                 j--;
                             }
                             else
                             {
-                                lUpdateList.Remove(lUpdateList[i]);
+                                updateSList.Remove(updateSList[i]);
                                 i--;
                             }
                             break;
@@ -463,14 +463,14 @@ namespace GarraNor
 
         protected override void updateToLF()
         {
-            if (cUpdateList == null || cUpdateList.Count == 0)
+            if (updateLList == null || updateLList.Count == 0)
                 return;
 
             // A server update for a folder, or an item with no local sync guid, only refreshes the
             // metadata row.
             // Otherwise the file is downloaded into the guid folder, stamped with the server time,
             // and the row is updated only when the download succeeds.
-            foreach (BoxNetMetadataEntry entry in cUpdateList)
+            foreach (BoxNetMetadataEntry entry in updateLList)
             {
                 string guid = this.BoxNetMetadataStore.GetFileSyncGuid(entry.Id);
 
@@ -511,15 +511,15 @@ namespace GarraNor
                     continue;
                 }
             }
-            cUpdateList = null;
+            updateLList = null;
         }
         protected override void updateToSP()
         {
-            if (lUpdateList == null || lUpdateList.Count == 0)
+            if (updateSList == null || updateSList.Count == 0)
                 return;
 
             OverwriteFileResponse overwriteFileResponse = null;
-            foreach (BoxNetMetadataEntry entry in lUpdateList)
+            foreach (BoxNetMetadataEntry entry in updateSList)
             {
                 overwriteFileResponse = null;
                 try
@@ -558,7 +558,7 @@ namespace GarraNor
                 }
             }
 
-            lUpdateList = null;
+            updateSList = null;
         }
         protected override void deleteToLF()
         {
@@ -686,12 +686,12 @@ namespace GarraNor
         protected override void clearAllChangeList()
         {
             sInsertList = new List<BoxNetMetadataEntry>();
-            lUpdateList = new List<BoxNetMetadataEntry>();
+            updateSList = new List<BoxNetMetadataEntry>();
             deleteSList = new List<BoxNetMetadataEntry>();
             renameSList = new List<BoxNetMetadataEntry>();
             moveSList = new List<BoxNetMetadataEntry>();
             lInsertList = new List<BoxNetMetadataEntry>();
-            cUpdateList = new List<BoxNetMetadataEntry>();
+            updateLList = new List<BoxNetMetadataEntry>();
             deleteList = new List<BoxNetMetadataEntry>();
             renameLList = new List<BoxNetMetadataEntry>();
             moveLList = new List<BoxNetMetadataEntry>();
