@@ -208,7 +208,7 @@ namespace GarraNor
         }
 
         /// <summary>
-        /// InitializeService also calls this overload directly with null arguments after a failed
+        /// InitializeService also calls this handler directly with null arguments after a failed
         /// connection, so it must never read e. A null UploadedSignal tells listeners the whole run
         /// has finished.
         /// </summary>
